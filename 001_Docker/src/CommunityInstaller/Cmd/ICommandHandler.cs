@@ -1,0 +1,11 @@
+using CommunityInstaller.Analytics;
+namespace CommunityInstaller.Cmd
+{
+    interface ICommandHandler
+    {
+        /// <summary>
+        /// Runs one command with the given settings and returns an integer status.
+        /// </summary>
+        int Run(InstallerSettings settings);
+    }
+}

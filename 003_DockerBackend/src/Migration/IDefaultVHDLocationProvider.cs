@@ -1,0 +1,10 @@
+using Docker.Core.Di;
+
+namespace Docker.Backend.Migration
+{
+    [ImplementedBy(typeof(DefaultVHDLocationProvider))]
+    public interface IDefaultVHDLocationProvider
+    {
+        string GetDefaultVirtualHardDiskPath();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Docker.Core.Licensing
+{
+    public class LicenseStore : ILicenseProvider, ILicenseStore
+    {
+        public License License { get; set; }
+    }
+}

@@ -1,0 +1,83 @@
+namespace Docker.ApiServices.Analytics
+{
+    /// <summary>
+    /// Members have implicit values from 0 in declaration order, so inserting or reordering entries
+    /// shifts every later number; append new events at the end if values are ever persisted or
+    /// compared.
+    /// </summary>
+    public enum AnalyticEvents
+    {
+        Heartbeat,
+        DailyHeartbeat,
+        DailyCliUsage,
+        EventExpiredLicenseDetected,
+        EventInvalidLicenseDetected,
+        /// <summary>
+        /// None sits mid-list, so it does not have the value 0; code testing for "no event" must
+        /// compare by name, not by default value.
+        /// </summary>
+        None,
+        AppLaunched,
+        AppRunning,
+        InstallShowWelcomePopup,
+        EventDisplayedTutorial,
+        EventShowUpdateWindow,
+        EventRestartComputer,
+        EventShowEnableFeature,
+        EventBackendStarted,
+        EventCrash,
+        ActionAcceptUpdate,
+        ActionCancelUpdate,
+        ActionDiagnosticsCopy,
+        ActionDiagnosticsOpen,
+        ActionDiagnosticsReport,
+        ActionDiagnosticsUpload,
+        ActionDiagnosticsUpgradeAccount,
+        ActionEnableFeature,
+        ActionKonamiCode,
+        ActionLoginGoToDockerCloud,
+        ActionLoginSucceded,
+        ActionMenuAbout,
+        ActionMenuChangeOrganization,
+        ActionMenuCheckForUpdate,
+        ActionMenuCloudLogin,
+        ActionMenuCloudLogout,
+        ActionMenuCreateRepository,
+        ActionMenuDocumentation,
+        ActionMenuQuickStartGuide,
+        ActionMenuFeedback,
+        ActionMenuOpenAllRepositories,
+        ActionMenuOpenRepository,
+        ActionMenuOpenStore,
+        ActionMenuQuit,
+        ActionMenuRestart,
+        ActionMenuSettings,
+        ActionMenuSwitchLinuxDaemon,
+        ActionMenuSwitchWindowsDaemon,
+        ActionMenuUpgradeAccount,
+        ActionNpsDismisSucceded,
+        ActionNpsDismissFailed,
+        ActionNpsResponseFailed,
+        ActionNpsResponseSucceded,
+        ActionOpenAcknowledgements,
+        ActionOpenLicenseAgreements,
+        ActionOpenReleaseNotes,
+        ActionResetToDefault,
+        ActionRestart,
+        ActionSettingsChanged,
+        ActionSkipUpdate,
+        ActionSwitchVersionPack,
+        ActionDisplayImagePage,
+        ActionPullImage,
+        ActionBulkPullImages,
+        ActionSecondFactorRequired,
+        ActionCleanupData,
+        ActionFinishTutorial,
+        ActionElectronLoginUpgradePlan,
+        ActionWSL2UpdatePromptDisplayed,
+        ActionWSL2UpdatePromptDismissed,
+        ActionWSL2UpdatePromptChosenHyperV,
+        ActionWSL2UpdatePromptChosenWSL2,
+        ActionMenuInstallBackgroundUpdate,
+    }
+}

@@ -1,0 +1,13 @@
+using Docker.Core;
+
+namespace Docker.ApiServices.Compose
+{
+    /// <summary>
+    /// Reports the installed compose version.
+    /// </summary>
+    [Di.ImplementedBy(typeof(ComposeCmd))]
+    public interface IComposeCmd
+    {
+        string GetComposeVersion();
+    }
+}

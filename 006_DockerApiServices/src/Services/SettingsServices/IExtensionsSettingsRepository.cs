@@ -1,0 +1,16 @@
+using Docker.ApiServices.Services.Resources;
+using Docker.Core;
+
+namespace Docker.ApiServices.Services.SettingsServices
+{
+    /// <summary>
+    /// Read, validate and save the extension flags.
+    /// </summary>
+    [Di.ImplementedBy(typeof(ExtensionsSettingsRepository))]
+    public interface IExtensionsSettingsRepository
+    {
+        ExtensionsResource Get();
+        ValidationResult Validate(ExtensionsResource settings);
+        void Set(ExtensionsResource settings);
+    }
+}

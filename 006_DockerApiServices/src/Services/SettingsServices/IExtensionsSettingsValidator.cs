@@ -1,0 +1,15 @@
+using Docker.ApiServices.Services.Resources;
+using Docker.Core;
+
+namespace Docker.ApiServices.Services.SettingsServices
+{
+    /// <summary>
+    /// Lists the changed extension properties.
+    /// </summary>
+    [Di.ImplementedBy(typeof(ExtensionsSettingsValidator))]
+    public interface IExtensionsSettingsValidator
+    {
+        ValidationResult Validate(ExtensionsResource currentSettings,
+            ExtensionsResource newSettings);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Docker.ApiServices.Update
+{
+    public interface IBackgroundUpdateWatcher
+    {
+        void OnBackgroundJobActive();
+    }
+}
