@@ -45,6 +45,20 @@ namespace Docker.Core {
     }
 
     /// <summary>
+    /// True when the path or one of its existing parents is a symbolic link or another reparse
+    /// point.
+    /// </summary>
+    public static bool ContainsSymlinks(string path) {
+      for(var current = Path.GetFullPath(path); !string.IsNullOrEmpty(current); current = Path.GetDirectoryName(current)) {
+        if((Directory.Exists(current) || File.Exists(current)) && File.GetAttributes(current).HasFlag(FileAttributes.ReparsePoint)) {
+          return true;
+        }
+      }
+
+      return false;
+    }
+
+    /// <summary>
     /// Walks up to the deepest existing ancestor, takes its casing from the file system, then
     /// appends the remaining names unchanged. pathEnd holds the already resolved tail.
     /// </summary>

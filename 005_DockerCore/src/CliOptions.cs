@@ -7,10 +7,6 @@ namespace Docker.Core {
     public string Json;
     const string DefaultStackOrchestrator = "swarm";
 
-    /// <summary>
-    /// The new settings use "credsStore", while CredStore reads "credStore", so the value written
-    /// here is not returned there.
-    /// </summary>
     public CliOptions(bool experimentalEnabled) {
       var json = new Dictionary<string, object> {
         { "stackOrchestrator", DefaultStackOrchestrator },
@@ -64,7 +60,7 @@ namespace Docker.Core {
 
     public string CredStore {
       get {
-        return ReadKey("credStore", "");
+        return ReadKey("credsStore", "");
       }
     }
 

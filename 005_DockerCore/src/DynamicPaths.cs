@@ -30,6 +30,26 @@ namespace Docker.Core {
       );
     }
 
+    public string GetWindowsDaemon() {
+      return InResourcePath("dockerd.exe");
+    }
+
+    public string GetContainerd() {
+      return InResourcePath("containerd.exe");
+    }
+
+    /// <summary>
+    /// The shipped config names the default install root; WindowsContainerd patches it when the
+    /// program lives elsewhere.
+    /// </summary>
+    public string GetContainerdConfig() {
+      return InResourcePath("containerd-config.toml");
+    }
+
+    public string GetBuildkitd() {
+      return InResourcePath("buildkitd.exe");
+    }
+
     /// <summary>
     /// The folder is created if missing before it is returned; enterprise keeps a per-user pki
     /// folder for each version pack.

@@ -1,21 +1,11 @@
 using System;
 using System.Diagnostics;
 using Docker.Core.Di;
+using Docker.Core.Licensing;
 using Newtonsoft.Json;
 
 namespace Docker.Core
 {
-    public class License
-    {
-        [JsonProperty("expiration")]
-        public DateTimeOffset Expiration { get; set; }
-
-        /// <summary>
-        /// The comparison uses the current local time, so the value can change between calls.
-        /// </summary>
-        [JsonIgnore] public bool IsExpired => Expiration.CompareTo(DateTimeOffset.Now) < 0;
-    }
-
     public class LicenseCheckResult
     {
         public LicenseCheckResult(License license, string error)

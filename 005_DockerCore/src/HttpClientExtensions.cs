@@ -78,6 +78,9 @@ namespace Docker.Core
     {
         public HttpStatusCode StatusCode { get; }
 
+        /// <summary>The stack trace the server reported, when it sent one.</summary>
+        public string OriginalStackTrace { get; set; }
+
         public HttpBadResponseException(string message, HttpStatusCode statusCode)
             : base(message)
         {

@@ -36,5 +36,10 @@ namespace Docker.Core
         public void Warning(string message)
         {
         }
+
+        public System.IO.Stream AsStream()
+        {
+            return System.IO.Stream.Null;
+        }
     }
 }

@@ -12,7 +12,10 @@ namespace Docker.Core
     public interface IWslCommand
     {
         Task<int> RunLongLivedAsync(string args, Stream outStream, Stream errStream);
-        Task<WslShortLivedCommandResult> RunShortLivedAsync(string args);
+        /// <summary>
+        /// A stdin stream is copied to the program's input; a run longer than the timeout is killed.
+        /// </summary>
+        Task<WslShortLivedCommandResult> RunShortLivedAsync(string args, Stream stdin = null, TimeSpan? timeout = null);
 
         bool WslExeAvailable { get; }
     }
@@ -62,7 +65,7 @@ namespace Docker.Core
         /// <summary>
         /// Buffers all output in memory, so use only for commands whose output is small.
         /// </summary>
-        public async Task<WslShortLivedCommandResult> RunShortLivedAsync(string args)
+        public async Task<WslShortLivedCommandResult> RunShortLivedAsync(string args, Stream stdin = null, TimeSpan? timeout = null)
         {
             var psi = new ProcessStartInfo(Paths.WslExe, args)
             {
@@ -70,6 +73,7 @@ namespace Docker.Core
                 UseShellExecute = false,
                 RedirectStandardError = true,
                 RedirectStandardOutput = true,
+                RedirectStandardInput = stdin != null,
             };
 
             using (var p = Process.Start(psi))
@@ -80,6 +84,28 @@ namespace Docker.Core
                 // child while we wait on stdout.
                 var outTask = p.StandardOutput.BaseStream.CopyToAsync(outStream);
                 var errTask = p.StandardError.BaseStream.CopyToAsync(errStream);
+                if (stdin != null)
+                {
+                    await stdin.CopyToAsync(p.StandardInput.BaseStream);
+                    p.StandardInput.Close();
+                }
+
+                // A run that outlasts the timeout is killed, and only its exit code is returned.
+                if (timeout != null && !p.WaitForExit((int)timeout.Value.TotalMilliseconds))
+                {
+                    try
+                    {
+                        p.Kill();
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // it ended meanwhile
+                    }
+
+                    p.WaitForExit();
+                    return new WslShortLivedCommandResult { ExitCode = p.ExitCode };
+                }
+
                 await outTask;
                 await errTask;
                 // Waiting for exit after both pipes reach end of stream makes ExitCode readable.

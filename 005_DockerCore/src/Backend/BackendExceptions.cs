@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.Serialization;
 using System.Security.Permissions;
 using Docker.Core.Features;
@@ -61,6 +62,18 @@ namespace Docker.Core.Backend
         {
             this.Features = features.AsReadOnly();
         }
+
+        /// <summary>
+        /// Takes the features the backend reported missing; suggestWsl2 tells that the WSL 2 engine
+        /// can run instead.
+        /// </summary>
+        public BackendInstallFeatureException(IEnumerable<WindowsFeature> features, bool suggestWsl2)
+            : this(features.Select(f => new Feature(f.Name, f.Description)).ToList())
+        {
+            SuggestWSL2 = suggestWsl2;
+        }
+
+        public bool SuggestWSL2 { get; }
 
         [SecurityPermission(SecurityAction.Demand, SerializationFormatter = true)]
         public override void GetObjectData(SerializationInfo info, StreamingContext context)

@@ -2,7 +2,7 @@ using HttpOverStream.NamedPipe;
 using System;
 using System.Net.Http;
 using System.Collections.Concurrent;
-using NLog;
+using Docker.Core.Mounting;
 
 namespace Docker.Core.Backend
 {

@@ -6,7 +6,6 @@ using System.Net.Http.Formatting;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
-using Docker.Contracts;
 using Docker.Core.Backend;
 using Docker.Core.Features;
 using Docker.Core.IPC;

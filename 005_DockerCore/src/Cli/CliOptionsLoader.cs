@@ -28,12 +28,12 @@ namespace Docker.Core.Cli
             {
                 var cliOptions = new CliOptions(ReadFile(Paths.DockerClientConfigFile));
                 enterpriseConfigurationFile?.VerifyCliOptions(cliOptions);
-                // An empty credStore is set to "desktop" and written back, so the file matches
+                // An empty credsStore is set to "desktop" and written back, so the file matches
                 // what callers get.
                 if (string.IsNullOrEmpty(cliOptions.CredStore))
                 {
                     var dictionary = cliOptions.GetAsDictionary();
-                    dictionary["credStore"] = "desktop";
+                    dictionary["credsStore"] = "desktop";
                     Save(dictionary);
                     return new CliOptions(dictionary);
                 }

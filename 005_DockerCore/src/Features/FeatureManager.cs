@@ -1,5 +1,4 @@
 using System;
-using Docker.Core.Features.DockerApplication.Enterprise;
 
 namespace Docker.Core.Features
 {

@@ -1,10 +1,12 @@
 namespace Docker.Core.Features;
 
 using System.Collections.Generic;
+using Docker.Core.Di;
 
 /// <summary>
 ///     Interface to get / update the feature configuration
 /// </summary>
+[ImplementedBy(typeof(Features))]
 public interface IFeatures
 {
     /// <summary>

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 using Docker.Core.Di;
-using Docker.Contracts;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Docker.Core.Features;
@@ -174,6 +175,96 @@ namespace Docker.Core.GoBackend
             }
 
             return null;
+        }
+
+        public async Task<Dictionary<string, Feature>> GetFeaturesAsync()
+        {
+            WaitUntilReady();
+            var response = await _client.GetAsync("/features").ConfigureAwait(false);
+            var responseBody = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+            if (!response.IsSuccessStatusCode)
+            {
+                throw new DockerException($"Failed to get features: {responseBody}");
+            }
+
+            return JsonConvert.DeserializeObject<Dictionary<string, Feature>>(responseBody);
+        }
+
+        /// <summary>
+        /// Each engine has its own configuration: /daemon-config/linux or /daemon-config/windows;
+        /// /daemon-config/unknown stands for all of them.
+        /// </summary>
+        private static string DaemonConfigPath(ContainerEngineMode mode) => "/daemon-config/" + mode.ToString().ToLowerInvariant();
+
+        public async Task<string> GetDaemonConfigAsync(ContainerEngineMode mode)
+        {
+            WaitUntilReady();
+            var response = await _client.GetAsync(DaemonConfigPath(mode)).ConfigureAwait(false);
+            var responseBody = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+            if (!response.IsSuccessStatusCode)
+            {
+                throw new DockerException($"Failed to get daemon configuration: {responseBody}");
+            }
+
+            return responseBody;
+        }
+
+        public async Task SaveDaemonConfigAsync(ContainerEngineMode mode, string json)
+        {
+            WaitUntilReady();
+            var content = new StringContent(json, Encoding.UTF8, "application/json");
+            var response = await _client.PostAsync(DaemonConfigPath(mode), content).ConfigureAwait(false);
+            if (!response.IsSuccessStatusCode)
+            {
+                throw new DockerException($"Failed to save daemon configuration: {await response.Content.ReadAsStringAsync().ConfigureAwait(false)}");
+            }
+        }
+
+        public async Task DeleteDaemonConfigAsync(ContainerEngineMode mode)
+        {
+            WaitUntilReady();
+            var response = await _client.DeleteAsync(DaemonConfigPath(mode)).ConfigureAwait(false);
+            if (!response.IsSuccessStatusCode)
+            {
+                throw new DockerException($"Failed to delete daemon configuration: {await response.Content.ReadAsStringAsync().ConfigureAwait(false)}");
+            }
+        }
+
+        public void NpsSubmit(int score, string message)
+        {
+            Post("/nps/submit", new { score, message });
+        }
+
+        public void NpsDismiss()
+        {
+            Post("/nps/dismiss", new { });
+        }
+
+        private void Post(string path, object body)
+        {
+            WaitUntilReady();
+            var response = _client.PostAsJsonAsync(path, body).Result;
+            if (!response.IsSuccessStatusCode)
+            {
+                throw new DockerException($"POST {path} failed: {response.StatusCode}");
+            }
+        }
+
+        public async void Sigterm(Exception reason)
+        {
+            try
+            {
+                WaitUntilReady();
+                var response = await _client.PostAsJsonAsync("/sigterm", new { error = reason?.Message });
+                if (!response.IsSuccessStatusCode)
+                {
+                    throw new DockerException($"Failed to stop the backend {response}");
+                }
+            }
+            catch (Exception exc)
+            {
+                _logger.Error($"Error stopping the backend: {exc}");
+            }
         }
 
         public async void NewLoginInfo(DockerHubInfo info)

@@ -3,7 +3,7 @@ using System.Net;
 using System.Threading.Tasks;
 using Docker.Core.Backend;
 using Docker.Core.Logging;
-using Microsoft.Owin;
+using System.Net.Http;
 
 namespace Docker.Core.Logging
 {

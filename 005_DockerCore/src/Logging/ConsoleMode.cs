@@ -6,6 +6,9 @@ namespace Docker.Core.Logging
     public enum ConsoleMode
     {
         Quiet,
-        Verbose
+        Verbose,
+        Off,
+        None,
+        Always
     }
 }

@@ -4,7 +4,7 @@ using Microsoft.Owin.Logging;
 
 namespace Docker.Core.Logging
 {
-    public class OwinLogger : ILogger
+    public class OwinLogger : Microsoft.Owin.Logging.ILogger
     {
         private readonly bool _debugLogging;
         private readonly Logger _logger;

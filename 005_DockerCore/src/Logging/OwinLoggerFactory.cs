@@ -11,7 +11,7 @@ namespace Docker.Core.Logging
             _debugLogging = debugLogging;
         }
 
-        public ILogger Create(string name)
+        public Microsoft.Owin.Logging.ILogger Create(string name)
         {
             return new OwinLogger(name, _debugLogging);
         }

@@ -619,6 +619,15 @@ namespace Docker.Core.SettingsNew
         }
 
         /// <summary>
+        /// The check named "redacted": any value is valid; the name marks options whose values are
+        /// never sent to analytics.
+        /// </summary>
+        internal static (Severity, string) SanitizeValue(string value)
+        {
+            return NoError;
+        }
+
+        /// <summary>
         /// This function will generate a dictionary to be used with segment tracking
         /// </summary>
         /// <param name="jObject">unmarshalled daemon.json</param>

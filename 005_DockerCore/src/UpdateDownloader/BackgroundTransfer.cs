@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using Docker.Contracts;
 using Docker.Core.Backend;
 using Docker.Core.Logging;
 using Newtonsoft.Json;
@@ -17,6 +16,9 @@ namespace Docker.Core.UpdateDownloader
         DownloadInProgress,
         DownloadComplete,
         DownloadError,
+        Active = DownloadInProgress,
+        Complete = DownloadComplete,
+        Faulted = DownloadError,
     }
     
     /// <summary>

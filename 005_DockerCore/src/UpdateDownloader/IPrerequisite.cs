@@ -20,5 +20,10 @@ namespace Docker.Core.UpdateDownloader
         /// Returns information for user on how to install this prerequisite manually.
         /// </summary>
         string ErrorMessage { get; }
+
+        /// <summary>
+        /// The installer's exit code when this prerequisite is not met.
+        /// </summary>
+        int ExitCode { get; }
     }
 }

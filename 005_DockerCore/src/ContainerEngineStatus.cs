@@ -1,0 +1,10 @@
+namespace Docker.Core
+{
+    public enum ContainerEngineStatus
+    {
+        Unknown,
+        Started,
+        Running,
+        Failed
+    }
+}
