@@ -4,7 +4,8 @@ namespace Docker.Core
     {
         Unknown,
         Started,
-        Running,
+        /// <summary>Another name of Started: the engine answers.</summary>
+        Running = Started,
         Failed
     }
 }

@@ -10,6 +10,8 @@ namespace Docker.Core
     {
         string GetDockerExe();
 
+        string GetKubectl();
+
         string GetWindowsDaemon(Settings settings);
 
         /// <summary>The Windows daemon bundled in the resources folder.</summary>

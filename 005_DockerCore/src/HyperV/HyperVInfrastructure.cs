@@ -265,6 +265,8 @@ public class HyperVInfrastructure : IHyperVInfrastructure
     /// </summary>
     private static async Task<CimMethodResult> InvokeAsync(Connection c, CimInstance target, string method, params CimMethodParameter[] parameters)
     {
+        // The job events are watched before the call, so a job that ends at once is not missed.
+        var monitor = c.Monitor;
         var collection = new CimMethodParametersCollection();
         foreach (var parameter in parameters)
         {
@@ -276,7 +278,7 @@ public class HyperVInfrastructure : IHyperVInfrastructure
         if (code == JobStarted)
         {
             var started = c.Session.GetInstance(Namespace, (CimInstance)result.OutParameters["Job"].Value);
-            var job = await c.Monitor.AwaitableFor((CIMConcreteJob)c.Scope.Mapper.Create(c.Scope, started)).WaitForCompletionOrFailureAsync().ConfigureAwait(false);
+            var job = await monitor.AwaitableFor((CIMConcreteJob)c.Scope.Mapper.Create(c.Scope, started)).WaitForCompletionOrFailureAsync().ConfigureAwait(false);
             if (job.JobState != JobCompleted)
             {
                 throw new DockerException($"Hyper-V {method} failed: {job.InnerCimInstance.CimInstanceProperties["ErrorDescription"]?.Value}");
@@ -312,7 +314,13 @@ public class HyperVInfrastructure : IHyperVInfrastructure
 
     private static CimInstance New(Connection c, string className) => new CimInstance(c.Session.GetClass(Namespace, className));
 
-    private static string PathOf(Connection c, CimInstance instance) => new HyperVObjectKey(c.Scope.Mapper.Create(c.Scope, instance)).ToString();
+    /// <summary>The WMI object path, as the provider takes it in a Parent property.</summary>
+    private static string PathOf(Connection c, CimInstance instance)
+    {
+        var reference = new InstanceReference();
+        reference.Connect(c.Scope, instance);
+        return new HyperVObjectKey(reference).ToString();
+    }
 
     private static T Get<T>(CimInstance instance, string name) => (T)instance.CimInstanceProperties[name]?.Value;
 
@@ -324,23 +332,39 @@ public class HyperVInfrastructure : IHyperVInfrastructure
 
     private static CimMethodParameter Parameter(string name, object value, CimType type) => CimMethodParameter.Create(name, value, type, CimFlags.In);
 
+    /// <summary>Any instance of the scope, for the classes that have no wrapper of their own.</summary>
+    private sealed class InstanceReference : IInfrastructureObject
+    {
+        public IInfrastructureObjectScope InfrastuctureObjectScope { get; private set; }
+
+        public CimInstance InnerCimInstance { get; private set; }
+
+        public void Connect(IInfrastructureObjectScope scope, CimInstance instance)
+        {
+            InfrastuctureObjectScope = scope;
+            InnerCimInstance = instance;
+        }
+    }
+
     private sealed class Connection : IDisposable
     {
+        private HyperVTaskMonitor _monitor;
+
         public Connection(IInfrastructureObjectScopeProvider scopeProvider)
         {
             Scope = scopeProvider.CreateRootVirtualizationV2();
-            Monitor = new HyperVTaskMonitor(Scope);
         }
 
         public IInfrastructureObjectScope Scope { get; }
 
-        public HyperVTaskMonitor Monitor { get; }
+        /// <summary>Watches the jobs from its first use on.</summary>
+        public HyperVTaskMonitor Monitor => _monitor ??= new HyperVTaskMonitor(Scope);
 
         public CimSession Session => Scope.CimSession;
 
         public void Dispose()
         {
-            Monitor.Dispose();
+            _monitor?.Dispose();
             Scope.Dispose();
         }
     }

@@ -1,5 +1,5 @@
 using Docker.Core;
-using Docker.Core.Cmd;
+using static Docker.Core.Cmd;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System;

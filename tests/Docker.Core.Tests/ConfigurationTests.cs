@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Text;
+using System.Threading.Tasks;
+using Docker.Core.UpdateDownloader;
+using Xunit;
+
+namespace Docker.Core.Tests
+{
+    public class ConfigurationTests
+    {
+        [Fact]
+        public void OsConditionsMatchAndRefuseMalformedText()
+        {
+            var version = new WindowsOSVersion { BuildNumber = 19045, UBR = 900, EditionID = "Professional" };
+            Assert.True(new WindowsOSVersionPredicate("[EditionID] != Home && ([BuildNumber] >= 19045 || [UBR] > 1040)").Match(version));
+            Assert.False(new WindowsOSVersionPredicate("!([BuildNumber] > 19000) || [EditionID] == 'Home'").Match(version));
+            Assert.Null(WindowsOSVersionPredicate.ParseOrNull(" "));
+            Assert.Throws<FormatException>(() => new WindowsOSVersionPredicate("[BuildNumber] >= "));
+            Assert.Throws<FormatException>(() => new WindowsOSVersionPredicate("[Nope] == 1"));
+        }
+
+        [Fact]
+        public void AdminSettingsFileIsReadOnlyWhenValid()
+        {
+            var resources = Paths.ResourcesPath;
+            Directory.CreateDirectory(resources);
+            File.WriteAllText(Path.Combine(resources, "componentsVersion.json"), "{\"Edition\": \"enterprise\"}");
+            var edition = new Edition(new ComponentVersions());
+            File.Delete(Path.Combine(resources, "componentsVersion.json"));
+
+            var file = TempFile.Path("admin-settings.json");
+            var loader = new EnterpriseConfigurationFileLoader(file, edition);
+            Assert.Null(loader.Get());
+
+            File.WriteAllText(file, "{\"configurationFileVersion\": 2, \"analyticsEnabled\": {\"value\": false, \"locked\": true}}");
+            var config = loader.Get();
+            Assert.True(config.AnalyticsEnabled.IsLocked);
+            var settings = new Settings();
+            config.OverrideLockedSettings(settings);
+            Assert.False(settings.AnalyticsEnabled);
+
+            File.WriteAllText(file, "{\"configurationFileVersion\": 1}");
+            Assert.Null(loader.Get());
+            Assert.Throws<IncompatibleAdminSettingsException>(() => loader.CheckJson());
+
+            File.WriteAllText(file, "{ not json");
+            Assert.Null(loader.Get());
+            Assert.ThrowsAny<Exception>(() => loader.CheckJson());
+        }
+
+        [Fact]
+        public async Task DaemonClientGetsOverThePipe()
+        {
+            using (var server = new NamedPipeServerStream("docker_engine", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+            {
+                var serve = Task.Run(async () =>
+                {
+                    await server.WaitForConnectionAsync();
+                    var reader = new StreamReader(server, Encoding.ASCII);
+                    var request = await reader.ReadLineAsync();
+                    while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
+                    var body = request.StartsWith("GET /version ") ? "{\"Version\":\"1\"}" : "no";
+                    var status = body == "no" ? "404 Not Found" : "200 OK";
+                    var bytes = Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Length: {body.Length}\r\n\r\n{body}");
+                    await server.WriteAsync(bytes, 0, bytes.Length);
+                    await server.FlushAsync();
+                });
+
+                Assert.Equal("{\"Version\":\"1\"}", await new DockerDaemonClient().GetAsync("/version"));
+                await serve;
+            }
+        }
+    }
+}
