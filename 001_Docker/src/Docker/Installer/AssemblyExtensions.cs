@@ -6,13 +6,10 @@ using Docker.Core;
 using Docker.Core.Logging;
 using Docker.Core.Pipe;
 using Docker.Core.UpdateDownloader;
-using Docker.Core.VMs.Backend;
 using Docker.Installer.Analytics;
 using Docker.Installer.Features;
-using Docker.Installer.Features.KernelDriver;
 using Docker.Installer.Stubs;
 using SharpCompress.Archives.Zip;
-using IServiceProvider = Docker.Core.IServiceProvider;
 using Microsoft.Win32;
 
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Principal;
 using Docker.Core;
-using Docker.Installer.Model;
-using Docker.Installer.Controller;
 
 namespace Docker.Installer
 {
@@ -616,6 +614,9 @@ namespace Docker.Installer
         }
     }
 
+    // UISettings, GlobalOverrides, InstallSettings and RelaunchSwitches are built from
+    // InstallerSettings.cs and RelaunchSwitches.cs, the fuller copies; these stay out of the build.
+#if FLAGS_SETTINGS_COPIES
     /// <summary>
     /// Contains instructions about how the UI should present to the user
     /// </summary>
@@ -833,4 +834,5 @@ namespace Docker.Installer
         /// </summary>
         public bool RemoveSelf { get; set; }
     }
+#endif
 }

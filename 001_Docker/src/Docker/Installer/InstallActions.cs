@@ -99,7 +99,7 @@ namespace Docker.Installer
             }
             yield return Shortcut(perUser, "[StartMenu]", "Add shortcut to start menu", optional: false);
             yield return Shortcut(perUser, "[Desktop]", "Add shortcut to desktop", optional: true);
-            yield return new AutoStartAction("Docker Desktop.exe", "Automatically start on logon");
+            yield return new AutoStartAction("Docker Desktop.exe", "Automatically start on logon", optional: false);
             yield return BinariesOnPath(perUser);
             // With no timeout, the plugin install can block setup for as long as it runs.
             yield return Exec(perUser, "-i", "Install Docker CLI plugins", InfiniteTimeoutMs);
@@ -176,10 +176,10 @@ namespace Docker.Installer
             if (perUser)
             {
                 return new PathAction("resources/bin", "Add binaries to path", "INSTALLDIR", optional: false,
-                    root: Registry.CurrentUser, subkey: @"Environment");
+                    hk: Registry.CurrentUser, envRegistryKeyname: @"Environment");
             }
             return new PathAction("resources/bin", "Add binaries to path", "INSTALLDIR", optional: false,
-                root: Registry.LocalMachine, subkey: @"SYSTEM\CurrentControlSet\Control\Session Manager\Environment");
+                hk: Registry.LocalMachine, envRegistryKeyname: @"SYSTEM\CurrentControlSet\Control\Session Manager\Environment");
         }
 
         private static ExecAction Exec(bool perUser, string args, string description, int timeoutMs)

@@ -157,7 +157,7 @@ namespace Docker.Installer
                 string errorTitle, errorMessage;
                 if (rollbackOk && _existingEnv != null)
                 {
-                    await _analytics.TrackEventUpdateReverted(reverted: true);
+                    await _analytics.TrackEventUpdateReverted(success: true);
                     // The failed state is written after Rollback, because Rollback deletes the
                     // state file. Failed=true stops NeedsRecovery from treating this run as an
                     // interrupted update next time.
@@ -178,7 +178,7 @@ namespace Docker.Installer
                 }
                 else if (_existingEnv != null)
                 {
-                    await _analytics.TrackEventUpdateReverted(reverted: false);
+                    await _analytics.TrackEventUpdateReverted(success: false);
                     errorTitle = "Update failed — manual reinstall may be needed";
                     errorMessage = "The update could not be completed and the previous installation could not be fully restored. Please reinstall Docker Desktop.\n\nError: " + e.Message;
                 }

@@ -1,7 +1,5 @@
 using Docker.Core;
-using Docker.Installer.Controller;
 using Docker.Installer.Features;
-using Docker.Installer.Model;
 
 namespace Docker.Installer
 {

@@ -136,7 +136,7 @@ namespace Docker.Installer
                 });
                 // The per-user install targets HKCU and the default per-user path and reuses the
                 // same package.
-                var install = new InstallWorkflow(_package, _analytics, Paths.DefaultPerUserInstallationPath, Registry.CurrentUser, savedState: null, _settings, _perUserBuilder, _version, _windowsOsInfo);
+                var install = new InstallWorkflow(_package, _analytics, Paths.DefaultPerUserInstallationPath, Registry.CurrentUser, existingEnv: null, _settings, _perUserBuilder, _version, _windowsOsInfo);
                 install.Initialize(_callback);
                 int installResult = await install.ProcessAsync(cancelToken);
                 if (installResult != (int)ExitCode.Success)
@@ -307,7 +307,7 @@ namespace Docker.Installer
             try
             {
                 // Reinstall into the original per-machine installation root.
-                var restore = new InstallWorkflow(_package, _analytics, _existingInstallation.BasePath, Registry.LocalMachine, savedState: null, _settings, _adminBuilder, _version, _windowsOsInfo);
+                var restore = new InstallWorkflow(_package, _analytics, _existingInstallation.BasePath, Registry.LocalMachine, existingEnv: null, _settings, _adminBuilder, _version, _windowsOsInfo);
                 restore.Initialize(_callback);
                 // Not cancellable, so a cancelled migration can still be restored.
                 int result = await restore.ProcessAsync(CancellationToken.None);

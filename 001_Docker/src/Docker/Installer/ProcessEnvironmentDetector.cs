@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using Docker.Core.Extensions;
 using Docker.Core.Logging;
 
 namespace Docker.Installer

@@ -619,7 +619,7 @@ namespace Docker.Installer
                 return 1;
             }
 
-            var expectedThumbprint = AuthenticodeSignatureChecker.ExpectedCertificateThumbprint;
+            var expectedThumbprint = AuthenticodeSignatureChecker.DockerThumbprint;
             log.Info($"Validating signatures in: {existingInstallation.BasePath}");
             log.Info($"Expected certificate thumbprint: {expectedThumbprint}");
 

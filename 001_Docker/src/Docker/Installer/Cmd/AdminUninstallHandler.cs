@@ -1,8 +1,6 @@
 using System;
 using Docker.Core;
-using Docker.Core.UI;
 using Docker.Installer.Analytics;
-using IServiceProvider = Docker.Core.IServiceProvider;
 
 namespace Docker.Installer.Cmd
 {

@@ -3,7 +3,6 @@ using System.Security.Principal;
 using CoreIdentity = Docker.Core.Identity;
 using Docker.Core;
 using Docker.Core.Logging;
-using Docker.Core.UI;
 using Docker.Installer.Analytics;
 using Microsoft.Win32;
 

@@ -1,6 +1,5 @@
 using Docker.Core;
 using Docker.Core.Logging;
-using Docker.Core.UI;
 using Docker.Installer.Analytics;
 using Microsoft.Win32;
 

@@ -34,7 +34,7 @@ namespace Docker.Installer.Cmd
             // launch location.
             if (!Identity.IsAdministrator)
             {
-                return _uacModeDetector.RelaunchAsAdmin(installerSettings, null);
+                return _uacModeDetector.RelaunchAsAdmin(installerSettings);
             }
 
             _analytics.TrackEventUninstallStarted();

@@ -6,29 +6,36 @@ using System.Security.Principal;
 using Docker.Core;
 using Docker.Core.Logging;
 using Docker.Installer.Analytics;
+using Microsoft.Win32;
 
 namespace Docker.Installer.Cmd
 {
+    /// <summary>
+    /// Installs or updates for all users, into the existing installation's path, the configured
+    /// directory or the default path, in that order; it runs elevated from a safe location.
+    /// </summary>
     [SuppressMessage("Microsoft.Maintainability", "CA1031:DoNotCatchGeneralExceptionTypes")]
-    internal class InstallHandler : ICommandHandler
+    internal class AdminInstallHandler : ICommandHandler
     {
-        private readonly ILogger _logger = new Logger(typeof(InstallHandler));
+        private readonly ILogger _logger = new Logger(typeof(AdminInstallHandler));
         private readonly IProcessEnvironmentDetector _uacModeDetector;
         private readonly IWizardVisualStateCallback _wizardUi;
         private readonly IAnalytics _analytics;
         private readonly ExistingInstallation _existingInstallation;
-        private readonly Manifest _existingManifest;
         private readonly IVersion _version;
+        private readonly IWindowsOsInfo _windowsOsInfo;
+        private readonly IManifestBuilder _manifestBuilder;
 
-        public InstallHandler(IProcessEnvironmentDetector uacModeDetector, IWizardVisualStateCallback wizardUi, IAnalytics analytics,
-                              ExistingInstallation existingInstallation, Manifest existingManifest, IVersion version)
+        public AdminInstallHandler(IProcessEnvironmentDetector uacModeDetector, IWizardVisualStateCallback wizardUi, IAnalytics analytics,
+                              ExistingInstallation existingInstallation, IVersion version, IWindowsOsInfo windowsOsInfo, IManifestBuilder manifestBuilder)
         {
             _uacModeDetector = uacModeDetector;
             _wizardUi = wizardUi;
             _analytics = analytics;
             _existingInstallation = existingInstallation;
-            _existingManifest = existingManifest;
             _version = version;
+            _windowsOsInfo = windowsOsInfo;
+            _manifestBuilder = manifestBuilder;
         }
 
         public int Run(InstallerSettings settings)
@@ -47,7 +54,11 @@ namespace Docker.Installer.Cmd
                 return RelaunchAsAdmin(settings, null);
             }
 
-            var workflow = new InstallWorkflow(settings.InstallSettings.Package, _analytics, _existingInstallation, settings, _existingManifest, _version);
+            var installPath = InstallPath(settings, _existingInstallation);
+            // Checked before the workflow, so a refused data root never leaves a partial install.
+            DataRootCheck.ThrowIfUnderInstallDir(installPath, DataRootCheck.FromFlags(settings.UISettings), _logger);
+            var workflow = new InstallWorkflow(settings.InstallSettings.Package, _analytics, installPath, Registry.LocalMachine,
+                _existingInstallation, settings, _manifestBuilder, _version, _windowsOsInfo);
             _wizardUi.SetStateMachine(workflow);
             return _wizardUi.Start();
         }
@@ -58,7 +69,7 @@ namespace Docker.Installer.Cmd
             // condition means Docker Desktop should be started again afterwards.
             var choiceTaken = settings.UISettings.AutoCloseAndStartDocker ||
                               Process.GetProcessesByName("Docker Desktop").Length != 0;
-            var exitCode = _uacModeDetector.RelaunchAsAdmin(settings, installerPathOverride);
+            var exitCode = _uacModeDetector.RelaunchAsAdmin(settings);
             // The app is restarted only after a successful elevated run (exit code 0).
             if (choiceTaken && exitCode == 0)
             {
@@ -66,7 +77,7 @@ namespace Docker.Installer.Cmd
                 {
                     // Failure to start the app is logged but does not change the installer's exit
                     // code.
-                    Process.Start(Path.Combine(InstallWorkflow.InstallPath(settings, _existingInstallation), "Docker Desktop.exe"),
+                    Process.Start(Path.Combine(InstallPath(settings, _existingInstallation), "Docker Desktop.exe"),
                         settings.UISettings.ToFlags());
                 }
                 catch (Exception e)
@@ -75,6 +86,17 @@ namespace Docker.Installer.Cmd
                 }
             }
             return exitCode;
+        }
+
+        private static string InstallPath(InstallerSettings settings, ExistingInstallation existingInstallation)
+        {
+            if (existingInstallation != null)
+            {
+                return existingInstallation.BasePath;
+            }
+            return string.IsNullOrEmpty(settings.GlobalOverrides.InstallationDir)
+                ? Paths.DefaultAdminInstallationPath
+                : settings.GlobalOverrides.InstallationDir;
         }
     }
 }
