@@ -1,16 +1,15 @@
-using Certd;
 using Docker.Core.Di;
 using System.Security.Principal;
 
 namespace Docker.Backend
 {
-    [ImplementedBy(typeof(Certd.Certd))]
+    [ImplementedBy(typeof(Certd))]
     public interface ICertd
     {
         void Copy(
             string sourceDirectory,
             string rootDestinationPath,
             string portSeparator,
-            WriteDelegate write);
+            Certd.WriteDelegate write);
     }
 }

@@ -15,7 +15,6 @@ using SimCim.Root.Virtualization.V2;
 using SimCim.Root.Virtualization.V2.Operations;
 using CimInstance = Microsoft.Management.Infrastructure.CimInstance;
 using CimMethodResult = SimCim.Core.CimMethodResult;
-using DockerService = Docker.Core.Services.Service;
 
 namespace Docker.Backend
 {

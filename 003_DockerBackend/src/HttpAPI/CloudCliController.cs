@@ -3,6 +3,7 @@ using Docker.Backend.Utils;
 using Docker.Core;
 using Docker.Core.BackendAPI;
 using System.Web.Http;
+using SymlinkUtils = Docker.Backend.Utils.SymlinkUtils;
 
 namespace Docker.Backend.HttpAPI
 {

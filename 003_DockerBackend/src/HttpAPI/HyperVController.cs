@@ -2,6 +2,7 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using Docker.Core;
 using Docker.Core.BackendAPI;
+using Docker.Core.HyperV;
 using System.IO;
 using Microsoft.Management.Infrastructure;
 using System;

@@ -1,4 +1,3 @@
-using Docker.Backend.Features;
 using Docker.Core.BackendAPI;
 using Docker.Core.Features;
 using System.Web.Http;
