@@ -17,6 +17,7 @@ using Docker.ApiServices.VersionPacks;
 using Docker.Core;
 using Docker.Core.Cli;
 using Docker.Core.Di;
+using Docker.Core.GoBackend;
 using Docker.Core.Licensing;
 using Docker.Engines;
 using Docker.ManagedProcesses;
@@ -223,7 +224,7 @@ namespace Docker
                 // Kept in gErrorReportWindow so the outer handler can report later failures with
                 // it instead of a plain dialog.
                 gErrorReportWindow = di.Get<ErrorReportWindow>();
-                gErrorReportWindow.SetEngines(di.Get<IEngines>());
+                gErrorReportWindow.SetEngines(di.Get<IEngines>(), di.Get<IGoBackendClient>());
 
                 di.Get<FeedbackWindow>();
                 di.Get<Diagnostics>();

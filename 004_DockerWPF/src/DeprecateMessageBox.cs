@@ -7,11 +7,6 @@ namespace Docker.WPF
     /// Instance-based, unlike the static boxes here, so the notice can be passed around behind an
     /// interface.
     /// </summary>
-    public interface IDeprecateMessageBox
-    {
-        void ShowConfirm(int buildNumber);
-    }
-
     public class DeprecateMessageBox : IDeprecateMessageBox
     {
         /// <summary>

@@ -71,7 +71,7 @@ namespace Docker.WPF
         {
           // The returned task is not awaited, so the catch only sees exceptions thrown
           // synchronously before it starts.
-          _engines.StopAndDestroyAsync(ContainerEngineMode.Normal, true);
+          _engines.StopAndDestroyAsync(ContainerEngineMode.Linux, true);
 
           _goBackendClient?.Sigterm(_exception);
         }

@@ -134,7 +134,7 @@ namespace Docker.WPF
       
       // Settings are reread on each call so a "Don't show again" saved from an earlier toast takes
       // effect.
-      var settings = _settingsLoader.Get(false);
+      var settings = _settingsLoader.Get();
       if (settings.SkipWSLMountPerfWarning)
           return;
       

@@ -19,6 +19,19 @@ namespace Docker.WPF
             }.Show("Quit");
         }
 
+        /// <summary>
+        /// The caller quits once the box is closed.
+        /// </summary>
+        public static void ShowOk(string message)
+        {
+            new DialogBox
+            {
+                Title = "Error",
+                Message = { Text = "An error occurred" },
+                Description = message
+            }.ShowOk();
+        }
+
         public static void ShowCustomLabel(string message, string label)
         {
             new DialogBox

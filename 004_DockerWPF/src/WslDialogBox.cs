@@ -14,6 +14,9 @@ namespace Docker.WPF
         {
             Exit,
             UseHyperV,
+            // the names the GUI's replier switches on
+            Later = Exit,
+            Hyperv = UseHyperV,
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 
 namespace Docker.Core
@@ -12,5 +13,22 @@ namespace Docker.Core
         {
             task.ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
         }
+
+        /// <summary>
+        /// Awaits the task and logs its failure instead of rethrowing it.
+        /// </summary>
+        public static async Task LogAndSwallowException(this Task task, ILogger logger)
+        {
+            try
+            {
+                await task.ConfigureAwait(false);
+            }
+            catch (Exception e)
+            {
+                logger.Error(e.Message);
+            }
+        }
+
+        public static bool IsPending(this Task task) => !task.IsCompleted;
     }
 }

@@ -426,7 +426,7 @@ namespace Docker.Engines
 
         /// <summary>
         /// Throws when there are no packs at all. If none is activated, the first listed pack
-        /// becomes the setting in memory only, because save is false.
+        /// becomes the setting, saved without reporting the change to analytics.
         /// </summary>
         private void CheckVersionPack()
         {
@@ -435,7 +435,7 @@ namespace Docker.Engines
                 throw new DockerException("No version pack found.");
 
             if (packs.Find(a => a.Activated) == null)
-                _settingsLoader.SaveChanges(s => s.VersionPack = packs[0].Manifest.Name, save: false);
+                _settingsLoader.SaveChanges(s => s.VersionPack = packs[0].Manifest.Name, track: false);
         }
 
         private async Task WaitCurrentTransitionsAsync(params IEngineStateMachine[] machines)

@@ -3,6 +3,7 @@ using System.Linq;
 using Docker.ApiServices.Notifications;
 using Docker.ApiServices.Services.SettingsServices;
 using Docker.Core;
+using Docker.Core.Backend;
 using Docker.Core.Features;
 using Docker.WPF;
 

@@ -1,5 +1,6 @@
 using System;
 using Docker.Core;
+using Docker.Core.Backend;
 using Docker.ApiServices.Notifications;
 using Docker.WPF;
 

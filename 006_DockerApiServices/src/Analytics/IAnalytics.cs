@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Docker.Core.Di;
 
 namespace Docker.ApiServices.Analytics
@@ -15,6 +16,11 @@ namespace Docker.ApiServices.Analytics
         /// Extra properties are optional; null sends the event with no additional data.
         /// </summary>
         void Track(AnalyticEvents analyticEvent, IDictionary<string, object> additionalProperties = null);
+
+        /// <summary>
+        /// Same as Track; the task ends once the event has been sent or dropped.
+        /// </summary>
+        Task TrackAsync(AnalyticEvents analyticEvent, IDictionary<string, object> additionalProperties = null);
 
         /// <summary>
         /// Traits are keyed by the IdentityKey enum, so only those names can be reported.

@@ -1,6 +1,6 @@
 using System;
 using Docker.Core;
-using Docker.Core.Cmd;
+using static Docker.Core.Cmd;
 using Newtonsoft.Json;
 
 namespace Docker.ApiServices.ClientConfig

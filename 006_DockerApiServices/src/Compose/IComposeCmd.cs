@@ -5,7 +5,7 @@ namespace Docker.ApiServices.Compose
     /// <summary>
     /// Reports the installed compose version.
     /// </summary>
-    [Di.ImplementedBy(typeof(ComposeCmd))]
+    [Core.Di.ImplementedBy(typeof(ComposeCmd))]
     public interface IComposeCmd
     {
         string GetComposeVersion();

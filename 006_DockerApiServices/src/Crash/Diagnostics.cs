@@ -12,7 +12,7 @@ namespace Docker.ApiServices.Crash
   /// </summary>
   public class Diagnostics : IDiagnostics
   {
-    private readonly Core.ILogger _logger = new Logger(typeof(Diagnostics));
+    private readonly ILogger _logger = new Logger(typeof(Diagnostics));
     private readonly IDiagnosticOutputParser _diagnosticOutputParser;
     private Process _localGatherProcess;
     private string _diagnosticID = "";

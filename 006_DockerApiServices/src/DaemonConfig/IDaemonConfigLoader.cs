@@ -6,7 +6,7 @@ namespace Docker.ApiServices.DaemonConfig
     /// <summary>
     /// Daemon config storage for each engine mode.
     /// </summary>
-    [Di.ImplementedBy(typeof(DaemonConfigLoader))]
+    [Core.Di.ImplementedBy(typeof(DaemonConfigLoader))]
     public interface IDaemonConfigLoader
     {
         Task Reset();

@@ -1,19 +1,25 @@
 using System.Text.RegularExpressions;
-using Docker.Core.Di;
+using Docker.ApiServices.Registries;
 
 namespace Docker.ApiServices.DockerHub
 {
-   [ImplementedBy(typeof(UsernameValidator))]
-	public interface IUsernameValidator
-	{
-		bool IsUsernameValid(string username);
-	}
-
 	public class UsernameValidator : IUsernameValidator
 	{
 		public bool IsUsernameValid(string username)
 		{
 			return validUsernameRegex.Match(username).Success;
+		}
+
+		/// <summary>
+		/// Null when the name is usable; an e-mail address is the usual mistake.
+		/// </summary>
+		public string UsernameError(string username)
+		{
+			if (string.IsNullOrEmpty(username))
+			{
+				return "Enter your username";
+			}
+			return IsUsernameValid(username) ? null : "Sign in with your username, not your e-mail address";
 		}
 
 		/// <summary>

@@ -6,7 +6,7 @@ namespace Docker.ApiServices.EngineStatus
 {
     /// <summary>
     /// The order Stopped, Starting, Running, FailedToStart, Updating fixes the numeric values 0 to
-    /// 4.
+    /// 4. Started and Error are the names the engine listener uses for Running and FailedToStart.
     /// </summary>
     public enum EngineState
     {
@@ -15,6 +15,9 @@ namespace Docker.ApiServices.EngineStatus
         Running,
         FailedToStart,
         Updating,
+        Stopping,
+        Started = Running,
+        Error = FailedToStart,
     }
 
     [ImplementedBy(typeof(EngineStateNotifier))]

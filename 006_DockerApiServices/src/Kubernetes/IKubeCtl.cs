@@ -3,7 +3,7 @@ using Docker.Core.Di;
 
 namespace Docker.ApiServices.Kubernetes
 {
-    [ImplementedBy(typeof(KubeCtl))]
+    [ImplementedBy(typeof(UpdatedKubeCtl))]
     public interface IKubeCtl
     {
         Task<string> GetCurrentContext();

@@ -1,5 +1,6 @@
 using System;
 using Docker.ApiServices.Services;
+using Docker.Core.Backend;
 
 namespace Docker.ApiServices.Notifications
 {

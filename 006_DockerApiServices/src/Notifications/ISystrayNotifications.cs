@@ -6,7 +6,8 @@ namespace Docker.ApiServices.Notifications
     {
         Info,
         Warning,
-        Error
+        Error,
+        Success
     }
     
     /// <summary>
@@ -26,13 +27,13 @@ namespace Docker.ApiServices.Notifications
         /// <summary>
         /// The returned handle holds the notification; disposing it releases the notification.
         /// </summary>
-        IDisposable NotifyAndHold(string title, string body, NotificationLevel level, bool? useAnimation, bool stopped = false);
-        void Notify(string title, string body, NotificationLevel level, bool? useAnimation, bool stopped = false);
+        IDisposable NotifyAndHold(string title, string body, NotificationLevel level, bool? isWaiting = null, bool stopped = false);
+        void Notify(string title, string body = "", NotificationLevel level = NotificationLevel.Info, bool? isWaiting = null, bool stopped = false);
         /// <summary>
         /// The message is optional; null leaves it out.
         /// </summary>
         void NotifyError(Exception exception, string message = null);
-        void SetStatus(string message, bool? useAnimation, bool stopped = false);
+        void SetStatus(string message, bool? isWaiting, bool stopped = false);
         void SetErrorStatus(string message);
         void SetBackgroundDownloadState(BackgroundDownloadState downloadState, string details);
     }

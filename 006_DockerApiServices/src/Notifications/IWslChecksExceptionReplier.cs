@@ -1,4 +1,5 @@
 using System;
+using Docker.Core.Backend;
 
 namespace Docker.ApiServices.Notifications
 {

@@ -1,3 +1,4 @@
+using Docker.ApiServices.DockerHub;
 using Docker.Core.Di;
 
 namespace Docker.ApiServices.Registries

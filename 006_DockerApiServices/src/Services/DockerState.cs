@@ -1,4 +1,3 @@
-using Docker.Core.Model;
 using System.Net.Http;
 
 namespace Docker.ApiServices.Services

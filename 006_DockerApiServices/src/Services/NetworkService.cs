@@ -61,8 +61,8 @@ namespace Docker.ApiServices.Services
             EnterpriseConfigurationFile conf = _enterpriseConfigurationFileLoader.Get();
             return new NetworkSettingsLocks
             {
-                AutomaticDNSLocked = conf?.LinuxVM?.UseDnsForwarder?.IsLocked != null && conf.LinuxVM.UseDnsForwarder.IsLocked.Value,
-                DNSLocked = conf?.LinuxVM?.DNS?.IsLocked != null && conf.LinuxVM.DNS.IsLocked.Value
+                AutomaticDNSLocked = conf?.LinuxVM?.UseDnsForwarder?.IsLocked == true,
+                DNSLocked = conf?.LinuxVM?.DNS?.IsLocked == true
             };
         }
 
@@ -81,8 +81,8 @@ namespace Docker.ApiServices.Services
         {
             await _engines.ApplyAndRestartAsync(settings =>
             {
-                settings.UseDnsForwarder = false;
-                settings.DNS = "8.8.8.8";
+                settings.UseDnsForwarder = settingsValues.AutomaticDNS;
+                settings.DNS = settingsValues.DNS;
             });
         }
     }

@@ -1,5 +1,4 @@
 using Docker.Core;
-using Docker.WPF;
 
 namespace Docker.ApiServices.Services
 {

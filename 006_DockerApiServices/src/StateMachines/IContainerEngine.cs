@@ -14,6 +14,13 @@ namespace Docker.ApiServices.StateMachines
         WindowsContainers,
         LinuxHyperV,
         LinuxWSL2,
+        /// <summary>
+        /// A Linux engine of no particular backend (the no-op engines).
+        /// </summary>
+        Linux,
+        HyperV = LinuxHyperV,
+        Hyperv = LinuxHyperV,
+        WSL2 = LinuxWSL2,
     }
 
     public interface IContainerEngine

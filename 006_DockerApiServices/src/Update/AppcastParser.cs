@@ -30,7 +30,7 @@ namespace Docker.ApiServices.Update
         public string MinimumSystemVersion => _item?.Element(XName.Get("minimumSystemVersion", SparkleNamespace))?.Value;
         public string PubDate => _item?.Element(XName.Get("pubDate"))?.Value;
 
-        private readonly Core.Logger _logger = new Core.Logger(typeof(AppcastParser));
+        private readonly Logger _logger = new Logger(typeof(AppcastParser));
 
         public AppcastParser(string xml, string installedVersion, bool acceptCanaryUpdate, bool isPayingUser, string userId)
         {

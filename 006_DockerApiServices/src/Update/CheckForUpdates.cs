@@ -54,11 +54,11 @@ namespace Docker.ApiServices.Update
         {
             switch (_backgroundTranfer.CurrentState)
             {
-                case BackgroundTransferState.Active:
+                case BackgroundTransferState.DownloadInProgress:
                     return new Update(Status.DownloadingInBackground);
-                case BackgroundTransferState.Complete:
+                case BackgroundTransferState.DownloadComplete:
                     return new Update(Status.BackgroundDownloadComplete);
-                case BackgroundTransferState.Faulted:
+                case BackgroundTransferState.DownloadError:
                     _logger.Error("Download failed, resetting");
                     _backgroundTranfer.CancelCurrentJob();
                     break;

@@ -9,7 +9,7 @@ using HttpOverStream.NamedPipe;
 
 namespace Docker.ApiServices.Update
 {
-    [Di.ImplementedBy(typeof(UpdateStateNotifier))]
+    [Core.Di.ImplementedBy(typeof(UpdateStateNotifier))]
     public interface IUpdateStateNotifier
     {
         void SendUpdateStateNotification(Status updateStatus, string targetVersion = null, string targetBuild = null, string highlights = null);
@@ -35,7 +35,7 @@ namespace Docker.ApiServices.Update
             _settingsLoader = settingsLoader;
             _client = new NamedPipeHttpClientBuilder("dockerBackendApiServer")
                 .WithLogger(new LoggerAdapter(_logger))
-                .WithDelegatingHandler(new IPC.Client("UpdateStateNotifier", "BackendAPI"))
+                .WithDelegatingHandler(new Client("UpdateStateNotifier", "BackendAPI"))
                 .WithNamedPipeConnectionTimeout(TimeSpan.FromSeconds(10))
                 .Build();
         }

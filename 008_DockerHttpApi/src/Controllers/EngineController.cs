@@ -2,7 +2,6 @@ using Docker.ApiServices.StateMachines;
 using Docker.Core;
 using Docker.Core.Backend;
 using Docker.Core.Features;
-using Docker.Core.Features.Installers;
 using Docker.Core.Logging;
 using System;
 using System.Net;

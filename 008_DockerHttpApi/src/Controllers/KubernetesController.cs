@@ -3,7 +3,6 @@ using Docker.Core;
 using System.IO;
 using System.Threading.Tasks;
 using System.Web.Http;
-using Docker.ApiServices.Connection;
 using Newtonsoft.Json;
 
 namespace Docker.HttpApi.Controllers

@@ -2,7 +2,6 @@ using Docker.ApiServices;
 using Docker.Core;
 using Docker.Core.Features;
 using Docker.Core.Logging;
-using Docker.Core.UpdatePolicy;
 using Docker.HttpApi.Controllers;
 using HttpOverStream.Server.Owin;
 using Newtonsoft.Json.Serialization;

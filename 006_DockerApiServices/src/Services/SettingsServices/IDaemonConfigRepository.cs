@@ -6,7 +6,7 @@ namespace Docker.ApiServices.Services.SettingsServices
     /// <summary>
     /// Validate, read and save the daemon config for the current mode.
     /// </summary>
-    [Di.ImplementedBy(typeof(DaemonConfigRepository))]
+    [Core.Di.ImplementedBy(typeof(DaemonConfigRepository))]
     public interface IDaemonConfigRepository
     {
         Task<ValidationResult> Validate(string settings);

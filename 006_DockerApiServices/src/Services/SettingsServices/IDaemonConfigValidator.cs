@@ -5,7 +5,7 @@ namespace Docker.ApiServices.Services.SettingsServices
     /// <summary>
     /// Compares the current and new daemon JSON.
     /// </summary>
-    [Di.ImplementedBy(typeof(DaemonConfigValidator))]
+    [Core.Di.ImplementedBy(typeof(DaemonConfigValidator))]
     public interface IDaemonConfigValidator
     {
         ValidationResult Validate(string currentSettings, string newSettings, ContainerEngineMode containerEngineMode);

@@ -6,7 +6,7 @@ namespace Docker.ApiServices.Services.SettingsServices
     /// <summary>
     /// Read, validate and save the extension flags.
     /// </summary>
-    [Di.ImplementedBy(typeof(ExtensionsSettingsRepository))]
+    [Core.Di.ImplementedBy(typeof(ExtensionsSettingsRepository))]
     public interface IExtensionsSettingsRepository
     {
         ExtensionsResource Get();

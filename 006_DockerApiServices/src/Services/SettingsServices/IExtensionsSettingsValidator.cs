@@ -6,7 +6,7 @@ namespace Docker.ApiServices.Services.SettingsServices
     /// <summary>
     /// Lists the changed extension properties.
     /// </summary>
-    [Di.ImplementedBy(typeof(ExtensionsSettingsValidator))]
+    [Core.Di.ImplementedBy(typeof(ExtensionsSettingsValidator))]
     public interface IExtensionsSettingsValidator
     {
         ValidationResult Validate(ExtensionsResource currentSettings,

@@ -27,6 +27,16 @@ namespace Docker.ApiServices.Services.SettingsServices
         }
 
         /// <summary>
+        /// Takes the names of the changed fields; none or null means no change.
+        /// </summary>
+        public ValidationResult(string group, IEnumerable<string> changes, bool isSuccess)
+            : this(group)
+        {
+            IsSuccess = isSuccess;
+            HasChanges = changes?.Any() == true;
+        }
+
+        /// <summary>
         /// This constructor only sets the group, leaving IsSuccess and HasChanges false.
         /// </summary>
         public ValidationResult(string group)

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Docker.Core;
 
-namespace Docker.ApiServices.Services.SettingsServices
+namespace Docker.ApiServices.WSL2
 {
     public static class WslDistroExtensions
     {
@@ -38,13 +38,14 @@ namespace Docker.ApiServices.Services.SettingsServices
     }
 
     /// <summary>
-    /// One row of the distribution listing: name, default flag and WSL version.
+    /// One row of the distribution listing: name, default flag, state and WSL version.
     /// </summary>
     public struct WslDistro
     {
         public string Name { get; set; }
         public bool IsDefault { get; set; }
         public int WslVersion { get; set; }
+        public string State { get; set; }
     }
 
     public class WslDistroInfoProvider : IWslDistroInfoProvider
@@ -130,6 +131,7 @@ namespace Docker.ApiServices.Services.SettingsServices
                     {
                         IsDefault = isDefault, 
                         Name = name, 
+                        State = splitByWhitespace[1],
                         WslVersion = version
                     };
                 }

@@ -1,0 +1,39 @@
+using System;
+using System.Threading.Tasks;
+using Docker.Core;
+using Docker.WPF;
+using Xunit;
+
+namespace Docker.WPF.Tests
+{
+    public class PromptShareDirectoryTests
+    {
+        private class SettingsLoader : ISettingsLoader
+        {
+            public int Reads;
+            public Settings Get()
+            {
+                Reads++;
+                return new Settings { SkipWSLMountPerfWarning = true };
+            }
+            public Settings SaveChanges(Action<Settings> changes) => throw new NotSupportedException();
+            public void ResetSettingsFile() => throw new NotSupportedException();
+        }
+
+        [Fact]
+        public void WslWarningIsThrottledBeforeTheSettingsAreRead()
+        {
+            var settings = new SettingsLoader();
+            var prompt = new PromptShareDirectory(settings);
+            prompt.WarnWslBadPractice(@"C:\work");
+            prompt.WarnWslBadPractice(@"C:\work");
+            Assert.Equal(1, settings.Reads);
+        }
+
+        [Fact]
+        public async Task ShareIsRefusedWhenTheToastCannotBeShown()
+        {
+            Assert.False(await new PromptShareDirectory(new SettingsLoader()).PromptUserAsync(@"C:\work"));
+        }
+    }
+}
