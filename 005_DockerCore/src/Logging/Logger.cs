@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Text;
 
@@ -72,7 +71,7 @@ namespace Docker.Core.Logging
         /// </summary>
         public Stream AsStream()
         {
-            return new LineStream(this);
+            return new LineStream(Info);
         }
 
         private static void Write(string line, ChannelType channel)
@@ -97,48 +96,6 @@ namespace Docker.Core.Logging
                     Console.Error.WriteLine(line);
                 }
             }
-        }
-
-        private class LineStream : Stream
-        {
-            private readonly Logger _logger;
-            private readonly List<byte> _line = new List<byte>();
-
-            public LineStream(Logger logger)
-            {
-                _logger = logger;
-            }
-
-            public override void Write(byte[] buffer, int offset, int count)
-            {
-                for (var i = offset; i < offset + count; i++)
-                {
-                    if (buffer[i] == '\n')
-                    {
-                        Flush();
-                    }
-                    else if (buffer[i] != '\r')
-                    {
-                        _line.Add(buffer[i]);
-                    }
-                }
-            }
-
-            public override void Flush()
-            {
-                if (_line.Count == 0) return;
-                _logger.Info(Encoding.UTF8.GetString(_line.ToArray()));
-                _line.Clear();
-            }
-
-            public override bool CanRead => false;
-            public override bool CanSeek => false;
-            public override bool CanWrite => true;
-            public override long Length => throw new NotSupportedException();
-            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-            public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
-            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-            public override void SetLength(long value) => throw new NotSupportedException();
         }
     }
 }
