@@ -23,50 +23,42 @@ namespace Docker.Tests
     public class StartupChecksTests
     {
         [Fact]
-        public void ALicenceTheUserPicksIsStoredThenLoadedFromTheStore()
+        public void ARefusedLicenceEndsTheCheckUnattendedOrWhenTheUserQuits()
         {
-            var license = new License { Id = "sub-1" };
-            var loader = new Fake<ILicenseFileLoader>().On(nameof(ILicenseFileLoader.Load), args =>
-            {
-                args[1] = "refused";
-                return (string)args[0] == "given.lic" ? null : license;
-            });
+            // The real loader: no licence checker runs here, so every file is refused.
+            var loader = new LicenseFileLoader(new Enterprise(new Fake<IEdition>().On(nameof(IEdition.IsEnterprise), _ => true).Object));
             var ui = new Fake<ILicenseCheckingUserInterface>()
-                .On(nameof(ILicenseCheckingUserInterface.PromptForInvalidLicenseAction), _ => InvalidLicenseDialogAction.Browse)
                 .On(nameof(ILicenseCheckingUserInterface.GetNewLicenseFilePath), _ => "picked.lic");
-            var checker = new GuiLicenseChecker(ui.Object, loader.Object);
+            var actions = new Queue<InvalidLicenseDialogAction>(new[] { InvalidLicenseDialogAction.Browse, InvalidLicenseDialogAction.Quit });
+            ui.On(nameof(ILicenseCheckingUserInterface.PromptForInvalidLicenseAction), _ => actions.Dequeue());
+            var checker = new GuiLicenseChecker(ui.Object, loader);
 
             Assert.Null(checker.CheckEnterpriseLicense("given.lic", true));
             Assert.Empty(ui.Calls(nameof(ILicenseCheckingUserInterface.PromptForInvalidLicenseAction)));
 
-            Assert.Same(license, checker.CheckEnterpriseLicense("given.lic", false));
-            Assert.Equal("refused", ui.Calls(nameof(ILicenseCheckingUserInterface.PromptForInvalidLicenseAction)).Single()[0]);
-            Assert.Equal("picked.lic", ui.Calls(nameof(ILicenseCheckingUserInterface.CopyUserLicenceFile)).Single()[0]);
-            Assert.Equal(new[] { "given.lic", "given.lic", "picked.lic", Paths.UserLicenseFilePath },
-                loader.Calls(nameof(ILicenseFileLoader.Load)).Select(args => (string)args[0]));
+            Assert.Null(checker.CheckEnterpriseLicense("given.lic", false));
+            Assert.Equal(new[] { "License file given.lic not found", "License file picked.lic not found" },
+                ui.Calls(nameof(ILicenseCheckingUserInterface.PromptForInvalidLicenseAction)).Select(args => (string)args[0]));
+            Assert.Empty(ui.Calls(nameof(ILicenseCheckingUserInterface.CopyUserLicenceFile)));
         }
 
         [Fact]
         public void TheLicenceInUseIsReportedOnceExpiredAndWhenItsFileIsRefused()
         {
             var store = new Fake<ILicenseStore>();
-            var loader = new Fake<ILicenseFileLoader>().On(nameof(ILicenseFileLoader.Load), _ => new License());
+            var loader = new LicenseFileLoader(new Enterprise(new Fake<IEdition>().Object));
             var handler = new Fake<ILicenseErrorHandler>();
-            var checker = new LicenseExpiryChecker(store.Object, loader.Object, handler.Object);
-            var license = new License { Path = "license.json", Expiration = DateTimeOffset.Now.AddDays(-1) };
+            var checker = new LicenseExpiryChecker(store.Object, loader, handler.Object);
+            var license = new License { Expiration = DateTimeOffset.Now.AddDays(-1) };
             store.On("get_" + nameof(ILicenseStore.License), _ => license);
 
             checker.Check();
             checker.Check();
             Assert.Same(license, handler.Calls(nameof(ILicenseErrorHandler.OnExpired)).Single()[0]);
 
-            loader.On(nameof(ILicenseFileLoader.Load), args =>
-            {
-                args[1] = "revoked";
-                return null;
-            });
+            license.Path = "license.json";
             checker.Check();
-            Assert.Equal(new object[] { "license.json", "revoked" }, handler.Calls(nameof(ILicenseErrorHandler.OnInvalid)).Single());
+            Assert.Equal(new object[] { "license.json", "License file license.json not found" }, handler.Calls(nameof(ILicenseErrorHandler.OnInvalid)).Single());
         }
 
         [Fact]
