@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Principal;
+using System.Threading;
 using System.Threading.Tasks;
 using Docker.Core.UpdateDownloader;
 using Docker.Installer.Analytics;
+using Docker.Installer.Cmd;
 using Microsoft.Win32;
 using Xunit;
+using Version = Docker.Core.Version;
 
 namespace Docker.Installer.Tests
 {
@@ -41,18 +45,47 @@ namespace Docker.Installer.Tests
         }
     }
 
+    internal static class Installs
+    {
+        /// <summary>
+        /// Runs a per-user install as the program does, unelevated as on Windows. Mono counts root, which
+        /// runs the tests, as an administrator, and an elevated install first sets Windows ACLs on the data
+        /// folder, which Mono cannot do; so the install begins as the unprivileged account 65534 and gets
+        /// root back as it starts its work, before it writes the test's folders, registry and update state.
+        /// </summary>
+        public static int PerUserInstall(InstallerSettings settings, NoAnalytics analytics, IManifestBuilder plan,
+            ExistingInstallation existing = null, ConsoleWizardUI wizard = null)
+        {
+            var install = new PerUserInstallHandler(wizard ?? new ConsoleWizardUI(true), analytics, existing, new Version(), null, plan);
+            analytics.Unelevated = WindowsIdentity.Impersonate(new IntPtr(65534));
+            try
+            {
+                return install.Run(settings);
+            }
+            finally
+            {
+                analytics.Unelevated.Undo();
+            }
+        }
+    }
+
     [CollectionDefinition("installer")]
     public class InstallerCollection : ICollectionFixture<InstallerHost>
     {
     }
 
-    /// <summary>Records nothing: the tests look at files and the registry, not at telemetry.</summary>
+    /// <summary>
+    /// Sends nothing; keeps the failed and cancelled installs it is told of, and gives the process its
+    /// own account back when an unelevated install starts (see <see cref="Installs.PerUserInstall"/>).
+    /// </summary>
     internal class NoAnalytics : IAnalytics
     {
-        public void TrackEventInstallStarted(string packageUrl) { }
+        public readonly List<string> Tracked = new List<string>();
+        public WindowsImpersonationContext Unelevated;
+        public void TrackEventInstallStarted(string packageUrl) => Unelevated?.Undo();
         public Task TrackEventInstallFinished() => Task.CompletedTask;
-        public void TrackActionCancelInstall() { }
-        public void TrackEventFailToInstall(Exception exception) { }
+        public void TrackActionCancelInstall() => Tracked.Add("cancelled");
+        public void TrackEventFailToInstall(Exception exception) => Tracked.Add(exception.Message);
         public void TrackEventFailToPatchInstall(Exception exception) { }
         public void TrackEventUninstallStarted() { }
         public void TrackEventCancelUninstall() { }
@@ -67,9 +100,30 @@ namespace Docker.Installer.Tests
     /// <summary>A plan with no steps, for tests of the file moves around them.</summary>
     internal class EmptyPlan : IManifestBuilder
     {
+        private readonly IPrerequisite[] _prerequisites;
+
+        public EmptyPlan(params IPrerequisite[] prerequisites) => _prerequisites = prerequisites;
+
         public Manifest Build(InstallerSettings settings) => BuildForInstalled(settings, null);
 
         public Manifest BuildForInstalled(InstallerSettings settings, ExistingInstallation installed) =>
-            new Manifest("2", "2.0", new IStep[0], new IPrerequisite[0], "", new IStep[0], new IStep[0], "InstallerTests", "Test");
+            new Manifest("2", "2.0", new IStep[0], _prerequisites, "", new IStep[0], new IStep[0], "InstallerTests", "Test");
+    }
+
+    /// <summary>Closes the wizard while the install checks its prerequisites, as a user's cancel does.</summary>
+    internal class CancelsTheWizard : IPrerequisite
+    {
+        private readonly ConsoleWizardUI _wizard;
+
+        public CancelsTheWizard(ConsoleWizardUI wizard) => _wizard = wizard;
+
+        public string ErrorMessage => "";
+        public int ExitCode => 0;
+
+        public Task<bool> IsFullFilledAsync(CancellationToken cancellationToken)
+        {
+            _wizard.CloseWithoutConfirm();
+            return Task.FromResult(true);
+        }
     }
 }

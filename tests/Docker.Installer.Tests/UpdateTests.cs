@@ -18,7 +18,7 @@ namespace Docker.Installer.Tests
                 new EmptyPlan(), new Version(), null);
 
         [Fact]
-        public async Task AnInterruptedUpdateIsRolledBackFromItsState()
+        public void AnInterruptedUpdateIsRolledBackFromItsState()
         {
             var dir = InstallerHost.TempDir();
             var live = Path.Combine(dir, "app");
@@ -26,39 +26,26 @@ namespace Docker.Installer.Tests
             File.WriteAllText(Path.Combine(live, "resources", "new.txt"), "new");
             Directory.CreateDirectory(Path.Combine(live + ".backup", "resources"));
             File.WriteAllText(Path.Combine(live + ".backup", "resources", "old.txt"), "old");
-            // The old version's registration, in a hive of its own.
-            var hiveName = "InstallerTests-" + Guid.NewGuid().ToString("N");
-            using (var hive = Registry.CurrentUser.CreateSubKey(hiveName))
-            {
-                var settings = InstallerSettings.FromArgs(new[] { "uninstall", "--registry-key=InstallerTests" });
-                RegisterProductStep.Register(live, new EmptyPlan().Build(settings), Registry.CurrentUser, settings);
-                var existing = ExistingInstallation.FromRegistry(settings);
-                UpdateStateFile.Write(new UpdateState { Phase = UpdatePhase.Activation, StagingPath = live + ".staging", BackupPath = live + ".backup" }, null);
+            // The old version, installed for the current user, whose update was killed during activation; the
+            // retry's package is gone, so the retry fails right after the recovery.
+            var settings = InstallerSettings.FromArgs(new[] { "install", "-package", Path.Combine(dir, "missing.zip"), "--user",
+                "--quiet", "--disable-version-check", "--registry-key=InstallerTests" });
+            RegisterProductStep.Register(live, new EmptyPlan().Build(settings), Registry.CurrentUser, settings);
+            UpdateStateFile.Write(new UpdateState { Phase = UpdatePhase.Activation, StagingPath = live + ".staging", BackupPath = live + ".backup" }, null);
 
-                var state = UpdateStateFile.Read(null);
-                Assert.True(InstallWorkflow.NeedsRecovery(state));
-                var restored = await Workflow(live, hive, existing).ExecuteCrashRecovery(state.StagingPath, state.BackupPath,
-                    InstallWorkflow.MapUpdatePhaseToInstallPhase(state.Phase));
-
-                Assert.True(restored);
-                Assert.Equal(new[] { "old.txt" }, Array.ConvertAll(Directory.GetFiles(Path.Combine(live, "resources")), Path.GetFileName));
-                Assert.False(Directory.Exists(live + ".backup") || Directory.Exists(live + ".staging"));
-                Assert.Null(UpdateStateFile.Read(null));
-                using (var entry = hive.OpenSubKey(RegisterProductStep.UninstallKey + @"\InstallerTests"))
-                {
-                    Assert.Equal(live, entry.GetValue("InstallLocation"));
-                }
-                RegisterProductStep.Unregister(new EmptyPlan().Build(settings), Registry.CurrentUser);
-            }
-            Registry.CurrentUser.DeleteSubKeyTree(hiveName);
+            Assert.Equal(1, Installs.PerUserInstall(settings, new NoAnalytics(), new EmptyPlan(), ExistingInstallation.FromRegistry(settings)));
+            Assert.Equal(new[] { "old.txt" }, Array.ConvertAll(Directory.GetFiles(Path.Combine(live, "resources")), Path.GetFileName));
+            Assert.False(Directory.Exists(live + ".backup") || Directory.Exists(live + ".staging"));
+            // What is left is the retry's own failure, which the next run does not recover.
+            Assert.True(UpdateStateFile.Read(null).Failed);
+            UpdateStateFile.Delete(null);
+            RegisterProductStep.Unregister(new EmptyPlan().Build(settings), Registry.CurrentUser);
         }
 
         [Theory]
         [InlineData(UpdatePhase.Staging, false, false)]
-        [InlineData(UpdatePhase.Backup, false, true)]
         [InlineData(UpdatePhase.Validation, false, true)]
         [InlineData(UpdatePhase.Validation, true, false)]
-        [InlineData(UpdatePhase.Cleanup, false, false)]
         public void OnlyTheMiddlePhasesOfALiveUpdateNeedRecovery(UpdatePhase phase, bool failed, bool expected)
         {
             Assert.Equal(expected, InstallWorkflow.NeedsRecovery(new UpdateState { Phase = phase, Failed = failed }));

@@ -63,6 +63,40 @@ namespace Docker.Installer.Tests
         }
 
         [Fact]
+        public void AFailedOrCancelledInstallIsTracked()
+        {
+            var dir = InstallerHost.TempDir();
+            var settings = Args("install", "-package", Path.Combine(dir, "missing.zip"), "--user", "--quiet",
+                "--installation-dir=" + Path.Combine(dir, "app"));
+            var analytics = new NoAnalytics();
+
+            Assert.Equal(1, Installs.PerUserInstall(settings, analytics, new EmptyPlan()));
+            var wizard = new ConsoleWizardUI(true);
+            Assert.Equal(2, Installs.PerUserInstall(settings, analytics, new EmptyPlan(new CancelsTheWizard(wizard)), wizard: wizard));
+
+            Assert.Equal(2, analytics.Tracked.Count);
+            Assert.StartsWith("Installation failed: ", analytics.Tracked[0]);
+            Assert.Equal("cancelled", analytics.Tracked[1]);
+        }
+
+        [Fact]
+        public void AFailedPerUserInstallLeavesNoUninstallEntry()
+        {
+            var dir = InstallerHost.TempDir();
+            var content = Path.Combine(dir, "content");
+            Directory.CreateDirectory(content);
+            File.WriteAllText(Path.Combine(content, "Docker Desktop.exe"), "app");
+            var package = Path.Combine(dir, "package.zip");
+            ZipFile.CreateFromDirectory(content, package);
+            // Without the backend binaries the install is registered, then fails its validation.
+            var settings = Args("install", "-package", package, "--user", "--quiet",
+                "--installation-dir=" + Path.Combine(dir, "app"), "--registry-key=InstallerTests");
+
+            Assert.Equal(1, Installs.PerUserInstall(settings, new NoAnalytics(), new EmptyPlan()));
+            Assert.Null(ExistingInstallation.FromRegistry(settings));
+        }
+
+        [Fact]
         public void UninstallRemovesFilesAndRegistration()
         {
             var key = "InstallerTests-" + Guid.NewGuid().ToString("N");

@@ -241,11 +241,9 @@ namespace Docker.Installer
             {
                 try
                 {
-                    // Mirrors the hive choice used when the old product is unregistered after a
-                    // successful install. A null existing install counts as not migrated, so
-                    // LocalMachine is used.
-                    var migrated = _existingEnv?.FromLocalMachine == false;
-                    RegisterProductStep.Unregister(_newManifest, migrated ? Registry.CurrentUser : Registry.LocalMachine);
+                    // The new product was registered in this workflow's hive (HKCU for a per-user
+                    // install, HKLM for a per-machine one), so it is removed from there.
+                    RegisterProductStep.Unregister(_newManifest, _hk);
                 }
                 catch (Exception ex)
                 {
@@ -419,12 +417,13 @@ namespace Docker.Installer
             return wf.Info;
         }
 
-        private Task<int> HandleD4WPackageAsync(CancellationToken cancelToken)
+        private async Task<int> HandleD4WPackageAsync(CancellationToken cancelToken)
         {
             _analytics.TrackEventInstallStarted(_installerSettings.InstallSettings.Package);
             try
             {
-                return DoHandleD4WPackageAsync(cancelToken);
+                // Awaited, so a failure or a cancel inside the install reaches the catches below.
+                return await DoHandleD4WPackageAsync(cancelToken);
             }
             catch (OperationCanceledException)
             {
@@ -587,10 +586,9 @@ namespace Docker.Installer
                         + manifest.DisplayVersion + " (" + manifest.Version + ")?",
                         "Are you sure?"))
                 {
-                    _analytics.TrackActionCancelInstall();
                     _logger.Info("User canceled update");
                     // Thrown as a cancellation so ProcessAsync reports it as canceled (code 2),
-                    // not as a failure.
+                    // not as a failure; HandleD4WPackageAsync tracks the cancel.
                     throw new OperationCanceledException();
                 }
             }

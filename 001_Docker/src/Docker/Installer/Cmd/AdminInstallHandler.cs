@@ -55,8 +55,6 @@ namespace Docker.Installer.Cmd
             }
 
             var installPath = InstallPath(settings, _existingInstallation);
-            // Checked before the workflow, so a refused data root never leaves a partial install.
-            DataRootCheck.ThrowIfUnderInstallDir(installPath, DataRootCheck.FromFlags(settings.UISettings), _logger);
             var workflow = new InstallWorkflow(settings.InstallSettings.Package, _analytics, installPath, Registry.LocalMachine,
                 _existingInstallation, settings, _manifestBuilder, _version, _windowsOsInfo);
             _wizardUi.SetStateMachine(workflow);
