@@ -50,21 +50,22 @@ namespace Docker.Installer.Tests
         /// <summary>
         /// Runs a per-user install as the program does, unelevated as on Windows. Mono counts root, which
         /// runs the tests, as an administrator, and an elevated install first sets Windows ACLs on the data
-        /// folder, which Mono cannot do; so the install begins as the unprivileged account 65534 and gets
-        /// root back as it starts its work, before it writes the test's folders, registry and update state.
+        /// folder, which Mono cannot do; so an install started as root begins as the unprivileged account
+        /// 65534 and gets root back as it starts its work, before it writes the test's folders, registry and
+        /// update state.
         /// </summary>
         public static int PerUserInstall(InstallerSettings settings, NoAnalytics analytics, IManifestBuilder plan,
             ExistingInstallation existing = null, ConsoleWizardUI wizard = null)
         {
             var install = new PerUserInstallHandler(wizard ?? new ConsoleWizardUI(true), analytics, existing, new Version(), null, plan);
-            analytics.Unelevated = WindowsIdentity.Impersonate(new IntPtr(65534));
+            analytics.Unelevated = Docker.Core.Identity.IsAdministrator ? WindowsIdentity.Impersonate(new IntPtr(65534)) : null;
             try
             {
                 return install.Run(settings);
             }
             finally
             {
-                analytics.Unelevated.Undo();
+                analytics.Unelevated?.Undo();
             }
         }
     }
