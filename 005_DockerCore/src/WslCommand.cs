@@ -12,10 +12,7 @@ namespace Docker.Core
     public interface IWslCommand
     {
         Task<int> RunLongLivedAsync(string args, Stream outStream, Stream errStream);
-        /// <summary>
-        /// A stdin stream is copied to the program's input; a run longer than the timeout is killed.
-        /// </summary>
-        Task<WslShortLivedCommandResult> RunShortLivedAsync(string args, Stream stdin = null, TimeSpan? timeout = null);
+        Task<WslShortLivedCommandResult> RunShortLivedAsync(string args);
 
         bool WslExeAvailable { get; }
     }
@@ -65,7 +62,7 @@ namespace Docker.Core
         /// <summary>
         /// Buffers all output in memory, so use only for commands whose output is small.
         /// </summary>
-        public async Task<WslShortLivedCommandResult> RunShortLivedAsync(string args, Stream stdin = null, TimeSpan? timeout = null)
+        public async Task<WslShortLivedCommandResult> RunShortLivedAsync(string args)
         {
             var psi = new ProcessStartInfo(Paths.WslExe, args)
             {
@@ -73,7 +70,6 @@ namespace Docker.Core
                 UseShellExecute = false,
                 RedirectStandardError = true,
                 RedirectStandardOutput = true,
-                RedirectStandardInput = stdin != null,
             };
 
             using (var p = Process.Start(psi))
@@ -84,28 +80,6 @@ namespace Docker.Core
                 // child while we wait on stdout.
                 var outTask = p.StandardOutput.BaseStream.CopyToAsync(outStream);
                 var errTask = p.StandardError.BaseStream.CopyToAsync(errStream);
-                if (stdin != null)
-                {
-                    await stdin.CopyToAsync(p.StandardInput.BaseStream);
-                    p.StandardInput.Close();
-                }
-
-                // A run that outlasts the timeout is killed, and only its exit code is returned.
-                if (timeout != null && !p.WaitForExit((int)timeout.Value.TotalMilliseconds))
-                {
-                    try
-                    {
-                        p.Kill();
-                    }
-                    catch (InvalidOperationException)
-                    {
-                        // it ended meanwhile
-                    }
-
-                    p.WaitForExit();
-                    return new WslShortLivedCommandResult { ExitCode = p.ExitCode };
-                }
-
                 await outTask;
                 await errTask;
                 // Waiting for exit after both pipes reach end of stream makes ExitCode readable.
