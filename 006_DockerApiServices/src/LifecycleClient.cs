@@ -19,13 +19,9 @@ namespace Docker.ApiServices
         private readonly HttpClient _client;
         private readonly ILogger _logger = new Logger(typeof(LifecycleClient));
 
-        public LifecycleClient() : this(PipeName)
+        public LifecycleClient()
         {
-        }
-
-        internal LifecycleClient(string pipeName)
-        {
-            _client = new NamedPipeHttpClientBuilder(pipeName)
+            _client = new NamedPipeHttpClientBuilder(PipeName)
                 .WithLogger(new LoggerAdapter(_logger))
                 .WithNamedPipeConnectionTimeout(TimeSpan.FromSeconds(2))
                 .Build();

@@ -44,7 +44,7 @@ namespace Docker.ApiServices.Tests
         public async Task Waiting_for_a_lifecycle_server_that_never_answers_fails_at_the_timeout()
         {
             await Assert.ThrowsAsync<LifecycleServerException>(() =>
-                new LifecycleClient("apiservices-tests-" + Guid.NewGuid().ToString("N")).WaitForServerUpAsync(TimeSpan.FromSeconds(1), CancellationToken.None));
+                new LifecycleClient().WaitForServerUpAsync(TimeSpan.FromSeconds(1), CancellationToken.None));
         }
     }
 }

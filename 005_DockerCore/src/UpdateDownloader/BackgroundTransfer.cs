@@ -16,9 +16,6 @@ namespace Docker.Core.UpdateDownloader
         DownloadInProgress,
         DownloadComplete,
         DownloadError,
-        Active = DownloadInProgress,
-        Complete = DownloadComplete,
-        Faulted = DownloadError,
     }
     
     /// <summary>

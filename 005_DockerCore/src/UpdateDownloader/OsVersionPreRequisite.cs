@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Docker.Core.Logging;
-using Newtonsoft.Json.Linq;
 
 namespace Docker.Core.UpdateDownloader
 {
@@ -15,16 +14,6 @@ namespace Docker.Core.UpdateDownloader
         public string ErrorMessage { get; set; }
 
         public int ExitCode { get; set; }
-
-        /// <summary>
-        /// Reads a manifest entry: "expression", "errorMessage" and, when present, "exitCode".
-        /// </summary>
-        public static OsVersionPreRequisite FromJson(JToken json) => new OsVersionPreRequisite
-        {
-            Expression = json.Value<string>("expression"),
-            ErrorMessage = json.Value<string>("errorMessage"),
-            ExitCode = json.Value<int?>("exitCode") ?? 0,
-        };
         
         /// <summary>
         /// Any parse or evaluation error is logged and counts as unmet, so an invalid expression
