@@ -4,8 +4,8 @@ using System.Windows.Media.Imaging;
 namespace Docker.WPF
 {
     /// <summary>
-    /// Only ShowQuit fixes the button label to Quit. The other two methods take caller-supplied
-    /// labels and use generic error text.
+    /// Only ShowQuit fixes the button label to Quit. The other methods use generic error text, with
+    /// an OK button (ShowOk) or caller-supplied labels.
     /// </summary>
     public static class QuitMessageBox
     {

@@ -16,14 +16,12 @@ namespace Docker.Core {
     /// Every command targets the local engine pipe explicitly, and the child environment is cleaned
     /// so inherited client variables cannot redirect it.
     /// </summary>
-    public Cmd.ProcessExecutionInfo Run(string command) {
-      return Run(command, DefaultTimeoutMs);
-    }
-
-    private const int DefaultTimeoutMs = 30000;
-
     public Cmd.ProcessExecutionInfo Run(string command, int timeout) {
       return _cmd.Run(_dynamicPaths.GetDockerExe(), $"-H npipe:////./pipe/docker_engine {command}", timeout, new Cmd.ProcessOptions((ProcessStartInfo psi) => _environmentChecker.CleanEnvironment(psi.EnvironmentVariables)));
+    }
+
+    public Cmd.ProcessExecutionInfo Run(string command) {
+      return Run(command, 0);
     }
   }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Windows;
 using Docker.ApiServices.Registries;
 using Docker.Core;
@@ -63,11 +62,6 @@ namespace Docker.WPF.Registries
             {
                 SignInButton.IsEnabled = true;
             }
-        }
-
-        private void OnCreateAccount(object sender, RoutedEventArgs e)
-        {
-            Process.Start(_registry.IndexURL());
         }
     }
 }
