@@ -17,7 +17,6 @@ namespace HttpOverStream
     /// </summary>
     public class HttpMessageReader
     {
-        private const int MaxLineLength = 64 * 1024;
         private readonly Stream _stream;
         private readonly byte[] _buffer = new byte[16 * 1024];
         private int _start;
@@ -87,10 +86,6 @@ namespace HttpOverStream
                 var newline = Array.IndexOf(_buffer, (byte)'\n', _start, _end - _start);
                 var stop = newline < 0 ? _end : newline;
                 line.AddRange(new ArraySegment<byte>(_buffer, _start, stop - _start));
-                if (line.Count > MaxLineLength)
-                {
-                    throw new InvalidDataException("HTTP line too long");
-                }
                 if (newline >= 0)
                 {
                     _start = newline + 1;

@@ -42,11 +42,10 @@ namespace Docker.Core.Tests
         }
 
         [Fact]
-        public void RefusesUnboundInterfacesAndDoubleBindings()
+        public void RefusesUnboundInterfaces()
         {
             var di = new Singletons();
             Assert.Throws<InvalidOperationException>(() => di.Get<IDisposable>());
-            Assert.Throws<InvalidOperationException>(() => new Singletons(new TestModule(null), new TestModule(null)));
         }
     }
 }

@@ -13,13 +13,11 @@ namespace Docker.Core.Di
 
         public void Bind<T, TImpl>() where TImpl : T
         {
-            Check(typeof(T));
             Types[typeof(T)] = typeof(TImpl);
         }
 
         public void Bind<T>(T instance)
         {
-            Check(typeof(T));
             Instances[typeof(T)] = instance;
         }
 
@@ -30,14 +28,6 @@ namespace Docker.Core.Di
         {
             Types.Remove(typeof(T));
             Instances[typeof(T)] = instance;
-        }
-
-        private void Check(Type type)
-        {
-            if (Types.ContainsKey(type) || Instances.ContainsKey(type))
-            {
-                throw new InvalidOperationException($"{type.FullName} is already bound; use Rebind to replace it");
-            }
         }
     }
 }

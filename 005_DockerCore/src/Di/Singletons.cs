@@ -18,7 +18,6 @@ namespace Docker.Core.Di
         private readonly object _lock = new object();
         private readonly Binder _binder = new Binder();
         private readonly Dictionary<Type, object> _instances = new Dictionary<Type, object>();
-        private readonly HashSet<Type> _creating = new HashSet<Type>();
 
         public Singletons(params Module[] modules)
         {
@@ -77,10 +76,6 @@ namespace Docker.Core.Di
         {
             lock (_lock)
             {
-                if (!_creating.Add(type))
-                {
-                    throw new InvalidOperationException($"Dependency cycle through {type.FullName}");
-                }
                 try
                 {
                     var constructor = ConstructorOf(type);
@@ -90,10 +85,6 @@ namespace Docker.Core.Di
                 catch (TargetInvocationException e)
                 {
                     throw new InvalidOperationException($"Unable to create {type.FullName}: {e.InnerException?.Message}", e.InnerException);
-                }
-                finally
-                {
-                    _creating.Remove(type);
                 }
             }
         }

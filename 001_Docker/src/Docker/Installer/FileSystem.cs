@@ -31,19 +31,7 @@ namespace Docker.Installer
             }
             try
             {
-                try
-                {
-                    Directory.Delete(path, recursive);
-                }
-                catch (UnauthorizedAccessException) when (recursive)
-                {
-                    // Read-only files stop a recursive delete: clear the attribute and try again.
-                    foreach (var file in Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories))
-                    {
-                        File.SetAttributes(file, FileAttributes.Normal);
-                    }
-                    Directory.Delete(path, true);
-                }
+                Directory.Delete(path, recursive);
                 return true;
             }
             catch (Exception) when (ignoreErrors)
