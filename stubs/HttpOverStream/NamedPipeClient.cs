@@ -99,7 +99,11 @@ namespace HttpOverStream.NamedPipe
             {
                 try
                 {
-                    await pipe.ConnectAsync((int)Math.Min(int.MaxValue, _connectionTimeout.TotalMilliseconds), cancellationToken).ConfigureAwait(false);
+                    // Connects on the calling thread: Mono's ConnectAsync connects on a pool thread, and a
+                    // request still connecting when a test host unloaded its AppDomain never completed,
+                    // which held the unload for good.
+                    cancellationToken.ThrowIfCancellationRequested();
+                    pipe.Connect((int)Math.Min(int.MaxValue, _connectionTimeout.TotalMilliseconds));
                     using (cancellationToken.Register(pipe.Dispose))
                     {
                         var startLine = $"{request.Method.Method} {request.RequestUri.PathAndQuery} HTTP/1.1";

@@ -49,14 +49,7 @@ namespace Docker.Core.GoBackend
                     string reason;
                     try
                     {
-                        // a ping counts until the deadline only: one left unanswered must not hold the loop
-                        var ping = _client.GetAsync("/ping");
-                        var left = giveUp - DateTime.Now;
-                        if (!ping.Wait(left > TimeSpan.Zero ? left : TimeSpan.Zero))
-                        {
-                            throw new TimeoutException("no answer to the ping");
-                        }
-                        var result = ping.Result;
+                        var result = _client.GetAsync("/ping").Result;
                         if (result.IsSuccessStatusCode)
                         {
                             _logger.Info($"backend API ready");
