@@ -6,7 +6,8 @@ namespace Docker.Core
 {
     /// <summary>
     /// The GUI's command line: --unattended, --log-dir=DIR, --license-file=FILE,
-    /// --start-engine=linux|windows and --use-wsl2=true|false. Unknown arguments are ignored.
+    /// --start-engine=linux|windows and --use-wsl2=true|false. Unknown arguments, and values that
+    /// can't be read, are ignored.
     /// </summary>
     public class CommandLineOptions
     {
@@ -19,15 +20,13 @@ namespace Docker.Core
             Unattended = args.Contains("--unattended");
             LogDirectory = Value(args, "--log-dir=");
             LicenseFilePath = Value(args, "--license-file=");
-            var engine = Value(args, "--start-engine=");
-            if (engine != null)
+            if (Enum.TryParse(Value(args, "--start-engine="), true, out ContainerEngineMode engine))
             {
-                StartEngine = (ContainerEngineMode)Enum.Parse(typeof(ContainerEngineMode), engine, true);
+                StartEngine = engine;
             }
-            var useWsl2 = Value(args, "--use-wsl2=");
-            if (useWsl2 != null)
+            if (bool.TryParse(Value(args, "--use-wsl2="), out var useWsl2))
             {
-                UseWSL2 = bool.Parse(useWsl2);
+                UseWSL2 = useWsl2;
             }
         }
 

@@ -22,6 +22,15 @@ namespace Docker.Core.Tests
         }
 
         [Fact]
+        public void ACommandLineValueThatCannotBeReadIsLeftUnset()
+        {
+            var options = new CommandLineOptions(new[] { "--start-engine=mac", "--use-wsl2=yes", "--unattended" });
+            Assert.Null(options.StartEngine);
+            Assert.Null(options.UseWSL2);
+            Assert.True(options.Unattended);
+        }
+
+        [Fact]
         public void AdminSettingsFileIsReadOnlyWhenValid()
         {
             var resources = Paths.ResourcesPath;
