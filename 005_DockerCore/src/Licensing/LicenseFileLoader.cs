@@ -48,6 +48,7 @@ namespace Docker.Core.Licensing
             }
 
             errorMessage = null;
+            result.License.Path = filename;
             return result.License;
         }
     }
