@@ -43,7 +43,7 @@ namespace Docker.Core
         public int MemoryMiB { get; set; } = 2048;
         public int SwapMiB { get; set; } = 1024;
         public long DiskSizeMiB { get; set; } = 65536;
-        public string DataFolder { get; set; }
+        public string DataFolder { get; set; } = Paths.DefaultVmDataFolder;
         public string V1DiskPath { get; set; }
 
         public bool UseWindowsContainers { get; set; }

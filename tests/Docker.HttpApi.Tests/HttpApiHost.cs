@@ -29,7 +29,7 @@ namespace Docker.HttpApi.Tests
     /// <summary>
     /// The HTTP API as the GUI serves it: Server.Start on a pipe of this run, a ServiceActivator on
     /// a container bound as the GUI binds it in unattended mode, called through the pipe client.
-    /// The settings and data folders of the run are temporary. One host serves all the tests: a
+    /// The settings folders of the run are temporary. One host serves all the tests: a
     /// second Web API server in the process would meet the Windows-only management assembly.
     /// </summary>
     public sealed class HttpApiHost : IDisposable
@@ -50,8 +50,6 @@ namespace Docker.HttpApi.Tests
                 }
             }
             Di = new Singletons(new GuiModule());
-            // The data folder, which the backend's settings migration sets in an installation.
-            Di.Get<ISettingsLoader>().SaveChanges(s => s.DataFolder = Path.Combine(Home, "vm-data"));
             PipeName = "httpapi-test-" + Guid.NewGuid().ToString("N");
             _server = Server.Start(PipeName, new ServiceActivator(Di));
             Client = new NamedPipeHttpClientBuilder(PipeName).Build();

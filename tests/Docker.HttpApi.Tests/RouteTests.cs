@@ -65,8 +65,11 @@ namespace Docker.HttpApi.Tests
         [Fact]
         public async Task SettingsAreReadAndSavedWithTheirLocks()
         {
+            // A fresh profile: no settings file yet.
+            File.Delete(Paths.SettingsJson);
             var (status, settings) = await _host.SendAsync("GET", "settings");
             Assert.Equal(200, status);
+            Assert.Equal(Paths.DefaultVmDataFolder, (string)settings["vm"]["resources"]["dataFolder"]["value"]);
             var checkForUpdates = (bool)settings["desktop"]["checkForUpdates"]["value"];
 
             var values = Values(settings);
