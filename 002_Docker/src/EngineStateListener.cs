@@ -148,7 +148,7 @@ namespace Docker
                     case RunningState _:
                         _apiHandler.State = EngineState.Started;
                         _analytics.Track(AnalyticEvents.Running);
-                        _systrayNotifications.Notify("Docker Desktop is running", "Open Powershell and start hacking with docker or compose");
+                        _systrayNotifications.Notify("Docker Desktop is running", "Open Powershell and start hacking with docker or compose", isWaiting: false);
                         _dailyHeartbeat.EngineStarted();
                         // Reading daemon options and writing the file are moved off the calling
                         // thread, which may be the UI dispatcher. An exception here only faults

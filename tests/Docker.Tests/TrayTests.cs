@@ -1,8 +1,14 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows.Forms;
+using Docker.ApiServices.Analytics;
+using Docker.ApiServices.DaemonOpts;
+using Docker.ApiServices.EngineStatus;
 using Docker.ApiServices.Notifications;
+using Docker.ApiServices.StateMachines;
 using Docker.Core;
 using Docker.Core.Di;
 using Docker.Notifications;
@@ -64,6 +70,27 @@ namespace Docker.Tests
             notifications.Notify("Docker has stopped", "", NotificationLevel.Info, false, true);
             Application.DoEvents();
             Assert.Equal(Status.Stopped, systray.Status);
+            systray.Exit();
+            Application.DoEvents();
+        }
+
+        [Fact]
+        public void TheTrayShowsRunningOnceAnEngineHasStarted()
+        {
+            var systray = new Systray.Systray(new Mediator<ThemeChanged>(), new Singletons());
+            var listener = new EngineStateListener(new Fake<IEngineStateHandler>().Object, new SystrayNotifications(systray),
+                new Fake<IAnalytics>().Object, new Fake<IBackendExceptionReplier>().Object, new Fake<IBackendInstallFeatureExceptionReplier>().Object,
+                new Fake<IWslChecksExceptionReplier>().Object, new Fake<IEnterpriseConfigurationFileLoader>().Object,
+                new Fake<IDaemonOptionsLoader>().Object, new Fake<IDailyHeartbeat>().Object, null);
+            // Post hands each state to the WPF dispatcher, or to a task where there is none; Mono can't
+            // compile Post, which names WPF, so the sink hands the states to the handler Post calls.
+            var handle = typeof(EngineStateListener).GetMethod("OnEngineStateChange", BindingFlags.NonPublic | BindingFlags.Instance);
+            var sink = new Fake<IEngineStateChangeSink>().On(nameof(IEngineStateChangeSink.Post), args => handle.Invoke(listener, args));
+
+            // The engine starts off the tray's thread, whose queue gets the tray's updates.
+            Task.Run(() => new EngineStateMachine(new Fake<IContainerEngine>().Object, sink.Object).StartAsync()).Wait();
+            Application.DoEvents();
+            Assert.Equal(Status.Running, systray.Status);
             systray.Exit();
             Application.DoEvents();
         }
