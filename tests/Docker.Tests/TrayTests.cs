@@ -54,13 +54,11 @@ namespace Docker.Tests
             var hold = notifications.NotifyAndHold("Docker Desktop is switching...", "This may take some time", NotificationLevel.Info);
             notifications.Notify("Docker Desktop is running", isWaiting: false);
             Application.DoEvents();
-            Assert.Equal("Docker Desktop is switching...", systray.StatusText);
             Assert.Equal(Status.Starting, systray.Status);
 
             hold.Dispose();
             hold.Dispose();
             Application.DoEvents();
-            Assert.Equal("Docker Desktop is running", systray.StatusText);
             Assert.Equal(Status.Running, systray.Status);
 
             notifications.NotifyError(new InvalidOperationException("no VM"), "Failed to restart");

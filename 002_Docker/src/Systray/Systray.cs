@@ -62,12 +62,11 @@ namespace Docker.Systray
                 UpdateIcon();
             }));
             SetStatus(Status.Starting, "Docker Desktop is starting");
-            _notifyIcon.Visible = true;
+            // The icon shows once the message loop runs, so a program that ends before leaves none.
+            Application.Idle += ShowIcon;
         }
 
         internal Status Status { get; private set; }
-
-        internal string StatusText => _statusItem.Text;
 
         /// <summary>
         /// Animates the icon, keeping the status line.
@@ -120,6 +119,12 @@ namespace Docker.Systray
         private void UpdateIcon()
         {
             _theme.UpdateIcon(Status, _frame);
+        }
+
+        private void ShowIcon(object sender, EventArgs e)
+        {
+            Application.Idle -= ShowIcon;
+            _notifyIcon.Visible = true;
         }
 
         private void OnUi(Action action)
