@@ -13,6 +13,7 @@ using Docker.ApiServices.VersionPacks;
 using Docker.Core;
 using Docker.Core.Di;
 using Docker.Core.Features;
+using Docker.WPF;
 
 namespace Docker.Systray
 {
@@ -161,15 +162,28 @@ namespace Docker.Systray
                     Get<ISystrayNotifications>(), Get<ISettingsLoader>(), Get<IAnalytics>()).PopulateSubmenu();
             }
 
+            // Switch and restart are confirmed first, unless the settings turned their boxes off.
             var engine = new SystrayDynamicItemGroup(_menu.Items);
             if (!Get<IWindowsOsInfo>().IsHome)
             {
-                var toLinux = Get<ISettingsLoader>().Get().UseWindowsContainers;
-                engine.AddItem(toLinux ? "Switch to Linux containers..." : "Switch to Windows containers...",
-                    () => RunAsync("switch", engines => engines.SwitchDaemonAsync(null)));
+                var settingsLoader = Get<ISettingsLoader>();
+                var toLinux = settingsLoader.Get().UseWindowsContainers;
+                engine.AddItem(toLinux ? "Switch to Linux containers..." : "Switch to Windows containers...", () =>
+                {
+                    if (toLinux ? SwitchToLinuxContainersBox.ShowConfirm(settingsLoader) : SwitchToWindowsContainersBox.ShowConfirm(settingsLoader))
+                    {
+                        RunAsync("switch", engines => engines.SwitchDaemonAsync(null));
+                    }
+                });
             }
 
-            engine.AddItem("Restart", () => RunAsync("restart", engines => engines.RestartAsync()));
+            engine.AddItem("Restart", () =>
+            {
+                if (RestartVmBox.ShowConfirm(Get<ISettingsLoader>()))
+                {
+                    RunAsync("restart", engines => engines.RestartAsync());
+                }
+            });
             _menu.Items.Add(new ToolStripSeparator());
             engine = new SystrayDynamicItemGroup(_menu.Items);
             engine.AddItem("Quit Docker Desktop", () => Get<App>().ShutdownAndExit());
