@@ -43,7 +43,8 @@ namespace Docker.Core.Tests
             var loader = new EnterpriseConfigurationFileLoader(file, edition);
             Assert.Null(loader.Get());
 
-            File.WriteAllText(file, "{\"configurationFileVersion\": 2, \"analyticsEnabled\": {\"value\": false, \"locked\": true}}");
+            // A data folder, the default one too, is canonicalized through a Windows call: none here.
+            File.WriteAllText(file, "{\"configurationFileVersion\": 2, \"analyticsEnabled\": {\"value\": false, \"locked\": true}, \"linuxVM\": {\"dataFolder\": null}}");
             var config = loader.Get();
             Assert.True(config.AnalyticsEnabled.IsLocked);
             var settings = new Settings();
