@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using Docker.Backend.Migration;
 using Docker.Backend.Processes;
@@ -73,6 +74,8 @@ namespace Docker.Backend.Tests
             var notADisk = Path.Combine(_temp, "disk.txt");
             Write(notADisk);
             Assert.Equal(-1, await _host.Client.TryGetVhdxSize(notADisk));
+            // Refused by the disk check, before the host is asked for the size.
+            Assert.Contains($"Failed to get {notADisk} size: Invalid disk", new Logger("test").AllLogs());
         }
 
         [Fact]
@@ -128,7 +131,8 @@ namespace Docker.Backend.Tests
         [Fact]
         public async Task StoppingTheProtectedProxyWhenNoneRunsSucceeds()
         {
-            await _host.Client.StopWindowsDaemonProtectedProxyAsync();
+            // The GUI stops it before starting a proxy of its own, most often with none running.
+            Assert.Null(await Record.ExceptionAsync(() => _host.Client.StopWindowsDaemonProtectedProxyAsync()));
         }
 
         [Fact]
@@ -136,20 +140,24 @@ namespace Docker.Backend.Tests
         {
             var packA = Paths.VersionPackFolder("test-pack-a");
             var packB = Paths.VersionPackFolder("test-pack-b");
-            var link = Path.Combine(Paths.BinSymlinkFolder, "test-pack-tool.exe");
+            // The link of a tool that only the other pack has, and a file of no pack.
+            var link = Path.Combine(Paths.BinSymlinkFolder, "test-pack-a-tool.exe");
+            var noPack = Path.Combine(Paths.BinSymlinkFolder, "test-pack-none.exe");
             var createdRoot = !Directory.Exists(Paths.CommonApplicationData);
             try
             {
                 foreach (var (folder, name) in new[] { (packA, "test-pack-a"), (packB, "test-pack-b") })
                 {
-                    Write(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "bin")).FullName, "test-pack-tool.exe"));
+                    Write(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "bin")).FullName, name + "-tool.exe"));
                     Write(Path.Combine(folder, "manifest.json"), "{\"name\":\"" + name + "\",\"label\":\"" + name + "\"}");
                 }
                 Directory.CreateDirectory(Paths.BinSymlinkFolder);
                 Write(link);
+                Write(noPack);
 
                 await _host.Client.EnableVersionPackAsync("test-pack-b", new Settings());
                 Assert.False(File.Exists(link));
+                Assert.True(File.Exists(noPack));
 
                 var e = await Assert.ThrowsAsync<HttpBadResponseException>(() => _host.Client.EnableVersionPackAsync("test-pack-missing", new Settings()));
                 Assert.Equal("Version pack test-pack-missing is not installed", e.Message);
@@ -159,19 +167,47 @@ namespace Docker.Backend.Tests
                 if (Directory.Exists(packA)) Directory.Delete(packA, true);
                 if (Directory.Exists(packB)) Directory.Delete(packB, true);
                 if (File.Exists(link)) File.Delete(link);
+                if (File.Exists(noPack)) File.Delete(noPack);
                 if (createdRoot) Directory.Delete(Paths.CommonApplicationData, true);
             }
         }
 
         [Fact]
-        public void ALingeringDaemonPidFileIsRemovedButAProcessOfAnotherNameIsLeftAlone()
+        public async Task StartingWindowsContainersKillsALingeringDaemonButLeavesAProcessOfAnotherName()
         {
-            var pidFile = Path.Combine(Dir("docker"), "docker.pid");
-            Write(pidFile, Process.GetCurrentProcess().Id.ToString());
+            // The daemon writes its pid to docker\docker.pid beside the machine-wide folder.
+            var pidFolder = Path.Combine(Path.GetDirectoryName(Paths.CommonApplicationData), "docker");
+            var pidFile = Path.Combine(pidFolder, "docker.pid");
+            Assert.False(File.Exists(pidFile), "this machine already holds " + pidFile);
+            var createdFolder = !Directory.Exists(pidFolder);
+            var createdDataRoot = !Directory.Exists(Paths.DefaultWindowsDaemonDataRoot);
+            var daemon = Path.Combine(_temp, "dockerd");
+            File.Copy("/bin/sleep", daemon);
+            var other = Process.Start("sleep", "60");
+            var lingering = Process.Start(daemon, "60");
+            try
+            {
+                Directory.CreateDirectory(pidFolder);
+                foreach (var process in new[] { other, lingering })
+                {
+                    Write(pidFile, process.Id.ToString());
+                    // No Windows daemon can start here: the route fails after the clean-up.
+                    await Assert.ThrowsAnyAsync<Exception>(() => _host.Client.StartWindowsContainersAsync(new Settings(), "{}", null, CancellationToken.None));
+                    Assert.False(File.Exists(pidFile));
+                }
 
-            new ContainerEngineHelper(new WindowsOsInfo()).ForceKillLingeringDaemon(Dir("DockerDesktop"));
-
-            Assert.False(File.Exists(pidFile));
+                Assert.False(other.HasExited);
+                Assert.True(lingering.WaitForExit(10000));
+            }
+            finally
+            {
+                foreach (var process in new[] { other, lingering })
+                {
+                    if (!process.HasExited) process.Kill();
+                }
+                if (createdFolder && Directory.Exists(pidFolder)) Directory.Delete(pidFolder, true);
+                if (createdDataRoot && Directory.Exists(Paths.DefaultWindowsDaemonDataRoot)) Directory.Delete(Paths.DefaultWindowsDaemonDataRoot, true);
+            }
         }
     }
 }
