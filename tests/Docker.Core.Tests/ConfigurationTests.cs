@@ -1,9 +1,10 @@
 using System;
 using System.IO;
-using System.IO.Pipes;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Docker.Core.UpdateDownloader;
+using HttpOverStream.NamedPipe;
 using Xunit;
 
 namespace Docker.Core.Tests
@@ -61,25 +62,27 @@ namespace Docker.Core.Tests
         }
 
         [Fact]
-        public async Task DaemonClientGetsOverThePipe()
+        public async Task DaemonClientGetsOverThePipeAndAFailedRequestThrows()
         {
-            using (var server = new NamedPipeServerStream("docker_engine", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+            using (var stop = new CancellationTokenSource())
             {
-                var serve = Task.Run(async () =>
+                var serving = new NamedPipeListener("docker_engine").StartAsync(async stream =>
                 {
-                    await server.WaitForConnectionAsync();
-                    var reader = new StreamReader(server, Encoding.ASCII);
+                    var reader = new StreamReader(stream, Encoding.ASCII);
                     var request = await reader.ReadLineAsync();
                     while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
                     var body = request.StartsWith("GET /version ") ? "{\"Version\":\"1\"}" : "no";
                     var status = body == "no" ? "404 Not Found" : "200 OK";
                     var bytes = Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Length: {body.Length}\r\n\r\n{body}");
-                    await server.WriteAsync(bytes, 0, bytes.Length);
-                    await server.FlushAsync();
-                });
+                    await stream.WriteAsync(bytes, 0, bytes.Length);
+                    await stream.FlushAsync();
+                }, stop.Token);
 
                 Assert.Equal("{\"Version\":\"1\"}", await new DockerDaemonClient().GetAsync("/version"));
-                await serve;
+                var e = await Assert.ThrowsAsync<DockerException>(() => new DockerDaemonClient().GetAsync("/info"));
+                Assert.Equal("Docker daemon query failed: no", e.Message);
+                stop.Cancel();
+                await serving;
             }
         }
     }
