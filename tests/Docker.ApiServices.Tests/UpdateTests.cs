@@ -4,6 +4,7 @@ using Docker.ApiServices.Update;
 using Docker.Core;
 using Docker.Core.Di;
 using Docker.Core.Features;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Docker.ApiServices.Tests
@@ -70,12 +71,22 @@ namespace Docker.ApiServices.Tests
         }
 
         [Fact]
-        public void An_update_needing_a_newer_windows_build_is_refused()
+        public async Task An_update_needing_a_newer_windows_build_is_refused()
         {
-            Assert.False(CheckForUpdates.IsSupportedOs("10.0.19041", "18363"));
-            Assert.True(CheckForUpdates.IsSupportedOs("10.0.19041", "19041"));
-            Assert.True(CheckForUpdates.IsSupportedOs(null, "18363"));
-            Assert.True(CheckForUpdates.IsSupportedOs("10.0.19041", null));
+            // The Windows build is read from the registry (emulated under Mono).
+            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
+            {
+                if (key.GetValue("CurrentBuild") == null)
+                {
+                    key.SetValue("CurrentBuild", "19045");
+                }
+            }
+            var build = int.Parse(new WindowsOsInfo().BuildNumber);
+
+            var refused = await Checker(100).UpdateAsync(FeedWith(100, "10.0." + (build + 1)), true, new UpdateOptions());
+            Assert.Equal(Status.OsNotSupported, refused.Status);
+            var offered = await Checker(100).UpdateAsync(FeedWith(100, "10.0." + build), true, new UpdateOptions());
+            Assert.Equal(Status.UpdateAvailable, offered.Status);
         }
     }
 }
