@@ -38,7 +38,11 @@ namespace Docker.WPF.Tests
         [Fact]
         public void InteractiveRunsAreRefusedWithAToast()
         {
-            Assert.False(CheckAccess(MembershipLevel.NotMember));
+            using (var toasts = new ShownToasts())
+            {
+                Assert.False(CheckAccess(MembershipLevel.NotMember));
+                Assert.Contains("Docker Desktop - Access denied | You are not allowed to use Docker | You must be in the \"docker-users\" group", toasts.ToString());
+            }
         }
     }
 }

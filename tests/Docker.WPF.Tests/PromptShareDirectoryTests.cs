@@ -31,9 +31,15 @@ namespace Docker.WPF.Tests
         }
 
         [Fact]
-        public async Task ShareIsRefusedWhenTheToastCannotBeShown()
+        public async Task SharingAsksTheUserAboutThePathAndAToastThatFailsRefuses()
         {
-            Assert.False(await new PromptShareDirectory(new SettingsLoader()).PromptUserAsync(@"C:\work"));
+            using (var toasts = new ShownToasts())
+            {
+                var answer = new PromptShareDirectory(new SettingsLoader()).PromptUserAsync(@"C:\work");
+                Assert.Same(answer, await Task.WhenAny(answer, Task.Delay(10000)));
+                Assert.False(await answer);
+                Assert.Contains(@"Docker wants to access to C:\work.", toasts.ToString());
+            }
         }
     }
 }
