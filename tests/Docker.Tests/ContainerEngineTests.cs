@@ -31,10 +31,15 @@ namespace Docker.Tests
             public readonly Fake<IWindowsOsInfo> Os = new Fake<IWindowsOsInfo>();
             public readonly LinuxWSL2Engine Engine;
 
+            public Wsl2(params string[] bootstrapLog) : this(null, bootstrapLog)
+            {
+            }
+
             /// <summary>
-            /// The engine's bootstrap run writes the lines given, then lasts.
+            /// The engine's bootstrap run writes the lines given, then lasts. Without a lifecycle
+            /// client, the fake one answers at once.
             /// </summary>
-            public Wsl2(params string[] bootstrapLog)
+            public Wsl2(ILifecycleClient lifecycle, params string[] bootstrapLog)
             {
                 Wsl.On("get_" + nameof(IWslCommand.WslExeAvailable), _ => true);
                 Os.On("get_" + nameof(IWindowsOsInfo.CanRunWSL2), _ => true);
@@ -45,9 +50,12 @@ namespace Docker.Tests
                     return new TaskCompletionSource<int>().Task;
                 });
                 var configurator = new WSL2Configurator(new Fake<ICABundleProvider>().Object, new Fake<IEdition>().Object);
+                var settings = new SettingsLoader(TempPath.Create("settings.json"));
+                // A start that waits for a lifecycle server that never answers ends in seconds.
+                settings.SaveChanges(s => s.LifecycleTimeoutSeconds = 10);
                 Engine = new LinuxWSL2Engine(Provisioning.Object, configurator, Wsl.Object, new Fake<IWslKeepAlive>().Object, Bridge.Object,
-                    Proxy.Object, new Fake<IDockerCliAPIServer>().Object, Lifecycle.Object, DaemonStartup.Object, Integration.Object,
-                    new SettingsLoader(TempPath.Create("settings.json")), Os.Object);
+                    Proxy.Object, new Fake<IDockerCliAPIServer>().Object, lifecycle ?? Lifecycle.Object, DaemonStartup.Object, Integration.Object,
+                    settings, Os.Object);
             }
         }
 
@@ -73,12 +81,13 @@ namespace Docker.Tests
         [Fact]
         public async Task Wsl2StartFailsAtOnceOnAKnownErrorInTheEngineLog()
         {
-            var wsl2 = new Wsl2("starting", "OCI runtime create failed: no such file");
-            // As the lifecycle client does, the wait ends when the distro task does.
-            wsl2.Lifecycle.On(nameof(ILifecycleClient.WaitForServerUpAsync),
-                args => ((Task)args[2]).ContinueWith(_ => throw new InvalidOperationException("the distro stopped")));
+            // The lifecycle server's pipe is served by the VM, which does not run here.
+            var wsl2 = new Wsl2(new LifecycleClient(), "starting", "OCI runtime create failed: no such file");
 
+            var started = DateTime.UtcNow;
             var e = await Assert.ThrowsAsync<WSL2ErrorFoundInLogsException>(() => wsl2.Engine.DoStartAsync(CancellationToken.None));
+            // At once: well within the lifecycle timeout (10 s).
+            Assert.InRange(DateTime.UtcNow - started, TimeSpan.Zero, TimeSpan.FromSeconds(5));
 
             Assert.Contains("OCI runtime create failed", e.Message);
             Assert.Empty(wsl2.DaemonStartup.Calls(nameof(ILinuxkitDaemonStartup.StartAsync)));
