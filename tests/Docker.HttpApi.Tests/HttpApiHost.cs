@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using Docker.ApiServices.Analytics;
 using Docker.ApiServices.Kubernetes;
@@ -13,6 +14,7 @@ using Docker.ApiServices.UserPrompts;
 using Docker.Core;
 using Docker.Core.Di;
 using Docker.Core.Features;
+using Docker.Engines;
 using Docker.HttpApi.Startup;
 using Docker.WPF;
 using Docker.WPF.Kubernetes;
@@ -93,8 +95,8 @@ namespace Docker.HttpApi.Tests
 
     /// <summary>
     /// The GUI's module in unattended mode, less what needs its Windows host: its engines record
-    /// the calls, the analytics service records the events instead of sending them, and the tray
-    /// notifications are the no-op ones.
+    /// the calls, the analytics service records the events instead of sending them, the tray
+    /// notifications are the no-op ones, and the engine states go to no listener.
     /// </summary>
     internal class GuiModule : Module
     {
@@ -115,20 +117,31 @@ namespace Docker.HttpApi.Tests
             Bind<IBackendExceptionReplier, UnattendedBackendExceptionReplier>();
             Bind<IWSLIntegrationPrompt, NoOpWSLIntegrationPrompt>();
             Bind<IAnalytics, RecordingAnalytics>();
+            // The GUI's engines group drives these for an apply-and-restart.
+            var calls = new ConcurrentQueue<string>();
+            Bind(calls);
+            Bind<ILinuxHyperVEngine>(new RecordingEngine(EngineType.HyperV, calls));
+            Bind<ILinuxWSL2Engine>(new RecordingEngine(EngineType.WSL2, calls));
+            Bind<IWindowsContainersEngine>(new RecordingEngine(EngineType.WindowsContainers, calls));
+            Bind<IEngineStateChangeSink, NoStateListener>();
         }
     }
 
-    /// <summary>The engines (a Windows host): calls are recorded, settings changes applied.</summary>
+    /// <summary>
+    /// The engines group: the calls the engine routes make are recorded; an apply-and-restart is
+    /// the GUI's own, over engines that record what they are asked, in the same recording.
+    /// </summary>
     public class RecordingEngines : IEngines
     {
-        private readonly ISettingsLoader _settingsLoader;
+        private readonly Engines.Engines _engines;
 
-        public RecordingEngines(ISettingsLoader settingsLoader)
+        public RecordingEngines(Engines.Engines engines, ConcurrentQueue<string> calls)
         {
-            _settingsLoader = settingsLoader;
+            _engines = engines;
+            Calls = calls;
         }
 
-        public ConcurrentQueue<string> Calls { get; } = new ConcurrentQueue<string>();
+        public ConcurrentQueue<string> Calls { get; }
 
         private Task Record(string call)
         {
@@ -144,13 +157,40 @@ namespace Docker.HttpApi.Tests
         public Task SwitchDaemonAsync(ContainerEngineMode? mode) => Record("switch " + mode);
         public Task RemoveDataAsync(bool hyperV, bool wsl2, bool windowsContainers) => Record("remove data");
 
-        public Task ApplyAndRestartAsync(Action<Settings> changes = null)
+        public Task ApplyAndRestartAsync(Action<Settings> changes = null) => _engines.ApplyAndRestartAsync(changes);
+    }
+
+    /// <summary>An engine (a Windows host): what it is asked is recorded with its type.</summary>
+    public class RecordingEngine : ILinuxHyperVEngine, ILinuxWSL2Engine, IWindowsContainersEngine
+    {
+        private readonly ConcurrentQueue<string> _calls;
+
+        public RecordingEngine(EngineType type, ConcurrentQueue<string> calls)
         {
-            if (changes != null)
-            {
-                _settingsLoader.SaveChanges(changes);
-            }
-            return Record("restart");
+            Type = type;
+            _calls = calls;
+        }
+
+        public EngineType Type { get; }
+
+        private Task Record(string call)
+        {
+            _calls.Enqueue(Type + " " + call);
+            return Task.CompletedTask;
+        }
+
+        public Task DoStartAsync(CancellationToken cancellationToken) => Record("start");
+        public Task DoStopAsync(CancellationToken cancellationToken) => Record("stop");
+        public Task DoCheckPreconditionsAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+        public Task DoDestroyAsync(bool keepData) => Record("destroy");
+        public ValueTask StartProxyAsync() => new ValueTask(Record("proxy"));
+    }
+
+    /// <summary>The GUI's state listener names WPF types, which Mono lacks: here the states go nowhere.</summary>
+    public class NoStateListener : IEngineStateChangeSink
+    {
+        public void Post(IEngineStateMachine stateMachine, IEngineState state)
+        {
         }
     }
 

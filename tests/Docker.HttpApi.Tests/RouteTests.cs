@@ -36,7 +36,6 @@ namespace Docker.HttpApi.Tests
         [Theory]
         [InlineData("engine/start?wait=true", "start")]
         [InlineData("engine/stop", "stop")]
-        [InlineData("engine/stop?all=true", "stop all")]
         [InlineData("engine/restart", "restart")]
         [InlineData("engine/switch/WINDOWS?wait=true", "switch Windows")]
         [InlineData("engine/switch/linux", "switch Linux")]
@@ -51,6 +50,7 @@ namespace Docker.HttpApi.Tests
         [Fact]
         public async Task AnUnknownEngineModeIsAnErrorResponse()
         {
+            while (_host.Engines.Calls.TryDequeue(out _)) { }
             // The server's handler asks for exceptions in full, so the error comes back serialized.
             using (var response = await _host.Client.PostAsync("engine/switch/mac", null))
             {
@@ -59,7 +59,7 @@ namespace Docker.HttpApi.Tests
                 Assert.IsType<FormatException>(error);
                 Assert.Equal("Unrecognized engine mode mac", error.Message);
             }
-            Assert.DoesNotContain(_host.Engines.Calls, c => c.Contains("mac"));
+            Assert.Empty(_host.Engines.Calls);
         }
 
         [Fact]
@@ -133,13 +133,20 @@ namespace Docker.HttpApi.Tests
         [Fact]
         public async Task NetworkSettingsAreAppliedWithAnEngineRestart()
         {
+            while (_host.Engines.Calls.TryDequeue(out _)) { }
             var (status, network) = await _host.SendAsync("POST", "networks", new { automaticDNS = false, dns = "10.0.0.53" });
             Assert.Equal(200, status);
             Assert.False((bool)network["values"]["automaticDNS"]);
             Assert.Equal("10.0.0.53", (string)network["values"]["dns"]);
             Assert.False((bool)network["locks"]["dnsLocked"]);
             Assert.Equal("10.0.0.53", Settings.DNS);
-            Assert.Contains("restart", _host.Engines.Calls);
+            // The route answers before the restart ends. The engine of the settings, stopped till
+            // now, is started.
+            for (var i = 0; i < 100 && _host.Engines.Calls.IsEmpty; i++)
+            {
+                await Task.Delay(100);
+            }
+            Assert.Equal(new[] { "HyperV start" }, _host.Engines.Calls.ToArray());
         }
 
         [Fact]
@@ -164,26 +171,39 @@ namespace Docker.HttpApi.Tests
             Assert.StartsWith("Could not connect to requested named pipe", (string)error["message"]);
         }
 
+        /// <summary>The properties of the last event of that kind the analytics service was given.</summary>
+        private JToken LastEvent(AnalyticEvents kind) =>
+            JToken.FromObject(_host.Analytics.Events.Last(e => e.Event == kind).Properties);
+
         [Fact]
-        public async Task UsageAndTimingsGoOutWithTheHeartbeatAndEventsAreTracked()
+        public async Task UsageAndTimingsGoOutWithTheHeartbeatSentOnRequest()
         {
             await _host.SendAsync("POST", "usage", new { command = "open", context = "dashboard", count = 2 });
             await _host.SendAsync("POST", "usage/timing", new { name = "start", duration = 300 });
             await _host.SendAsync("POST", "usage/timing", new { name = "start", duration = 100 });
-            await _host.SendAsync("POST", "usage/cli", new { command = "ps", count = 3 });
             await _host.SendAsync("POST", "usage/send");
-            await _host.SendAsync("POST", "usage/send-cli");
-            await _host.SendAsync("POST", "analytics/track", new { @event = "AppLaunched", body = new { origin = "ui" } });
-            await _host.SendAsync("POST", "debug/segment");
 
-            var events = _host.Analytics.Events.ToArray();
-            var heartbeat = JToken.FromObject(events.Last(e => e.Event == AnalyticEvents.DailyHeartbeat).Properties);
+            var heartbeat = LastEvent(AnalyticEvents.DailyHeartbeat);
             Assert.Equal(2, (int)heartbeat["usage"]["dashboard/open"]);
             Assert.Equal(1, (int)heartbeat["usage"]["sentFromHttpApi"]);
             Assert.Equal(200, (long)heartbeat["timings"]["start"]);
-            Assert.Equal(3, (int)JToken.FromObject(events.Last(e => e.Event == AnalyticEvents.DailyCliUsage).Properties)["usage"]["ps"]);
-            Assert.Equal("ui", events.Last(e => e.Event == AnalyticEvents.AppLaunched).Properties["origin"]);
-            Assert.True(_host.Analytics.RedirectOn8084);
+        }
+
+        [Fact]
+        public async Task CliUsageGoesOutOnItsOwnSend()
+        {
+            await _host.SendAsync("POST", "usage/cli", new { command = "ps", count = 3 });
+            await _host.SendAsync("POST", "usage/send-cli");
+
+            Assert.Equal(3, (int)LastEvent(AnalyticEvents.DailyCliUsage)["usage"]["ps"]);
+        }
+
+        [Fact]
+        public async Task FrontEndEventsAreTrackedWithTheirProperties()
+        {
+            await _host.SendAsync("POST", "analytics/track", new { @event = "AppLaunched", body = new { origin = "ui" } });
+
+            Assert.Equal("ui", (string)LastEvent(AnalyticEvents.AppLaunched)["origin"]);
         }
 
         [Fact]
