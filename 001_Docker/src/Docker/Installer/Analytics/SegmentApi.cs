@@ -234,9 +234,10 @@ namespace Docker.Installer.Analytics
             var content = new StringContent(message.ToString(), Encoding.UTF8, "application/json");
             using (var client = MarlinHttpClient())
             {
-                // The second endpoint also gets the track path appended, so a local URL receives
-                // both posts on the same route.
-                var response = await client.PostAsync($"{_marlinUrl}{SegmentTrackPath}", content);
+                // A local URL also gets the track path appended, so it receives both posts on the
+                // same route. The production and stage URLs are used as they are.
+                var url = _marlinUrl == _segmentUrl ? $"{_marlinUrl}{SegmentTrackPath}" : _marlinUrl;
+                var response = await client.PostAsync(url, content);
                 return response.IsSuccessStatusCode;
             }
         }
