@@ -116,9 +116,14 @@ namespace Docker.Installer
 
                                 // The read length is capped at the bytes still expected, so no
                                 // more than Content-Length bytes are ever taken even if the server
-                                // sends extra. A read of 0 before that point adds nothing to
-                                // totalReceived, so the loop keeps going.
+                                // sends extra. A read of 0 before that point means the stream
+                                // ended early, so the download fails.
                                 var read = await stream.ReadAsync(buffer, 0, (int)Math.Min(4096, streamSize.Value - totalReceived), cancelToken).ConfigureAwait(false);
+                                if (read == 0)
+                                {
+                                    mustLogProgress = false;
+                                    throw new IOException($"Download ended after {totalReceived} of {streamSize.Value} bytes");
+                                }
                                 await fs.WriteAsync(buffer, 0, read, cancelToken).ConfigureAwait(false);
 
                                 totalReceived += read;
