@@ -125,7 +125,7 @@ namespace Docker
                     settings = _migrationUtils.LoadSettings<Settings>(_settingsFile);
 
                     // Set new version
-                    settings.SettingsVersion = 6;
+                    settings.SettingsVersion = migration.ToVersion();
 
                     // Save new settings
                     _migrationUtils.SaveSettings(_settingsFile, settings);

@@ -100,7 +100,7 @@ namespace Docker.Tests
 
             await new AppMigrator(file, null, utils, new List<ISettingsMigration> { Step(3).Object, Step(5).Object }).MigrateAsync();
             Assert.Equal(new[] { 5 }, done);
-            Assert.Equal(6, utils.LoadSettings<Settings>(file).SettingsVersion);
+            Assert.Equal(5, utils.LoadSettings<Settings>(file).SettingsVersion);
 
             utils.SaveSettings(file, new Settings { SettingsVersion = 2 });
             done.Clear();
