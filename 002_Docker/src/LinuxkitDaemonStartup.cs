@@ -35,7 +35,7 @@ namespace Docker
 
             await _lifecycleClient.DockerStartAsync(cancellationToken).ConfigureAwait(false);
 
-            var timeoutTask = Task.Delay(timeout);
+            var timeoutTask = Task.Delay(timeout, cancellationToken);
             // Waits for whichever comes first: the next Linux status, the timeout, or the WSL
             // distro task ending.
             var allTasksToWait = new List<Task> {currentLinuxStatus.Next, timeoutTask};
@@ -53,8 +53,9 @@ namespace Docker
 
             if (waitResult != currentLinuxStatus.Next)
             {
-                // Task.Delay is not cancelled, so a timer of the full timeout stays pending even
-                // when the status arrives first.
+                // Task.Delay is only cancelled through the caller's token, so a timer of the full
+                // timeout stays pending even when the status arrives first.
+                cancellationToken.ThrowIfCancellationRequested();
                 throw new TimeoutException("Timed out while wait for Docker service to be ready");
             }
 

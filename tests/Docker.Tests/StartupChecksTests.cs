@@ -126,6 +126,12 @@ namespace Docker.Tests
             // A distro that ends first ends the wait.
             lifecycle.On(nameof(ILifecycleClient.DockerStartAsync), _ => Task.CompletedTask);
             await Assert.ThrowsAsync<InvalidOperationException>(() => startup.StartAsync(TimeSpan.FromSeconds(10), CancellationToken.None, Task.CompletedTask));
+
+            // A cancel ends the wait for a status that doesn't come, well before the timeout.
+            using (var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(200)))
+            {
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => startup.StartAsync(TimeSpan.FromSeconds(30), cancel.Token));
+            }
         }
     }
 }
