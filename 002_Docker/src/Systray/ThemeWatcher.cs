@@ -21,7 +21,7 @@ namespace Docker.Systray
         {
             var key = @"HKEY_CURRENT_USER\SOFTWARE\Microsoft\Windows\CurrentVersion\Themes\Personalize";
             // A missing value defaults to 0, which is reported as dark.
-            var value = (int)Registry.GetValue(key, "SystemUsesLightTheme", 0);
+            var value = (int)(Registry.GetValue(key, "SystemUsesLightTheme", 0) ?? 0);
 
             _themeChangedMediator.Raise(new ThemeChanged { Dark = (value == 0) });
         }
