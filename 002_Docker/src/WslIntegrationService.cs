@@ -69,11 +69,17 @@ namespace Docker
 
         private async Task SyncAgentsAsync(bool start)
         {
+            CancellationToken token = _cts.Token;
             // The desired set is computed outside the lock because it awaits.
             HashSet<string> desiredDistros = await GetDesiredDistrosAsync();
 
             lock (_agents)
             {
+                if (start && token.IsCancellationRequested)
+                {
+                    return;
+                }
+
                 bool k8sRunning = KubernetesStatus.ByCode(_kubernetesStateMediator.LastValue?.State) == KubernetesStatus.Running;
                 var distrosToRemove = new List<string>();
 
