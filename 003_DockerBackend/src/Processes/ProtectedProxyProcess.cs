@@ -111,7 +111,7 @@ namespace Docker.Backend.Processes
             {
                 env["DOCKER_DESKTOP_FILESHARING_DIRECTORIES"] = string.Join("|", fileLoader.FilesharingDirectories.Value)
                     .Replace("%USERPROFILE%", home)
-                    .Replace("%USERNAME%", identity.Name);
+                    .Replace("%USERNAME%", identity.Name.Substring(identity.Name.LastIndexOf('\\') + 1));
             }
             return env;
         }
