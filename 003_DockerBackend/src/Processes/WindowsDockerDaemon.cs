@@ -141,9 +141,9 @@ namespace Docker.Backend.Processes
 
             // Stop also unregisters the service, so registration below starts from no service and
             // carries the new arguments.
-            if (DockerServiceController != null && DockerServiceController.Status == ServiceControllerStatus.Running)
+            if (DockerServiceController != null)
             {
-                // daemon seems running
+                // service is registered, running or not
                 Stop();
             }
 
