@@ -79,9 +79,9 @@ namespace Docker.Core.Backend
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             base.GetObjectData(info, context);
-            // Stored as Feature[] and cast back on read, so this works only while Features is
-            // backed by an array. A read-only wrapper around a list doesn't fit that.
-            info.AddValue("Features", Features, typeof(Feature[]));
+            // Stored as Feature[] and cast back on read, so Features is copied into an array
+            // first whatever collection backs it.
+            info.AddValue("Features", Features.ToArray(), typeof(Feature[]));
         }
 
         [SecurityPermission(SecurityAction.Demand, SerializationFormatter = true)]

@@ -4,6 +4,7 @@ namespace Docker.Core.Features
     /// A Windows feature as the backend API names it. The same type carries a feature flag of the
     /// Go backend, whose on/off state is Enabled.
     /// </summary>
+    [System.Serializable]
     public class Feature : WindowsFeature
     {
         public static new readonly Feature HyperV = new Feature(WindowsFeature.HyperV.Name, WindowsFeature.HyperV.Description);

@@ -102,6 +102,7 @@ public class Installer : IInstaller
 }
 
 /// <summary>Representation of a Windows Feature</summary>
+[Serializable]
 public class WindowsFeature
 {
     /// <summary>
