@@ -450,7 +450,7 @@ namespace Docker.Core
                         {
                             // Parse the value to ensure the enterprise config file has the right type
                             // Numbers would be parsed as long (or as Int64), and docker fails
-                            newJson[name] = Convert.ChangeType(option.Value, json[name].GetType());
+                            newJson[name] = json[name] == null ? option.Value : Convert.ChangeType(option.Value, json[name].GetType());
                         }
                         catch
                         {
