@@ -32,8 +32,9 @@ namespace Docker.Core.Features
             try
             {
                 using (Stream stream = client.OpenRead(Image))
+                using (Bitmap source = new Bitmap(stream))
                 {
-                    Bitmap image = new Bitmap(stream);
+                    Bitmap image = new Bitmap(source);
                     return image;
                 }
             }
