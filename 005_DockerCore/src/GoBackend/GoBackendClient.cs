@@ -20,6 +20,8 @@ namespace Docker.Core.GoBackend
         private readonly HttpClient _client;
         private readonly Logger _logger = new Logger(typeof(GoBackendClient));
         private string _pingError = "";
+        private readonly object _pingLock = new object();
+        private readonly ManualResetEvent _pingDone = new ManualResetEvent(false);
 
         public GoBackendClient()
         {
@@ -39,7 +41,7 @@ namespace Docker.Core.GoBackend
         // WaitUntilReady reports the stored error and clears it
         private void WaitForServer(object state)
         {
-            lock (_pingError)
+            lock (_pingLock)
             {
                 var giveUp = DateTime.Now.AddSeconds(10);
                 // Server should come up in only a few seconds, so keep
@@ -53,6 +55,7 @@ namespace Docker.Core.GoBackend
                         if (result.IsSuccessStatusCode)
                         {
                             _logger.Info($"backend API ready");
+                            _pingDone.Set();
                             return;
                         }
                         reason = result.ReasonPhrase;
@@ -69,6 +72,7 @@ namespace Docker.Core.GoBackend
                     if (DateTime.Now > giveUp)
                     {
                         _pingError = "unable to ping backend API: " + reason;
+                        _pingDone.Set();
                         return;
                     }
                     Thread.Sleep(300);
@@ -81,12 +85,14 @@ namespace Docker.Core.GoBackend
         // In that case the error is thrown and waiting for the server starts again
         private void WaitUntilReady()
         {
-            lock (_pingError)
+            _pingDone.WaitOne();
+            lock (_pingLock)
             {
                 if (!string.IsNullOrWhiteSpace(_pingError))
                 {
                     var error = new DockerException(_pingError);
                     _pingError = "";
+                    _pingDone.Reset();
                     ThreadPool.QueueUserWorkItem(WaitForServer);
 
                     throw error;
