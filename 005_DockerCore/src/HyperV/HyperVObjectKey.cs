@@ -22,7 +22,7 @@ namespace Docker.Core.HyperV
         /// then optional key=value pairs after '.' separated by ','. The keys and values groups
         /// hold one capture per pair, e.g. Class.Name="a",Id=3 gives two captures in each.
         /// </summary>
-        private static readonly Regex _wmiObjectPathParser = new Regex(@"(?:\\\\(?<server>[^\\]+)\\)?(?:(?<namespace>[^:]+):)?(?:(?<class>[^:.]+))(?:$|\.(?:(?<keys>[^=]+)=(?<values>""[^""]*""|'[^""]*'|[^=]+),?)+)", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        private static readonly Regex _wmiObjectPathParser = new Regex(@"(?:\\\\(?<server>[^\\]+)\\)?(?:(?<namespace>[^:]+):)?(?:(?<class>[^:.]+))(?:$|\.(?:(?<keys>[^=]+)=(?<values>""[^""]*""|'[^""]*'|[^,]+),?)+)", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
         public string ServerName { get; private set; }
 
