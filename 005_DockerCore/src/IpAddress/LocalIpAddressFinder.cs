@@ -23,7 +23,7 @@ namespace Docker.Core.IpAddress
             {
                 var adapter = cimv2.EnumerateInstances<Win32NetworkAdapterConfiguration>()
                     .Where(c => c.IPAddress != null && c.DefaultIPGateway != null)
-                    .OrderByDescending(c => c.IPConnectionMetric)
+                    .OrderBy(c => c.IPConnectionMetric)
                     .FirstOrDefault();
 
                 if (adapter != null)
