@@ -576,10 +576,10 @@ namespace Docker.Core.SettingsNew
                     switch (element.Value.Type)
                     {
                         case JTokenType.String:
-                            var updatedOption = element.Value.ToString();
+                            var updatedOption = element.Value.ToString(Formatting.None);
                             // Rebuilds a one-key JSON for the locked-option check. The string
-                            // value is put in raw, so backslashes stay as the user wrote them.
-                            daemonOption = new DaemonOptions($"{{\"{element.Key}\" : \"{updatedOption}\"}}");
+                            // value is written as an escaped JSON string, quotes included.
+                            daemonOption = new DaemonOptions($"{{\"{element.Key}\" : {updatedOption}}}");
                             
                             break;
                         case JTokenType.Boolean:
@@ -601,7 +601,7 @@ namespace Docker.Core.SettingsNew
                         var actual = daemonOption.GetKey(element.Key);
 
                         // has the user tried to change this key ?
-                        isDifferent = actual.ToString() != element.Value.ToString().Replace("\\\\", "\\");
+                        isDifferent = actual.ToString() != element.Value.ToString();
                         
                     }
                     catch
