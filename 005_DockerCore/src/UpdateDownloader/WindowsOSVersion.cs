@@ -31,7 +31,8 @@ namespace Docker.Core.UpdateDownloader
                 // threshold.
                 int.TryParse((string)registryKey.GetValue("CurrentBuildNumber", "0"), out var buildNum);
                 var installationType = WindowsInstallationType.Unknown;
-                Enum.TryParse((string)registryKey.GetValue("InstallationType", "Unknown"), out installationType);
+                if (!Enum.TryParse((string)registryKey.GetValue("InstallationType", "Unknown"), out installationType))
+                    installationType = WindowsInstallationType.Unknown;
                 // The cast assumes UBR is stored as a DWORD. It falls back to 0 when the value is
                 // missing.
                 var ubr = (int)registryKey.GetValue("UBR", 0);
