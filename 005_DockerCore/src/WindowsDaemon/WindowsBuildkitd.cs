@@ -44,11 +44,15 @@ namespace Docker.Core.WindowsDaemon
                 return;
             }
 
-            // A service stuck pending or paused is stopped and unregistered first, so registration
-            // starts from a clean state.
+            // A service stuck pending or paused is stopped and unregistered first, and a stopped one
+            // is unregistered, so registration starts from a clean state.
             if (BuildkitdServiceController != null && BuildkitdServiceController.Status != ServiceControllerStatus.Stopped)
             {
                 Stop();
+            }
+            else if (BuildkitdServiceController != null && _cmd.Run(buildkitdExe, $"--unregister-service --service-name {BuildkitdServiceName}") != 0)
+            {
+                _logger.Warning("Failed to unregister buildkitd Windows service");
             }
 
             // A nonzero exit code from the executable is treated as a failed registration.
