@@ -50,6 +50,13 @@ namespace Docker.Core.WindowsDaemon
             {
                 Stop();
             }
+            else if (ContainerdServiceController != null)
+            {
+                if (_cmd.Run(_containerdExe, $"--unregister-service --service-name {ContainerdServiceName}") != 0)
+                {
+                    _logger.Warning("Failed to unregister containerd Windows service");
+                }
+            }
 
             if (_cmd.Run(_containerdExe, containerdArgs) != 0)
             {
