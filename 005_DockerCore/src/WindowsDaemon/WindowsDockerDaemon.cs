@@ -170,7 +170,7 @@ namespace Docker.Core.WindowsDaemon
         }
 
         /// <summary>
-        /// The command line is fixed when the service is registered, so a running service has to be
+        /// The command line is fixed when the service is registered, so a registered service has to be
         /// stopped and unregistered before it is registered again with the new executable and args.
         /// </summary>
         private void TryToStartService(string args, Dictionary<string, string> env)
@@ -178,7 +178,7 @@ namespace Docker.Core.WindowsDaemon
             _logger.Info("trying to start Windows dockerd with args=" + args + " and env=" +
                          string.Join(" ", env.Select(a => a.Key + ": " + a.Value)));
             _winDaemonExe = _dynamicPaths.GetWindowsDaemon();
-            if (DockerServiceController != null && DockerServiceController.Status == ServiceControllerStatus.Running)
+            if (DockerServiceController != null)
             {
                 // We need to unregister and register again to ensure the service command is up-to-date with the proper executable path
                 Stop();
