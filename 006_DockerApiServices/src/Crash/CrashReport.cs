@@ -47,7 +47,7 @@ namespace Docker.ApiServices.Crash
         {
             // Quotes are removed so the ID cannot close the quoted argument early. A null ID gives
             // an empty quoted value.
-            var processArguments = $"-path {Path.GetTempPath()} upload -id \"{_diagnosticID?.Replace("\"", "")}\"";
+            var processArguments = $"-path \"{Path.GetTempPath().TrimEnd(Path.DirectorySeparatorChar)}\" upload -id \"{_diagnosticID?.Replace("\"", "")}\"";
             var psi = new ProcessStartInfo
             {
                 FileName = Paths.DockerDiagnoseExe,
@@ -138,17 +138,18 @@ namespace Docker.ApiServices.Crash
                 RedirectStandardOutput = true
             };
 
-            _localGatherProcess = Process.Start(psi);
+            var process = Process.Start(psi);
+            _localGatherProcess = process;
             // Standard output is read to the end before WaitForExit. Waiting first could block
             // once the output pipe fills.
-            var result = _localGatherProcess.StandardOutput.ReadToEnd();
-            _localGatherProcess?.WaitForExit();
+            var result = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
 
             // Can be null se we check
             if (_localGatherProcess == null)
                 throw new DockerException("User cancelled diagnostics.");
 
-            if (_localGatherProcess.ExitCode != 0)
+            if (process.ExitCode != 0)
             {
                 var message = $"Failed to run '{psi.FileName}' gather.";
                 _logger.Error(message);
@@ -183,19 +184,19 @@ namespace Docker.ApiServices.Crash
             // run is killed as well.
             Task.Run(
                 () => { _backend.StopGatherDiagnostics(); });
-            if (null != _localGatherProcess && !_localGatherProcess.HasExited)
+            var process = _localGatherProcess;
+            if (null != process && !process.HasExited)
             {
+                _localGatherProcess = null;
                 // Kill throws InvalidOperationException if the process exits after the HasExited
                 // check; that case is ignored.
                 try
                 {
-                    _localGatherProcess.Kill();
+                    process.Kill();
                 }
                 catch (InvalidOperationException)
                 {
                 }
-
-                _localGatherProcess = null;
             }
         }
     }
