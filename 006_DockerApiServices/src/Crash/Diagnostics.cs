@@ -104,12 +104,13 @@ namespace Docker.ApiServices.Crash
         RedirectStandardOutput = true,
       };
 
-      _localGatherProcess = Process.Start(startInfo);
+      var process = Process.Start(startInfo);
+      _localGatherProcess = process;
 
       // Output is drained before WaitForExit to avoid a pipe deadlock; it is later parsed for the
       // id and log path.
-      var error = _localGatherProcess.StandardOutput.ReadToEnd();
-      _localGatherProcess?.WaitForExit();
+      var error = process.StandardOutput.ReadToEnd();
+      process.WaitForExit();
 
       // StopGather on another thread may have nulled the field while we were waiting, and that is
       // treated as a user cancel.
@@ -118,7 +119,7 @@ namespace Docker.ApiServices.Crash
         throw new DockerException("User cancelled diagnostics.");
       }
 
-      if (_localGatherProcess.ExitCode != 0)
+      if (process.ExitCode != 0)
       {
         var failed = $"Failed to run '{startInfo.FileName}' gather.";
         _logger.Error($"{failed}");
@@ -150,18 +151,19 @@ namespace Docker.ApiServices.Crash
     {
       _logger.Info("Diagnostics cancelled by user");
 
-      if (_localGatherProcess != null && !_localGatherProcess.HasExited)
+      var process = _localGatherProcess;
+      if (process != null && !process.HasExited)
       {
+        // Nulling the field signals the running GatherDiagnosticsAsUser that the user cancelled.
+        _localGatherProcess = null;
         try
         {
-          _localGatherProcess.Kill();
+          process.Kill();
         }
         catch (InvalidOperationException)
         {
           //ignore
         }
-        // Nulling the field signals the running GatherDiagnosticsAsUser that the user cancelled.
-        _localGatherProcess = null;
       }
     }
   }
