@@ -167,9 +167,9 @@ namespace Docker.ApiServices.Registries
             // The access token is registered before the user lookup, which needs it.
             _httpClientHelper.RegisterCredential(new Credential("", _status.Token));
             var getUserResult = await _httpClientHelper.GetAndReadAsync<HubUserInfo>($"{HubUrl}/v2/user/");
-            // The user info is replaced even when the request failed, so UserName can become empty
-            // or null.
-            _userInfo = getUserResult.Value;
+            // The user info is only replaced when the request returned a value, so a failed request
+            // keeps the login name.
+            _userInfo = getUserResult.Value ?? _userInfo;
             if (getUserResult.Error != null)
             {
                 _log.Error(getUserResult.Error.Description());
