@@ -101,7 +101,11 @@ namespace Docker.ApiServices.Utils
                 var resultString = result.ToString();
                 // Strips the extended-length prefix so the result compares and combines like an
                 // ordinary path.
-                if (resultString.Length >= 4 && resultString.StartsWith(@"\\?\"))
+                if (resultString.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase))
+                {
+                    resultString = @"\\" + resultString.Substring(8);
+                }
+                else if (resultString.Length >= 4 && resultString.StartsWith(@"\\?\"))
                 {
                     resultString = resultString.Substring(4);
                 }
