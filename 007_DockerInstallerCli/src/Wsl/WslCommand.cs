@@ -102,8 +102,8 @@ namespace Docker.InstallerCli.Wsl
                     {
                         // ignore if process already ended
                     }
-                    // ExitCode is read right after Kill, which can throw if the process has not
-                    // yet finished exiting.
+                    // Wait for the killed process to finish exiting so that ExitCode can be read.
+                    p.WaitForExit();
                     return new WslShortLivedCommandResult
                     {
                        ExitCode = p.ExitCode
