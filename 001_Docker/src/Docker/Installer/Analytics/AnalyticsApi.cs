@@ -218,7 +218,10 @@ namespace Docker.Installer.Analytics
             // A new client per event, disposed after the request, so each post has its own 10
             // second timeout and headers.
             using var client = GetConfiguredClient();
-            var response = await client.PostAsync(_marlinUrl + "/v1/track", content);
+            // A local URL gets the track path appended; the production and stage URLs are their
+            // events route already and are used as they are.
+            var url = _marlinUrl == MarlinProductionUrl || _marlinUrl == MarlinStageUrl ? _marlinUrl : _marlinUrl + "/v1/track";
+            var response = await client.PostAsync(url, content);
             return response.IsSuccessStatusCode;
         }
 
