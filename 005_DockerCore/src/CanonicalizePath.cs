@@ -98,8 +98,11 @@ namespace Docker.Core {
         }
 
         var finalParentPath = finalFilePathBuilder.ToString();
-        // The final path comes back with the "\\?\" prefix, which is removed before comparing.
-        if(finalParentPath.Length >= 4 && finalParentPath.StartsWith(@"\\?\")) {
+        // The final path comes back with the "\\?\" prefix, or "\\?\UNC\" for a network share,
+        // which is removed before comparing.
+        if(finalParentPath.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase)) {
+          finalParentPath = @"\\" + finalParentPath.Substring(8);
+        } else if(finalParentPath.Length >= 4 && finalParentPath.StartsWith(@"\\?\")) {
           finalParentPath = finalParentPath.Substring(4);
         }
 
