@@ -4,7 +4,7 @@ namespace Docker.Core.Backend
     /// Action paths sent to the backend; both sides must agree, so renaming a value breaks the
     /// protocol.
     /// </summary>
-    public class ActionNames
+    public partial class ActionNames
     {
         /// <summary>
         /// These use static readonly fields rather than const, so they cannot be used in switch
@@ -29,7 +29,7 @@ namespace Docker.Core.Backend
         /// <summary>
         /// App-level actions covering backend version checks and application data migration.
         /// </summary>
-        public static class App
+        public static partial class App
         {
             public const string Version = "app/version";
             public const string Migrate = "app/migrate";
@@ -51,7 +51,7 @@ namespace Docker.Core.Backend
             public const string GetSize = "disk/get-size";
         }
 
-        public static class Engine
+        public static partial class Engine
         {
             public const string Start = "engine/start";
             public const string Restart = "engine/restart";
@@ -73,7 +73,7 @@ namespace Docker.Core.Backend
             public const string GetProtocol = "filesharing/get-protocol";
         }
 
-        public static class VersionPack
+        public static partial class VersionPack
         {
             public const string Enable = "version-packs/enable";
         }
