@@ -33,7 +33,7 @@ namespace Docker.Installer.Tests
             RegisterProductStep.Register(live, new EmptyPlan().Build(settings), Registry.CurrentUser, settings);
             UpdateStateFile.Write(new UpdateState { Phase = UpdatePhase.Activation, StagingPath = live + ".staging", BackupPath = live + ".backup" }, null);
 
-            Assert.Equal(1, Installs.PerUserInstall(settings, new NoAnalytics(), new EmptyPlan(), ExistingInstallation.FromRegistry(settings)));
+            Assert.Equal(ExitCodes.Failed, Installs.PerUserInstall(settings, new NoAnalytics(), new EmptyPlan(), ExistingInstallation.FromRegistry(settings)));
             Assert.Equal(new[] { "old.txt" }, Array.ConvertAll(Directory.GetFiles(Path.Combine(live, "resources")), Path.GetFileName));
             Assert.False(Directory.Exists(live + ".backup") || Directory.Exists(live + ".staging"));
             // What is left is the retry's own failure, which the next run does not recover.

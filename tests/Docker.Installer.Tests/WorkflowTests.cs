@@ -29,13 +29,13 @@ namespace Docker.Installer.Tests
 
             var prepare = new PrepareHandler(new ConsoleWizardUI(true), new NoAnalytics(), new PerUserManifestBuilder(new Version()), null);
 
-            Assert.Equal(0, prepare.Run(Args("prepare", "-package", package, "--prepare-dir=" + target, "--quiet")));
+            Assert.Equal(ExitCodes.Success, prepare.Run(Args("prepare", "-package", package, "--prepare-dir=" + target, "--quiet")));
             Assert.Equal("cli", File.ReadAllText(Path.Combine(target, "resources", "bin", "docker.exe")));
             Assert.True(File.Exists(Path.Combine(target, "Docker Desktop.exe")));
 
             // A file that is no archive fails the preparation.
             File.WriteAllText(package, "not an archive");
-            Assert.Equal(1, prepare.Run(Args("prepare", "-package", package, "--prepare-dir=" + target + "2", "--quiet")));
+            Assert.Equal(ExitCodes.Failed, prepare.Run(Args("prepare", "-package", package, "--prepare-dir=" + target + "2", "--quiet")));
         }
 
         [Fact]
@@ -70,9 +70,9 @@ namespace Docker.Installer.Tests
                 "--installation-dir=" + Path.Combine(dir, "app"));
             var analytics = new NoAnalytics();
 
-            Assert.Equal(1, Installs.PerUserInstall(settings, analytics, new EmptyPlan()));
+            Assert.Equal(ExitCodes.Failed, Installs.PerUserInstall(settings, analytics, new EmptyPlan()));
             var wizard = new ConsoleWizardUI(true);
-            Assert.Equal(2, Installs.PerUserInstall(settings, analytics, new EmptyPlan(new CancelsTheWizard(wizard)), wizard: wizard));
+            Assert.Equal(ExitCodes.Cancelled, Installs.PerUserInstall(settings, analytics, new EmptyPlan(new CancelsTheWizard(wizard)), wizard: wizard));
 
             Assert.Equal(2, analytics.Tracked.Count);
             Assert.StartsWith("Installation failed: ", analytics.Tracked[0]);
@@ -92,7 +92,7 @@ namespace Docker.Installer.Tests
             var settings = Args("install", "-package", package, "--user", "--quiet",
                 "--installation-dir=" + Path.Combine(dir, "app"), "--registry-key=InstallerTests");
 
-            Assert.Equal(1, Installs.PerUserInstall(settings, new NoAnalytics(), new EmptyPlan()));
+            Assert.Equal(ExitCodes.Failed, Installs.PerUserInstall(settings, new NoAnalytics(), new EmptyPlan()));
             Assert.Null(ExistingInstallation.FromRegistry(settings));
         }
 
@@ -112,7 +112,7 @@ namespace Docker.Installer.Tests
             var uninstall = new PerUserUninstallHandler(new ProcessEnvironmentDetector(), new ConsoleWizardUI(true), new NoAnalytics(),
                 existing, new PerUserManifestBuilder(new Version()));
 
-            Assert.Equal(0, uninstall.Run(settings));
+            Assert.Equal(ExitCodes.Success, uninstall.Run(settings));
             Assert.False(Directory.Exists(basePath));
             Assert.Null(ExistingInstallation.FromRegistry(settings));
         }

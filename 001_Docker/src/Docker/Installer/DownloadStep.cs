@@ -54,8 +54,7 @@ namespace Docker.Installer
                     // ResponseHeadersRead returns once headers arrive, so the body is streamed to
                     // disk rather than held in memory, and Content-Length can be read before the
                     // copy starts.
-                    var fetch = cli.GetAsync(InputPath, HttpCompletionOption.ResponseHeadersRead, cancelToken);
-                    var response = await fetch;
+                    var response = await cli.GetAsync(InputPath, HttpCompletionOption.ResponseHeadersRead, cancelToken);
                     response.EnsureSuccessStatusCode();
 
                     var streamSize = response.Content.Headers.ContentLength;

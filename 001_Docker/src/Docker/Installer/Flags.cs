@@ -295,8 +295,7 @@ namespace Docker.Installer
 
             // All parameters are joined through Args.ToString rather than with plain
             // concatenation.
-            string flags = Args.ToString(parameters);
-            return flags;
+            return Args.ToString(parameters);
         }
 
         /// <summary>
@@ -355,7 +354,6 @@ namespace Docker.Installer
 
             var command = ParseCommand(args);
 
-            Command commandPersisted = command;
             var overrides = ParseOverrides(args);
 
             var uiSettings = ParseUISettings(args);
@@ -367,7 +365,7 @@ namespace Docker.Installer
                 : null;
             var relaunchSwitches = ParseRelaunchSwitches(args);
 
-            return new InstallerSettings(commandPersisted, overrides, uiSettings, installSettings, relaunchSwitches);
+            return new InstallerSettings(command, overrides, uiSettings, installSettings, relaunchSwitches);
         }
 
         private static RelaunchSwitches ParseRelaunchSwitches(IList<string> args)

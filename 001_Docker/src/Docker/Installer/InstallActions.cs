@@ -53,7 +53,7 @@ namespace Docker.Installer
                 new[] { Exec(perUser, "-k -p", "Stopping VM and preparing for update", HookTimeoutMs) }.Where(a => Applies(a, os)),
                 new[] { Exec(perUser, "-k -u", "Removing VM and images", HookTimeoutMs) }.Where(a => Applies(a, os)),
                 string.IsNullOrEmpty(settings.GlobalOverrides.RegistryKey) ? DefaultRegistryKey : settings.GlobalOverrides.RegistryKey,
-                DefaultRegistryKey);
+                ProductDisplayName);
         }
 
         private static string FromVersion(GlobalOverrides overrides)
@@ -115,7 +115,7 @@ namespace Docker.Installer
             {
                 Expression = MinimumWindowsCondition,
                 ErrorMessage = "We've detected that you have an incompatible version of Windows.\n\nDocker Desktop requires Windows 10 Pro/Enterprise/Home 22H2 (19045) or Windows 11 Pro/Enterprise/Home 23H2 (22631) or above.\n\nTo continue with the installation, upgrade Windows to a supported version and then re-run the installer.",
-                ExitCode = 5,
+                ExitCode = ExitCodes.UnsupportedWindowsVersion,
             };
 
             if (perUser)
@@ -127,15 +127,15 @@ namespace Docker.Installer
                     {
                         RequiredFeatures = new[] { WindowsFeature.VirtualMachinePlatform.Name },
                         ErrorMessage = "Docker Desktop requires the \"Virtual Machine Platform\" Windows feature, which is not enabled on this machine.\n\nA per-user installation cannot enable it, because that requires administrator privileges. To continue, either:\n\n• run \"wsl --install\" in an administrative PowerShell, restart your computer, and re-run this installer; or\n• re-run this installer and choose \"All-users installation\", which enables the feature for you.",
-                        ExitCode = 6,
+                        ExitCode = ExitCodes.WindowsFeatureNotEnabled,
                     };
                 }
                 yield break;
             }
 
             // Both service checks share exit code 7.
-            yield return new ServicePreRequisite { ServiceName = "LanmanServer", ErrorMessage = "Docker Desktop requires the Server service to be enabled.", ExitCode = 7 };
-            yield return new ServicePreRequisite { ServiceName = "LanmanWorkstation", ErrorMessage = "Docker Desktop requires the Workstation service to be enabled.", ExitCode = 7 };
+            yield return new ServicePreRequisite { ServiceName = "LanmanServer", ErrorMessage = "Docker Desktop requires the Server service to be enabled.", ExitCode = ExitCodes.WindowsServiceUnavailable };
+            yield return new ServicePreRequisite { ServiceName = "LanmanWorkstation", ErrorMessage = "Docker Desktop requires the Workstation service to be enabled.", ExitCode = ExitCodes.WindowsServiceUnavailable };
         }
 
         /// <summary>

@@ -112,7 +112,7 @@ namespace Docker.Installer
                     "You need to uninstall the Docker Desktop MSI in order to install Docker Desktop with this installer.",
                     null
                 );
-                return 4;
+                return ExitCodes.MsiAlreadyInstalled;
             }
 
             _progress.MainText = "Initializing...";
@@ -144,7 +144,7 @@ namespace Docker.Installer
                 }
                 var failMsg = (_existingEnv != null && rollbackOk) ? "Docker Desktop " + _existingEnv.Version + " is still installed." : "";
                 _callback.SetFailureMessage(_progress.Version, "Installation canceled", failMsg, null);
-                return 2;
+                return ExitCodes.Cancelled;
             }
             catch (Exception e)
             {
@@ -189,7 +189,7 @@ namespace Docker.Installer
                 }
 
                 _callback.SetFailureMessage(_progress.Version, errorTitle, errorMessage, onDismiss);
-                return 1;
+                return ExitCodes.Failed;
             }
         }
 
@@ -366,8 +366,7 @@ namespace Docker.Installer
             _stagingPath = stagingPath;
             _backupPath = backupPath;
             _reachedPhase = reachedPhase;
-            var ok = await Rollback();
-            return ok;
+            return await Rollback();
         }
 
         private async Task RerunOldManifestAsync()
@@ -468,19 +467,19 @@ namespace Docker.Installer
             {
                 _analytics.TrackEventCheckForUpdateInfo("Existing installation is up to date");
                 _logger.Error("Existing installation is up to date");
-                System.Action onSuccess = null;
+                System.Action onForceUpdate = null;
                 if (_installerSettings.GlobalOverrides.DevBuild)
                 {
                     // On dev builds, dismissing the message turns the version check off for a
                     // later retry in the same session.
-                    onSuccess = () =>
+                    onForceUpdate = () =>
                     {
                         _logger.Info("Force update requested: disabling the version check");
                         _installerSettings.GlobalOverrides.DisableVersionCheck = true;
                     };
                 }
-                _callback.SetSuccessMessage(_progress.Version, "Existing installation is up to date", onSuccess);
-                return 3;
+                _callback.SetSuccessMessage(_progress.Version, "Existing installation is up to date", onForceUpdate);
+                return ExitCodes.UpToDate;
             }
 
             if (manifest.IsPatch)
@@ -908,8 +907,8 @@ namespace Docker.Installer
                 try
                 {
                     _logger.Info("Unregistering old product");
-                    var migrated = !_existingEnv.FromLocalMachine;
-                    RegisterProductStep.Unregister(_existingManifest, migrated ? Registry.CurrentUser : Registry.LocalMachine);
+                    var oldIsPerUser = !_existingEnv.FromLocalMachine;
+                    RegisterProductStep.Unregister(_existingManifest, oldIsPerUser ? Registry.CurrentUser : Registry.LocalMachine);
                 }
                 catch (Exception ex)
                 {
@@ -987,7 +986,7 @@ namespace Docker.Installer
             await _analytics.TrackEventInstallFinished();
 
             _callback.SetSuccessMessage(_progress.Version, "Installation succeeded");
-            return 0;
+            return ExitCodes.Success;
         }
 
         private void SetupBackendModeAndFeatures(List<EnableFeaturesAction> backendModeFeaturesSteps)
@@ -1125,13 +1124,13 @@ namespace Docker.Installer
         // settings.json and settings-store.json use different key names for the same settings.
         internal static string GetBackendMode(string settings, bool fromSettingsStore)
         {
-            var usewslKey = "useWindowsContainers";
+            var useWindowsContainersKey = "useWindowsContainers";
             var engineTypeWindows = "engineTypeWindows";
             var wslEngineEnabledKey = "wslEngineEnabled";
             var useLibkrunKey = "useLibkrun";
             if (fromSettingsStore)
             {
-                usewslKey = "UseWindowsContainers";
+                useWindowsContainersKey = "UseWindowsContainers";
                 engineTypeWindows = "EngineTypeWindows";
                 wslEngineEnabledKey = "WslEngineEnabled";
                 useLibkrunKey = "UseLibkrun";
@@ -1141,7 +1140,7 @@ namespace Docker.Installer
             // flags, then the "wsl-2" default. A non-boolean value for a bool key makes
             // Value<bool> throw.
             var root = JObject.Parse(settings);
-            if (root.ContainsKey(usewslKey) && root.Value<bool>(usewslKey))
+            if (root.ContainsKey(useWindowsContainersKey) && root.Value<bool>(useWindowsContainersKey))
             {
                 return "windows";
             }

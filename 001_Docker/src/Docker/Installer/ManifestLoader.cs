@@ -50,8 +50,7 @@ namespace Docker.Installer
                 var filePath = Path.Combine(installDir, "app.json");
                 var manifestText = File.ReadAllText(filePath);
                 // true marks this as the manifest of an existing installation, not of a package.
-                var manifest = Manifest.FromJson(manifestText, true, _installerSettings, _manifestParser);
-                return manifest;
+                return Manifest.FromJson(manifestText, true, _installerSettings, _manifestParser);
             }
             catch (FileNotFoundException)
             {

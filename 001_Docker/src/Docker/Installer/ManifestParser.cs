@@ -37,12 +37,12 @@ namespace Docker.Installer
                 var kind = p.Value<string>("kind");
                 // Unknown prerequisite kinds stop the whole parse, unlike unknown components,
                 // which are only logged. Matching ignores case.
-                if (!Enum.TryParse(kind, true, out PrerequisitesKind componentKind))
+                if (!Enum.TryParse(kind, true, out PrerequisitesKind prerequisiteKind))
                 {
                     throw new InvalidOperationException("Unrecognized prerequisite kind: " + kind);
                 }
 
-                switch (componentKind)
+                switch (prerequisiteKind)
                 {
                     case PrerequisitesKind.OsVersion:
                         yield return OsVersionPreRequisite.FromJson(p);
@@ -100,12 +100,12 @@ namespace Docker.Installer
             foreach (var p in preRequisites)
             {
                 var kind = p.Value<string>("kind");
-                if (!Enum.TryParse(kind, true, out PrerequisitesKind componentKind))
+                if (!Enum.TryParse(kind, true, out PrerequisitesKind prerequisiteKind))
                 {
                     throw new InvalidOperationException("Unrecognized prerequisite kind: " + kind);
                 }
 
-                switch (componentKind)
+                switch (prerequisiteKind)
                 {
                     case PrerequisitesKind.OsVersion:
                         yield return OsVersionPreRequisite.FromJson(p);

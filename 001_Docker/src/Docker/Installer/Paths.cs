@@ -184,8 +184,7 @@ namespace Docker.Installer
             fullPath = fullPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             string rootPath = Path.GetPathRoot(fullPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             
-            bool isRoot = string.Equals(fullPath, rootPath, StringComparison.OrdinalIgnoreCase);
-            return isRoot;
+            return string.Equals(fullPath, rootPath, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -196,9 +195,8 @@ namespace Docker.Installer
         {
             var fullPath = Normalize(path);
             var fullParent = Normalize(parent);
-            bool res = String.Equals(fullPath, fullParent, StringComparison.OrdinalIgnoreCase) ||
-                       fullPath.StartsWith(fullParent + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
-            return res;
+            return String.Equals(fullPath, fullParent, StringComparison.OrdinalIgnoreCase) ||
+                   fullPath.StartsWith(fullParent + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         private static string Normalize(string path)

@@ -57,7 +57,7 @@ namespace Docker.Installer
             {
                 _logger.Error("PrepareDir is not specified in InstallerSettings");
                 _callback.SetFailureMessage(_progress.Version, "Preparation failed", "PrepareDir must be specified in InstallerSettings");
-                return 1;
+                return ExitCodes.Failed;
             }
 
             _packagePreparation = new PackagePreparation(
@@ -77,14 +77,14 @@ namespace Docker.Installer
             {
                 await Rollback();
                 _callback.SetFailureMessage(_progress.Version, "Preparation canceled", "");
-                return 2;
+                return ExitCodes.Cancelled;
             }
             catch (Exception ex)
             {
                 _logger.Error($"Preparation failed {ex}");
                 await Rollback();
                 _callback.SetFailureMessage(_progress.Version, "Preparation failed", ex.Message + "\n" + ex.StackTrace);
-                return 1;
+                return ExitCodes.Failed;
             }
         }
 
@@ -140,7 +140,7 @@ namespace Docker.Installer
             _logger.Info("Preparation succeeded");
             _callback.SetSuccessMessage(_progress.Version, "Preparation succeeded");
 
-            return 0;
+            return ExitCodes.Success;
         }
     }
 }

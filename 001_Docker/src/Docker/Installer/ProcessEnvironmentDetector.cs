@@ -23,7 +23,7 @@ namespace Docker.Installer
             if (settings.RelaunchSwitches.IsRelaunchAsAdmin)
             {
                 _logger.Error("Failed to run as admin. Check that you are running as an administrator or that User Account Control is enabled.");
-                return -1;
+                return ExitCodes.NotElevated;
             }
 
             var exe = Process.GetCurrentProcess().MainModule.FileName;

@@ -203,7 +203,7 @@ namespace Docker.Installer
                     // nothing.
                     if (dialog.ShowDialog() != true)
                     {
-                        return 0;
+                        return ExitCodes.Success;
                     }
 
                     ApplyInstallTypeChoices(settings, dialog.IsAllUsers, dialog.UseDockerVmm, dialog.UseWSL2,
@@ -609,14 +609,14 @@ namespace Docker.Installer
             {
                 log.Error("No Docker Desktop installation found.");
                 Console.WriteLine("Error: No Docker Desktop installation found.");
-                return 1;
+                return ExitCodes.Failed;
             }
 
             if (!Directory.Exists(existingInstallation.BasePath))
             {
                 log.Error($"Installation directory does not exist: {existingInstallation.BasePath}");
                 Console.WriteLine($"Error: Installation directory does not exist: {existingInstallation.BasePath}");
-                return 1;
+                return ExitCodes.Failed;
             }
 
             var expectedThumbprint = AuthenticodeSignatureChecker.DockerThumbprint;
@@ -651,7 +651,7 @@ namespace Docker.Installer
                     Console.ForegroundColor = ConsoleColor.Green;
                     Console.WriteLine("✓ All files passed signature verification");
                     Console.ResetColor();
-                    return 0;
+                    return ExitCodes.Success;
                 }
                 else
                 {
@@ -703,7 +703,7 @@ namespace Docker.Installer
                         }
                     }
 
-                    return 1;
+                    return ExitCodes.Failed;
                 }
             }
             catch (Exception ex)
@@ -712,7 +712,7 @@ namespace Docker.Installer
                 Console.ForegroundColor = ConsoleColor.Red;
                 Console.WriteLine($"Error during validation: {ex.Message}");
                 Console.ResetColor();
-                return 1;
+                return ExitCodes.Failed;
             }
         }
 
@@ -744,7 +744,7 @@ namespace Docker.Installer
             Console.Write("--override-proxy-pac=<URL> URL of the Proxy Auto-Configuration (PAC) file that defines the proxy settings\n");
             Console.Write("--override-proxy-embedded-pac=<PAC Script> Specifies an embedded PAC (Proxy Auto-Config) script\n");
             Console.Write("--proxy-enable-kerberosntlm Enables Kerberos/NTLM proxy authentication\n");
-            return 0;
+            return ExitCodes.Success;
         }
 
         private static void RemoveSelf()

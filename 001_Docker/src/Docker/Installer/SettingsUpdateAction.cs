@@ -45,19 +45,16 @@ namespace Docker.Installer
             }
             var jsonSettings = JObject.Parse(originalJsonSettings);
 
-            var newSetting = JToken.FromObject(SettingsUpdateAction.SettingsVersion);
             // The settings version is stamped on every write, overwriting whatever version the
             // file held.
-            jsonSettings["settingsVersion"] = newSetting;
+            jsonSettings["settingsVersion"] = JToken.FromObject(SettingsUpdateAction.SettingsVersion);
 
-            newSetting = JToken.FromObject(this.SettingValue);
             // The value is always stored as a JSON string, even when it looks like a number or
             // boolean.
-            jsonSettings[this.SettingName] = newSetting;
+            jsonSettings[this.SettingName] = JToken.FromObject(this.SettingValue);
 
-            originalJsonSettings = jsonSettings.ToString();
             // Rewrites the whole file with indented output; other keys are kept as parsed.
-            File.WriteAllText(Paths.SettingsJson, originalJsonSettings);
+            File.WriteAllText(Paths.SettingsJson, jsonSettings.ToString());
             return Task.CompletedTask;
         }
 

@@ -44,7 +44,7 @@ namespace Docker.Installer.Cmd
             // and leaves the work to the copy.
             if (_uacModeDetector.RelaunchFromTemp(settings, _existingInstallation))
             {
-                return 0;
+                return ExitCodes.Success;
             }
 
             // Auto-update, a non-admin token or an unsafe launch location all hand off to an
@@ -69,7 +69,7 @@ namespace Docker.Installer.Cmd
                               Process.GetProcessesByName("Docker Desktop").Length != 0;
             var exitCode = _uacModeDetector.RelaunchAsAdmin(settings);
             // The app is restarted only after a successful elevated run (exit code 0).
-            if (choiceTaken && exitCode == 0)
+            if (choiceTaken && exitCode == ExitCodes.Success)
             {
                 try
                 {

@@ -35,7 +35,7 @@ namespace Docker.Installer.Cmd
             // left to do, so it exits with 0.
             if (_uacModeDetector.RelaunchFromTemp(installerSettings, _existingInstallation))
             {
-                return 0;
+                return ExitCodes.Success;
             }
 
             if (!Core.Identity.IsAdministrator)
@@ -53,7 +53,7 @@ namespace Docker.Installer.Cmd
                 // With no existing installation the manifest stays null and the workflow receives
                 // null for both.
                 var manifest = _existingInstallation == null ? null : _manifestBuilder.BuildForInstalled(installerSettings, _existingInstallation);
-                var installWorkflow = new UninstallWorkflow(
+                var uninstallWorkflow = new UninstallWorkflow(
                     _analytics,
                     _existingInstallation,
                     manifest,
@@ -61,7 +61,7 @@ namespace Docker.Installer.Cmd
                     installerSettings.GlobalOverrides.KeepDataOnUninstall,
                     null, null);
 
-                _wizardUi.SetStateMachine(installWorkflow);
+                _wizardUi.SetStateMachine(uninstallWorkflow);
                 return _wizardUi.Start();
             }
             catch (OperationCanceledException)

@@ -34,7 +34,7 @@ namespace Docker.Installer.Cmd
             // leaves the work to it.
             if (_uacModeDetector.RelaunchFromTemp(installerSettings, _existingInstallation))
             {
-                return 0;
+                return ExitCodes.Success;
             }
 
             _analytics.TrackEventUninstallStarted();
@@ -42,7 +42,7 @@ namespace Docker.Installer.Cmd
             try
             {
                 var manifest = _existingInstallation == null ? null : _manifestBuilder.BuildForInstalled(installerSettings, _existingInstallation);
-                var installWorkflow = new UninstallWorkflow(
+                var uninstallWorkflow = new UninstallWorkflow(
                     _analytics,
                     _existingInstallation,
                     manifest,
@@ -50,7 +50,7 @@ namespace Docker.Installer.Cmd
                     installerSettings.GlobalOverrides.KeepDataOnUninstall,
                     null, null);
 
-                _wizardUi.SetStateMachine(installWorkflow);
+                _wizardUi.SetStateMachine(uninstallWorkflow);
                 return _wizardUi.Start();
             }
             catch (OperationCanceledException)

@@ -27,7 +27,7 @@ namespace Docker.Installer.Cmd
         {
             if (_uacModeDetector.RelaunchFromTemp(installerSettings, _existingInstallation))
             {
-                return 0;
+                return ExitCodes.Success;
             }
 
             // Uninstall needs elevation but, unlike install, does not check auto-update or the
