@@ -98,7 +98,7 @@ namespace Docker
             // version first loaded. For example, a file at version 2 runs every migration whose
             // ToVersion is above 2.
             var currentVersion = settings.SettingsVersion;
-            _log.Info($"Current version: {currentVersion}. Latest version: {6}");
+            _log.Info($"Current version: {currentVersion}. Latest version: {Settings.LatestVersion}");
 
             foreach (var migration in _migrations)
             {

@@ -128,7 +128,7 @@ namespace Docker
                 {
                     logger.Error("Access denied to Docker. Exiting.");
                     // Exit code 1 is shared with unhandled startup failures.
-                    return 1;
+                    return ErrorCode.AccessDenied;
                 }
 
                 ILicenseStore licenseStore = di.Get<ILicenseStore>();
@@ -165,14 +165,14 @@ namespace Docker
                                              "Contact your administrator for details.\n" +
                                              "More information: https://docs.example/ee/desktop/admin/configure/windows-admin/#from-version-1-to-2");
                     logger.Error("Administrator settings configuration file version mismatch");
-                    return 8;
+                    return ErrorCode.IncompatibleAdminSettings;
                 }
                 catch (Exception e)
                 {
                     AdminFileErrorBox.ShowOk("The data couldn't be read because it isn't in the correct format.\n\n" +
                                              " Contact your administrator for details.");
                     logger.Error(e.Message);
-                    return 7;
+                    return ErrorCode.CorruptAdminSettings;
                 }
 
                 // Migrate settings
@@ -186,7 +186,7 @@ namespace Docker
                 catch (Exception e)
                 {
                     logger.Error(e.Message);
-                    return 10;
+                    return ErrorCode.MigrationFailure;
                 }
 
                 // A second instance asks the running one, over its named pipe, to show the
@@ -203,7 +203,7 @@ namespace Docker
                         logger.Error("Unexpected HTTP response: " + response);
                     }
 
-                    return 2;
+                    return ErrorCode.FrontEndRunning;
                 }
 
                 new DockerClientEnvironmentChecker().Check();
@@ -289,7 +289,7 @@ namespace Docker
                     {
                         ErrorMessageBox.ShowOk("Invalid version packs", errors);
                     }
-                    return 11;
+                    return ErrorCode.IncompatibleVersionPack;
                 }
 
                 var app = di.Get<Docker.App>();
@@ -303,7 +303,7 @@ namespace Docker
                 // Blocks until the tray application exits; only then does Run return 0.
                 System.Windows.Forms.Application.Run(systray);
 
-                return 0;
+                return ErrorCode.NoError;
             }
             catch (Exception e)
             {

@@ -165,8 +165,7 @@ namespace Docker
                 }
             }
 
-            bool restart = await _wslIntegrationPrompt.ShowProxyShutdownToastAsync(processResult.ExitCode, DistroName);
-            return restart;
+            return await _wslIntegrationPrompt.ShowProxyShutdownToastAsync(processResult.ExitCode, DistroName);
         }
 
         /// <summary>

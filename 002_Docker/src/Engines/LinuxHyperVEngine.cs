@@ -142,8 +142,7 @@ namespace Docker.Engines
 
         public async Task DoCheckPreconditionsAsync(CancellationToken cancellationToken)
         {
-            Core.BackendAPI.FeatureCheckResult features = await _backendAPI.CheckFeaturesAsync(cancellationToken, Feature.HyperV).ConfigureAwait(false);
-            Core.BackendAPI.FeatureCheckResult checks = features;
+            Core.BackendAPI.FeatureCheckResult checks = await _backendAPI.CheckFeaturesAsync(cancellationToken, Feature.HyperV).ConfigureAwait(false);
 
             if (checks.NotAvailable.Any())
             {

@@ -62,9 +62,9 @@ namespace Docker.ManagedProcesses
         {
             // The Kubernetes flag is only for Linux containers. Its trailing space plus the
             // leading one below gives "-kubernetesEnabled  -dockerExe \"...\"".
-            var configureKubeScript = settings.KubernetesEnabled && !settings.UseWindowsContainers ? "-kubernetesEnabled " : "";
+            var kubernetesFlag = settings.KubernetesEnabled && !settings.UseWindowsContainers ? "-kubernetesEnabled " : "";
             var path = _dynamicPaths.GetDockerExe();
-            return configureKubeScript + " -dockerExe \"" + path + "\"";
+            return kubernetesFlag + " -dockerExe \"" + path + "\"";
         }
 
         public void Stop()

@@ -32,9 +32,9 @@ namespace Docker.Notifications
 
         public void AskToUser(WslWindowsVersionTooLowException exception)
         {
-            var askToUser = WslDialogBox.ShowWindowsVersionTooLow();
+            var restartWithHyperV = WslDialogBox.ShowWindowsVersionTooLow();
 
-            if (askToUser)
+            if (restartWithHyperV)
             {
                 // The setting is saved before the start action runs, so the restart reads
                 // WslEngineEnabled as false.

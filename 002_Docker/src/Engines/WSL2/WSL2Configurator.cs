@@ -37,15 +37,13 @@ namespace Docker.Engines.WSL2
                 additionalArgs = "--version-pack-name \"" + settings.VersionPack + "\"";
             }
 
-            var configuration = new WSL2Configuration
+            return new WSL2Configuration
             {
                 AdditionalArgs = additionalArgs,
                 BaseImageIso = ToWslPath(isoToMount),
                 CliIso = ToWslPath(cliIso),
                 VersionPackTar = ToWslPath(versionPackTar)
             };
-
-            return configuration;
         }
 
         /// <summary>
@@ -59,9 +57,7 @@ namespace Docker.Engines.WSL2
             var driveLetter = fullPath.Substring(0, 1).ToLowerInvariant();
             var pathWithoutDrive = fullPath.Substring(2);
             var pathWithForwardSlashes = pathWithoutDrive.Replace('\\', '/');
-            var result = "/mnt/host/" + driveLetter + pathWithForwardSlashes;
-
-            return result;
+            return "/mnt/host/" + driveLetter + pathWithForwardSlashes;
         }
     }
 

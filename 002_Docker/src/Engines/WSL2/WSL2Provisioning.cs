@@ -33,8 +33,7 @@ namespace Docker.Engines.WSL2
         {
             var distrosList = await _distroInfoProvider.GetAllWslDistrosAsync().ConfigureAwait(false);
             // ToDictionary throws if two distros share a name.
-            var distros = distrosList.ToDictionary(d => d.Name);
-            return distros;
+            return distrosList.ToDictionary(d => d.Name);
         }
 
         /// <summary>
