@@ -63,9 +63,9 @@ namespace Docker.Backend
             try
             {
                var fileInfo = new FileInfo(f);
-               var folderName = fileInfo.Name;
+               var fileName = fileInfo.Name;
 
-               var filePath = $"{destination}/{folderName}";
+               var filePath = $"{destination}/{fileName}";
 
                this._write(filePath, f);
             }

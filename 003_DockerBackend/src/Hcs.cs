@@ -31,8 +31,7 @@ namespace Docker.Backend
 
             // Property names are mapped directly because ComputeSystemResume has no JsonProperty
             // attributes. A JSON null response yields null rather than an empty list.
-            var comdysPs = JsonConvert.DeserializeObject<List<ComputeSystemResume>>(response);
-            return comdysPs;
+            return JsonConvert.DeserializeObject<List<ComputeSystemResume>>(response);
         }
 
         /// <summary>

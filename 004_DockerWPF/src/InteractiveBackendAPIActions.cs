@@ -32,8 +32,7 @@ namespace Docker.WPF
 
     public void StartDebugAPIServer(string pipeName)
     {
-      // Passes a null logger factory; the cast picks the overload taking an ILoggerFactory.
-      Server.Start(pipeName, _dockerUsersGroup, new ServiceActivator(_singletons), (ILoggerFactory)null);
+      Server.Start(pipeName, _dockerUsersGroup, new ServiceActivator(_singletons), null);
     }
 
     public VersionMismatchResolution NegotiateDebugVersionMismatch(IVersion version)

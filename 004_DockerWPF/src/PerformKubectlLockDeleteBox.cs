@@ -12,7 +12,7 @@ namespace Docker.WPF
         /// </summary>
         public static bool ShowConfirm()
         {
-            var box = new DialogBox
+            return new DialogBox
             {
                 Title = "The kubectl config is locked",
                 Message = { Text = "The kubectl config is locked." },
@@ -37,9 +37,7 @@ namespace Docker.WPF
                     }
                 },
                 OkButton = { Content = "Unlock" },
-            };
-
-            return box.ShowYesNo();
+            }.ShowYesNo();
         }
     }
 }

@@ -7,15 +7,13 @@ namespace Docker.WPF
   {
     public async Task<UpdateToWSL2PromptResult> AskForUpdateAsync()
     {
-      var result = await Application.Current.Dispatcher.InvokeAsync(
+      return await Application.Current.Dispatcher.InvokeAsync(
         () =>
         {
           var win = new EnableWslDialog();
           // A dialog closed without a true result gives a default result object rather than null.
           return win.ShowDialog() == true ? win.Result : new UpdateToWSL2PromptResult();
         });
-      
-      return result;
     }
   }
 }

@@ -88,16 +88,16 @@ namespace Docker.WPF {
 
             // The image tag gets an AppLogoOverride placement by plain text replace on the
             // generated XML before it is parsed.
-            var toastContent = new Windows.Data.Xml.Dom.XmlDocument();
+            var doc = new Windows.Data.Xml.Dom.XmlDocument();
             var toastString = content.GetContent();
             toastString = toastString.Replace(
                 "<image ",
                 "<image placement=\"AppLogoOverride\" "
             );
 
-            toastContent.LoadXml(toastString);
+            doc.LoadXml(toastString);
 
-            var toast = new Windows.UI.Notifications.ToastNotification(toastContent);
+            var toast = new Windows.UI.Notifications.ToastNotification(doc);
 
             // TrySetResult is used because several toast events may fire, and only the first
             // outcome counts.
@@ -105,8 +105,8 @@ namespace Docker.WPF {
 
             toast.Activated += (s, a) => {
                 var tappedInfo = a as  Windows.UI.Notifications.ToastActivatedEventArgs;
-                var wantsOpenSettings = tappedInfo != null && tappedInfo.Arguments == "yes";
-                tcs.TrySetResult(wantsOpenSettings);
+                var pressedYes = tappedInfo != null && tappedInfo.Arguments == "yes";
+                tcs.TrySetResult(pressedYes);
             };
             toast.Dismissed += (s, a) => {
                 tcs.TrySetResult(false);

@@ -106,10 +106,10 @@ namespace Docker.Backend.Processes
                 env["KUBECONFIG"] = Path.Combine(home, @".kube\config");
             }
 
-            var fileLoader = _enterpriseConfigurationFileLoader.Get();
-            if (fileLoader != null)
+            var enterpriseSettings = _enterpriseConfigurationFileLoader.Get();
+            if (enterpriseSettings != null)
             {
-                env["DOCKER_DESKTOP_FILESHARING_DIRECTORIES"] = string.Join("|", fileLoader.FilesharingDirectories.Value)
+                env["DOCKER_DESKTOP_FILESHARING_DIRECTORIES"] = string.Join("|", enterpriseSettings.FilesharingDirectories.Value)
                     .Replace("%USERPROFILE%", home)
                     .Replace("%USERNAME%", identity.Name.Substring(identity.Name.LastIndexOf('\\') + 1));
             }

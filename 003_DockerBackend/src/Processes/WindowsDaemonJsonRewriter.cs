@@ -34,7 +34,7 @@ namespace Docker.Backend.Processes
         /// </summary>
         public string RewriteOptions(string daemonOptions, Settings settings, string userName, bool useProtectedNamedPipe)
         {
-            string sddl = "docker_engine_windows";
+            string pipeName = "docker_engine_windows";
             string extraArgs = "-G \"" + userName + "\"";
             daemonOptions = daemonOptions ?? "{}";
             JObject jObj = JsonConvert.DeserializeObject<JObject>(daemonOptions);
@@ -45,7 +45,7 @@ namespace Docker.Backend.Processes
                 bool found = false;
                 foreach (JValue host in hostArray.Cast<JValue>())
                 {
-                    if (String.Equals(@"npipe:////./pipe/" + sddl, host.Value<string>(), StringComparison.InvariantCultureIgnoreCase))
+                    if (String.Equals(@"npipe:////./pipe/" + pipeName, host.Value<string>(), StringComparison.InvariantCultureIgnoreCase))
                     {
                         found = true;
                         break;
@@ -53,11 +53,11 @@ namespace Docker.Backend.Processes
                 }
 
                 if (!found)
-                    hostArray.Add(JToken.FromObject(@"npipe:////./pipe/" + sddl));
+                    hostArray.Add(JToken.FromObject(@"npipe:////./pipe/" + pipeName));
             }
             else
             {
-                jObj.Add("hosts", new JArray(@"npipe:////./pipe/" + sddl));
+                jObj.Add("hosts", new JArray(@"npipe:////./pipe/" + pipeName));
             }
 
             // With the protected pipe the caller's userName stays; otherwise the JSON group wins.

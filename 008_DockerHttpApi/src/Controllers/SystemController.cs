@@ -5,18 +5,18 @@ namespace Docker.HttpApi.Controllers
 {
     public class SystemController : ApiController
     {
-        private readonly ISystemService _systemController;
+        private readonly ISystemService _systemService;
 
-        public SystemController(ISystemService systemController)
+        public SystemController(ISystemService systemService)
         {
-            _systemController = systemController;
+            _systemService = systemService;
         }
 
         [HttpGet]
         [Route("system/disk-usage")]
         public IHttpActionResult GetDiskUsage(string path)
         {
-            return Ok(_systemController.GetDiskUsage(path));
+            return Ok(_systemService.GetDiskUsage(path));
         }
     }
 }

@@ -18,7 +18,7 @@ namespace Docker.HttpApi.Controllers
         [Route("versions")]
         public VersionInfoResponse Get()
         {
-            var versionInfoResponse = new VersionInfoResponse
+            return new VersionInfoResponse
             {
                 GitCommit = _componentVersions.Sha1,
                 AppVersion = _version.Informational,
@@ -33,8 +33,6 @@ namespace Docker.HttpApi.Controllers
                 KubernetesVersion = _componentVersions.KubernetesVersion,
                 SnykVersion = _componentVersions.SnykVersion,
             };
-
-            return versionInfoResponse;
         }
     }
 

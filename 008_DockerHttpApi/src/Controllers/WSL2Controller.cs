@@ -13,9 +13,9 @@ namespace Docker.HttpApi.Controllers
         /// </summary>
         private readonly Logger _logger = new Logger(typeof(WSL2Controller));
 
-        public WSL2Controller(IWslIntegrationSettingsRepository wslIntegrationService)
+        public WSL2Controller(IWslIntegrationSettingsRepository wslIntegrationSettingsRepository)
         {
-            _wslIntegrationSettingsRepository = wslIntegrationService;
+            _wslIntegrationSettingsRepository = wslIntegrationSettingsRepository;
         }
 
         /// <summary>
