@@ -47,14 +47,14 @@ namespace Docker.Core {
 
     public string GetValidatedDiskPath(string path) {
       string newPath = ValidateFilePath(path);
-      var dataFolderFileInfo = new FileInfo(newPath);
+      var diskFileInfo = new FileInfo(newPath);
 
-      if (dataFolderFileInfo.Extension.ToLower() != ".vhdx") {
+      if (diskFileInfo.Extension.ToLower() != ".vhdx") {
         throw new DockerException("Invalid disk");
       }
 
       // The enterprise edition accepts only the fixed file name, not any other .vhdx file.
-      if (_edition.IsEnterprise() && dataFolderFileInfo.Name != VhdxName) {
+      if (_edition.IsEnterprise() && diskFileInfo.Name != VhdxName) {
         throw new DockerException("Invalid disk");
       }
 

@@ -30,7 +30,7 @@ namespace Docker.ApiServices
             if (File.Exists(Paths.DockerClientConfigFile))
             {
                 CliOptions config = _cliOptionsLoader.Get();
-                foreach (var auth in (System.Collections.Generic.Dictionary<string, object>)config.Auths)
+                foreach (var auth in config.Auths)
                 {
                     // One helper process per registry; "erase" reads the registry key from
                     // standard input.

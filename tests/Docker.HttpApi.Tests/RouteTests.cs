@@ -222,15 +222,15 @@ namespace Docker.HttpApi.Tests
         [Fact]
         public async Task Wsl2DistrosAreTheUsersWsl2Ones()
         {
-            var stubs = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(stubs, "stubs", "wsl")))
+            var repoRoot = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(repoRoot, "stubs", "wsl")))
             {
-                stubs = Path.GetDirectoryName(stubs);
+                repoRoot = Path.GetDirectoryName(repoRoot);
             }
             var distros = Path.Combine(_host.Home, "distros");
             File.WriteAllText(distros, "Ubuntu Running 2\ndocker-desktop Running 2\nLegacy Stopped 1\nDebian Stopped 2\n");
             Environment.SetEnvironmentVariable("WSL_STUB_DISTROS", distros);
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs", "wsl") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(repoRoot, "stubs", "wsl") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
 
             var (status, names) = await _host.SendAsync("GET", "settings/wsl2-distros");
             Assert.Equal(200, status);

@@ -8,7 +8,7 @@ namespace Docker.WPF.Tests
 {
     public class PromptShareDirectoryTests
     {
-        private class SettingsLoader : ISettingsLoader
+        private class CountingSettingsLoader : ISettingsLoader
         {
             public int Reads;
             public Settings Get()
@@ -23,7 +23,7 @@ namespace Docker.WPF.Tests
         [Fact]
         public void WslWarningIsThrottledBeforeTheSettingsAreRead()
         {
-            var settings = new SettingsLoader();
+            var settings = new CountingSettingsLoader();
             var prompt = new PromptShareDirectory(settings);
             prompt.WarnWslBadPractice(@"C:\work");
             prompt.WarnWslBadPractice(@"C:\work");
@@ -35,7 +35,7 @@ namespace Docker.WPF.Tests
         {
             using (var toasts = new ShownToasts())
             {
-                var answer = new PromptShareDirectory(new SettingsLoader()).PromptUserAsync(@"C:\work");
+                var answer = new PromptShareDirectory(new CountingSettingsLoader()).PromptUserAsync(@"C:\work");
                 Assert.Same(answer, await Task.WhenAny(answer, Task.Delay(10000)));
                 Assert.False(await answer);
                 Assert.Contains(@"Docker wants to access to C:\work.", toasts.ToString());

@@ -42,8 +42,7 @@ namespace Docker.Core.BackendAPI
         {
             using var client = await CreateSystemHttpClientAsync().ConfigureAwait(false);
             // Calling with no features passes an empty array, not null.
-            var rt = await client.PostJsonWithJsonResponseAsync<FeatureCheckResult>("windowsfeatures/check", features, cancellationToken).ConfigureAwait(false);
-            return rt;
+            return await client.PostJsonWithJsonResponseAsync<FeatureCheckResult>("windowsfeatures/check", features, cancellationToken).ConfigureAwait(false);
         }
 
         public async Task UpdateHostsAsync(CancellationToken cancellationToken)
@@ -85,8 +84,7 @@ namespace Docker.Core.BackendAPI
         {
             using var client = await CreateSystemHttpClientAsync().ConfigureAwait(false);
             // The answer is the boolean in the body, not the HTTP status.
-            var rt = await client.GetJsonAsync<bool>("windowscontainers/is-running", cancellationToken).ConfigureAwait(false);
-            return rt;
+            return await client.GetJsonAsync<bool>("windowscontainers/is-running", cancellationToken).ConfigureAwait(false);
         }
 
         public async Task CreateHyperVVMAsync(Settings settings, CancellationToken cancellationToken)
@@ -101,8 +99,7 @@ namespace Docker.Core.BackendAPI
         public async Task<string> StartHyperVVMAsync(Settings settings, CancellationToken cancellationToken)
         {
             using var client = await CreateSystemHttpClientAsync().ConfigureAwait(false);
-            var rt = await client.PostJsonWithJsonResponseAsync<string>("hyperv/start", settings, cancellationToken).ConfigureAwait(false);
-            return rt;
+            return await client.PostJsonWithJsonResponseAsync<string>("hyperv/start", settings, cancellationToken).ConfigureAwait(false);
         }
 
         public async Task StopHyperVVMAsync(CancellationToken cancellationToken)
@@ -137,8 +134,7 @@ namespace Docker.Core.BackendAPI
         public async Task<string> MigrateDiskPathAsync(string oldDiskPath)
         {
             using var client = await CreateSystemHttpClientAsync().ConfigureAwait(false);
-            var rt = await client.PostJsonWithJsonResponseAsync<string>("migrate/disk-path", oldDiskPath).ConfigureAwait(false);
-            return rt;
+            return await client.PostJsonWithJsonResponseAsync<string>("migrate/disk-path", oldDiskPath).ConfigureAwait(false);
         }
 
         public async Task<long> TryGetVhdxSize(string path)
@@ -146,8 +142,7 @@ namespace Docker.Core.BackendAPI
             using var client = await CreateSystemHttpClientAsync().ConfigureAwait(false);
             // Escaping keeps the whole path as one query value; for example C:\a b becomes
             // C%3A%5Ca%20b.
-            var rt = await client.GetJsonAsync<long>("hyperv/vhdx-size?path=" + Uri.EscapeDataString(path)).ConfigureAwait(false);
-            return rt;
+            return await client.GetJsonAsync<long>("hyperv/vhdx-size?path=" + Uri.EscapeDataString(path)).ConfigureAwait(false);
         }
 
         public async Task EnableVersionPackAsync(string version, Settings settings)

@@ -44,12 +44,12 @@ namespace Docker.Core.BackendAPI
                     throw new ServiceNotRunningException("Docker Desktop service is not running");
                 }
 
-                var succeeded = _cmd.AskForElevated(Paths.DockerAdminExe, "start-service");
+                var exitCode = _cmd.AskForElevated(Paths.DockerAdminExe, "start-service");
                 // A non-zero exit code from the elevated command counts as failure and is put in
                 // the message.
-                if (succeeded != 0)
+                if (exitCode != 0)
                 {
-                    throw new ServiceNotRunningException($"Unable to start Docker Desktops service: {succeeded}");
+                    throw new ServiceNotRunningException($"Unable to start Docker Desktops service: {exitCode}");
                 }
             }
         }

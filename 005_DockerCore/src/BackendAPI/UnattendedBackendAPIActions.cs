@@ -13,7 +13,7 @@ namespace Docker.Core.BackendAPI
             return false;
         }
 
-        public void StartDebugAPIServer(string backendV2Debug)
+        public void StartDebugAPIServer(string pipeName)
         {
             throw new NotImplementedException();
         }

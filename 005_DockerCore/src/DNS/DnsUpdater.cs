@@ -113,10 +113,9 @@ namespace Docker.Core.DNS
             if (startIdx > -1 && endIdx > startIdx)
             {
                 // Remove and patch
-                var content = systemHosts
+                return systemHosts
                     .Where((line, i) => i < startIdx || i > endIdx || (!line.StartsWith("#") && !line.EndsWith(".docker.internal")))
                     .ToArray();
-                return content;
             }
 
             return systemHosts;

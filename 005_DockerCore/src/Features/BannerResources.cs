@@ -34,8 +34,7 @@ namespace Docker.Core.Features
                 using (Stream stream = client.OpenRead(Image))
                 using (Bitmap source = new Bitmap(stream))
                 {
-                    Bitmap image = new Bitmap(source);
-                    return image;
+                    return new Bitmap(source);
                 }
             }
             catch

@@ -17,17 +17,16 @@ namespace Docker.Core.Features
         {
             // Features file sits beside the appcast, e.g. ".../stable/appcast.xml" becomes
             // ".../stable/features.json"; an endpoint without that suffix is requested unchanged.
-            string ff = _channel.EndPoint.Replace("/appcast.xml", "/features.json");
+            string featuresUrl = _channel.EndPoint.Replace("/appcast.xml", "/features.json");
 
             using (var client = new HttpClient())
             {
-                var response = await client.GetAsync(ff, cancellationToken);
+                var response = await client.GetAsync(featuresUrl, cancellationToken);
                 // Non-success status throws, so callers never receive an error page as feature
                 // JSON.
                 response.EnsureSuccessStatusCode();
 
-                var updateJson = await response.Content.ReadAsStringAsync();
-                return updateJson;
+                return await response.Content.ReadAsStringAsync();
             }
         }
     }

@@ -33,32 +33,32 @@ public class VHDACLManager : IVHDACLManager
     {
         var vmIdentity = _hyperVSIDResolver.GetVMIdentity(vmID);
 
-        var files = File.GetAccessControl(path);
+        var fileSecurity = File.GetAccessControl(path);
         // Blocks inherited permissions without copying them, so only the rules added below apply.
-        files.SetAccessRuleProtection(true, false);
+        fileSecurity.SetAccessRuleProtection(true, false);
         // Lists both explicit and inherited rules and removes each one, leaving an empty ACL
         // before the three entries are added.
-        var rules = files.GetAccessRules(true, true, typeof(SecurityIdentifier));
+        var rules = fileSecurity.GetAccessRules(true, true, typeof(SecurityIdentifier));
         foreach (FileSystemAccessRule x in rules)
         {
-            files.RemoveAccessRule(x);
+            fileSecurity.RemoveAccessRule(x);
         }
 
         // SYSTEM and the current user both get full control.
-        files.AddAccessRule(new FileSystemAccessRule(
+        fileSecurity.AddAccessRule(new FileSystemAccessRule(
             new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
             FileSystemRights.FullControl,
             AccessControlType.Allow));
-        files.AddAccessRule(new FileSystemAccessRule(
+        fileSecurity.AddAccessRule(new FileSystemAccessRule(
             WindowsIdentity.GetCurrent().User,
             FileSystemRights.FullControl,
             AccessControlType.Allow));
         // The VM account gets data read, write and append, attributes, execute and
         // read-permissions rights, but not delete, change-permissions or take-ownership.
-        files.AddAccessRule(new FileSystemAccessRule(vmIdentity,
+        fileSecurity.AddAccessRule(new FileSystemAccessRule(vmIdentity,
             FileSystemRights.ReadData | FileSystemRights.WriteData | FileSystemRights.AppendData | FileSystemRights.ReadExtendedAttributes | FileSystemRights.WriteExtendedAttributes | FileSystemRights.ExecuteFile | FileSystemRights.ReadAttributes | FileSystemRights.WriteAttributes | FileSystemRights.ReadPermissions,
             AccessControlType.Allow));
         // Nothing on disk changes until this call.
-        File.SetAccessControl(path, files);
+        File.SetAccessControl(path, fileSecurity);
     }
 }

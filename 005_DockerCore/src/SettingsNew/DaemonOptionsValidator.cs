@@ -393,7 +393,7 @@ namespace Docker.Core.SettingsNew
             return NoError;
         }
 
-        private static (Severity, string) CheckNotImplemented(string url)
+        private static (Severity, string) CheckNotImplemented(string key)
         {
             return (Severity.Error, $"Cannot be used in Docker Desktop");
         }

@@ -13,13 +13,13 @@ namespace Docker.Core.UpdateDownloader
         public string EditionID { get; set; }
         public string Features { get; set; }
 
-        private bool CanRunWSL2Normal => BuildNumber >= 19018;
+        private bool CanRunWSL2Normal => BuildNumber >= WindowsOsInfo.WSL2MinBuildNumber;
 
         /// <summary>
         /// Build 18362 needs at least revision 1040, for example 18362.1040. Any build from 19018
         /// on qualifies without a revision check.
         /// </summary>
-        private bool CanRunWSL2BackPort => BuildNumber >= 18362 && UBR >= 1040;
+        private bool CanRunWSL2BackPort => BuildNumber >= WindowsOsInfo.WSL2BackportMinBuildNumber && UBR >= WindowsOsInfo.WSL2BackportMinUBR;
 
         public bool CanRunWSL2 => CanRunWSL2Normal || CanRunWSL2BackPort;
 

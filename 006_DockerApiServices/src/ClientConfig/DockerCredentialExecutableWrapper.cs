@@ -27,13 +27,13 @@ namespace Docker.ApiServices.ClientConfig
         var jsonPayload = CreateCredentialStoreJsonPayload(registryUrl, cred);
         // The JSON payload is sent to the credential helper's "store" command as its input
         // argument.
-        ProcessExecutionInfo location = _cmd.Run(_credentialExecutablePath, "store", jsonPayload);
-        if (location.ExitCode != 0)
+        ProcessExecutionInfo result = _cmd.Run(_credentialExecutablePath, "store", jsonPayload);
+        if (result.ExitCode != 0)
         {
-          _logger.Error("Error setting credential in store: " + location.CombinedOutput);
+          _logger.Error("Error setting credential in store: " + result.CombinedOutput);
         }
 
-        return location.ExitCode == 0;
+        return result.ExitCode == 0;
       }
       catch (Exception ex)
       {
@@ -46,13 +46,13 @@ namespace Docker.ApiServices.ClientConfig
     {
       try
       {
-        ProcessExecutionInfo location = _cmd.Run(_credentialExecutablePath, "erase", url);
-        if (location.ExitCode != 0)
+        ProcessExecutionInfo result = _cmd.Run(_credentialExecutablePath, "erase", url);
+        if (result.ExitCode != 0)
         {
-          _logger.Error("Error removing credential from store: " + location.CombinedOutput);
+          _logger.Error("Error removing credential from store: " + result.CombinedOutput);
         }
 
-        return location.ExitCode == 0;
+        return result.ExitCode == 0;
       }
       catch (Exception ex)
       {
@@ -66,10 +66,10 @@ namespace Docker.ApiServices.ClientConfig
     /// </summary>
     public Credential GetCredentialFromStore(string registryUrl)
     {
-      ProcessExecutionInfo location;
+      ProcessExecutionInfo result;
       try
       {
-        location = _cmd.Run(_credentialExecutablePath, "get", registryUrl);
+        result = _cmd.Run(_credentialExecutablePath, "get", registryUrl);
       }
       catch (Exception ex)
       {
@@ -80,15 +80,15 @@ namespace Docker.ApiServices.ClientConfig
       // === Analyze output ===
 
       // No credentials found
-      if (location.ExitCode == 1 && location.StandardOutput.Contains("credentials not found"))
+      if (result.ExitCode == 1 && result.StandardOutput.Contains("credentials not found"))
       {
         return null;
       }
 
       // Unexpected exit code or error message on stdout
-      if (location.ExitCode != 0)
+      if (result.ExitCode != 0)
       {
-        _logger.Error("Error getting credentials: " + location.CombinedOutput);
+        _logger.Error("Error getting credentials: " + result.CombinedOutput);
         return null;
       }
 
@@ -96,8 +96,8 @@ namespace Docker.ApiServices.ClientConfig
       try
       {
         // Expects the same shape as CredentialStorePayload; a missing field deserializes as null.
-        var containerInfo = JsonConvert.DeserializeObject<CredentialStorePayload>(location.StandardOutput);
-        return new Credential(containerInfo.Username, containerInfo.Secret);
+        var storedCredential = JsonConvert.DeserializeObject<CredentialStorePayload>(result.StandardOutput);
+        return new Credential(storedCredential.Username, storedCredential.Secret);
       }
       catch (Exception ex)
       {

@@ -110,14 +110,14 @@ namespace Docker.ApiServices.ClientConfig
                     var config = _cliOptionsLoader.Get();
                     if (config != null)
                     {
-                        var domain = ((Dictionary<string, object>)config.Auths);
+                        var auths = config.Auths;
 
-                        foreach (string registryUrl in domain.Keys)
+                        foreach (string registryUrl in auths.Keys)
                         {
                             if (_syncAction.ContainsKey(registryUrl))
                             {
                                 Credential credential;
-                                if (((Dictionary<string, object>)config.Auths).Keys.Contains(registryUrl))
+                                if (config.Auths.Keys.Contains(registryUrl))
                                 {
                                     credential = _dockerCredentialExecutableWrapper.GetCredentialFromStore(registryUrl);
                                     if (credential == null)
@@ -151,7 +151,7 @@ namespace Docker.ApiServices.ClientConfig
                         {
                             // Registries known from earlier but gone from the config are reported
                             // once as logged out.
-                            if (_syncAction.ContainsKey(url) && !((Dictionary<string, object>)config.Auths).Keys.Contains(url))
+                            if (_syncAction.ContainsKey(url) && !config.Auths.Keys.Contains(url))
                             {
                                 if (!UpdateLoginHash(url, _loggedOut))
                                 {
@@ -185,8 +185,7 @@ namespace Docker.ApiServices.ClientConfig
                     var content = _cliOptionsLoader.GetAsDictionary();
                     Dictionary<string, object> auths = _cliOptionsLoader.Get().Auths;
 
-                    bool emptyPassword = cred.EmptyPassword;
-                    if (emptyPassword)
+                    if (cred.EmptyPassword)
                     {
                         _dockerCredentialExecutableWrapper.RemoveCredentialFromStore(registryUrl);
                         auths.Remove(registryUrl);

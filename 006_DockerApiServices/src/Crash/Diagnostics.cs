@@ -109,7 +109,7 @@ namespace Docker.ApiServices.Crash
 
       // Output is drained before WaitForExit to avoid a pipe deadlock; it is later parsed for the
       // id and log path.
-      var error = process.StandardOutput.ReadToEnd();
+      var output = process.StandardOutput.ReadToEnd();
       process.WaitForExit();
 
       // StopGather on another thread may have nulled the field while we were waiting, and that is
@@ -126,7 +126,7 @@ namespace Docker.ApiServices.Crash
         throw new DockerException($"{failed}");
       }
 
-      var (diagnosticId, pathToLogFile) = _diagnosticOutputParser.GetDiagnosticsIdAndPath(error);
+      var (diagnosticId, pathToLogFile) = _diagnosticOutputParser.GetDiagnosticsIdAndPath(output);
 
       // Cleared so a later StopGather has no process to kill once gathering is done.
       _localGatherProcess = null;

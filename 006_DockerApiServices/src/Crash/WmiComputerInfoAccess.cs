@@ -36,7 +36,7 @@ namespace Docker.ApiServices.Crash
 
     private ComputerSystemInfo CreateComputerSystemInfo(IEnumerable<PropertyData> properties)
     {
-      var styleInfo = new ComputerSystemInfo();
+      var computerSystemInfo = new ComputerSystemInfo();
 
       // Only these three properties are copied; any other property is ignored, and a null WMI
       // value stays null.
@@ -45,19 +45,19 @@ namespace Docker.ApiServices.Crash
         switch (property.Name)
         {
           case "Manufacturer":
-            styleInfo.Manufacturer = property.Value == null ? null : property.Value.ToString();
+            computerSystemInfo.Manufacturer = property.Value == null ? null : property.Value.ToString();
             break;
 
           case "Model":
-            styleInfo.Model = property.Value == null ? null : property.Value.ToString();
+            computerSystemInfo.Model = property.Value == null ? null : property.Value.ToString();
             break;
 
           case "Organization":
-            styleInfo.Organization = property.Value == null ? null : property.Value.ToString();
+            computerSystemInfo.Organization = property.Value == null ? null : property.Value.ToString();
             break;
         }
       }
-      return styleInfo;
+      return computerSystemInfo;
     }
   }
 }

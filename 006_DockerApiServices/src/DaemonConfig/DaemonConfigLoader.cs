@@ -25,8 +25,7 @@ namespace Docker.ApiServices.DaemonConfig
 
         public async Task<string> GetAsync(ContainerEngineMode mode)
         {
-            var result = await _goBackendClient.GetDaemonConfigAsync(mode);
-            return result;
+            return await _goBackendClient.GetDaemonConfigAsync(mode);
         }
 
         public async Task SaveAsync(ContainerEngineMode mode, string json)

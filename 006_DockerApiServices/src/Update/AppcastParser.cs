@@ -72,10 +72,10 @@ namespace Docker.ApiServices.Update
                     // The rollout bucket is keyed on the first item's version, so moving to a new
                     // release reshuffles which users are in the rollout.
                     var version = items.ElementAt(0).Element("enclosure")?.Attribute(XName.Get("shortVersionString", SparkleNamespace))?.Value;
-                    var onlyItem = items.ElementAt(1);
+                    var rolloutItem = items.ElementAt(1);
                     // A missing or non-numeric visibility counts as 100, which puts every user in
                     // the group.
-                    var rolloutVisibility = int.TryParse(onlyItem?.Element("visibility")?.Value, out int r) ? r : 100;
+                    var rolloutVisibility = int.TryParse(rolloutItem?.Element("visibility")?.Value, out int r) ? r : 100;
                     if (InRolloutGroup(version, rolloutVisibility))
                     {
                         _logger.Info($"Updater in rollout group with visibility {rolloutVisibility}");
@@ -125,9 +125,7 @@ namespace Docker.ApiServices.Update
 
         public string Installer(string fromVersion)
         {
-            var enclosure = Enclosure(fromVersion);
-
-            return Url(enclosure);
+            return Url(Enclosure(fromVersion));
         }
 
         /// <summary>

@@ -91,9 +91,7 @@ namespace Docker.ApiServices.Update
                     // Blocks on the download. Any failure here or during parsing is reported to
                     // analytics and comes back as Status.Error.
                     var xml = client.GetStringAsync(updateUrl).Result;
-                    var result = await UpdateAsync(xml, interactive, opts);
-
-                    return result;
+                    return await UpdateAsync(xml, interactive, opts);
                 }
             }
             catch (Exception ex)

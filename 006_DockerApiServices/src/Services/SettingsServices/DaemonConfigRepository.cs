@@ -14,19 +14,19 @@ namespace Docker.ApiServices.Services.SettingsServices
         private readonly IDaemonConfigValidator _validator;
         private readonly Mediator<ContainerEngineMode> _containerEngineModeMediator;
         private readonly IAnalytics _analytics;
-        private readonly IDaemonConfigLoader _daemonOptionsLoader;
+        private readonly IDaemonConfigLoader _daemonConfigLoader;
 
         public DaemonConfigRepository(
             IDaemonConfigValidator validator,
             Mediator<ContainerEngineMode> containerEngineModeMediator,
             IAnalytics analytics,
-            IDaemonConfigLoader daemonOptionsLoader
+            IDaemonConfigLoader daemonConfigLoader
         )
         {
             _validator = validator;
             _containerEngineModeMediator = containerEngineModeMediator;
             _analytics = analytics;
-            _daemonOptionsLoader = daemonOptionsLoader;
+            _daemonConfigLoader = daemonConfigLoader;
         }
 
         public async Task<ValidationResult> Validate(string settings)
@@ -37,15 +37,14 @@ namespace Docker.ApiServices.Services.SettingsServices
 
         public async Task<string> GetAsync()
         {
-            var result = await _daemonOptionsLoader.GetAsync(_containerEngineModeMediator.LastValue);
-            return result;
+            return await _daemonConfigLoader.GetAsync(_containerEngineModeMediator.LastValue);
         }
 
         public async Task SetAsync(string settings)
         {
             // Analytics is fire-and-forget and is tracked even if the save then fails.
             _analytics.TrackAsync(AnalyticEvents.ActionSettingsChanged).Forget();
-            await _daemonOptionsLoader.SaveAsync(_containerEngineModeMediator.LastValue, settings);
+            await _daemonConfigLoader.SaveAsync(_containerEngineModeMediator.LastValue, settings);
         }
     }
 }

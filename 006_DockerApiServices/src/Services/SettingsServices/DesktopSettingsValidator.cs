@@ -7,18 +7,18 @@ namespace Docker.ApiServices.Services.SettingsServices
     {
         public ValidationResult Validate(LockDesktopSettingsResource currentSettings, DesktopSettingsResource newSettings)
         {
-            var modifiedFields = new List<string>();
-            // Non-short-circuit | so every Compare runs and modifiedFields collects all changed
-            // fields, not just the first.
-            var isValid = currentSettings.AnalyticsEnabled.Compare(newSettings.AnalyticsEnabled, modifiedFields, nameof(newSettings.AnalyticsEnabled))
-                          | currentSettings.AutoStart.Compare(newSettings.AutoStart, modifiedFields, nameof(newSettings.AutoStart))
-                          | currentSettings.BackupData.Compare(newSettings.BackupData, modifiedFields, nameof(newSettings.BackupData))
-                          | currentSettings.CheckForUpdates.Compare(newSettings.CheckForUpdates, modifiedFields, nameof(newSettings.CheckForUpdates))
-                          | currentSettings.ExportInsecureDaemon.Compare(newSettings.ExportInsecureDaemon, modifiedFields, nameof(newSettings.ExportInsecureDaemon))
-                          | currentSettings.UseCredentialHelper.Compare(newSettings.UseCredentialHelper, modifiedFields, nameof(newSettings.UseCredentialHelper))
-                          | currentSettings.WslEngineEnabled.Compare(newSettings.WslEngineEnabled, modifiedFields, "Engine");
+            var lockedChanges = new List<string>();
+            // Non-short-circuit | so every Compare runs and lockedChanges collects all changed
+            // locked fields, not just the first.
+            var areChanged = currentSettings.AnalyticsEnabled.Compare(newSettings.AnalyticsEnabled, lockedChanges, nameof(newSettings.AnalyticsEnabled))
+                          | currentSettings.AutoStart.Compare(newSettings.AutoStart, lockedChanges, nameof(newSettings.AutoStart))
+                          | currentSettings.BackupData.Compare(newSettings.BackupData, lockedChanges, nameof(newSettings.BackupData))
+                          | currentSettings.CheckForUpdates.Compare(newSettings.CheckForUpdates, lockedChanges, nameof(newSettings.CheckForUpdates))
+                          | currentSettings.ExportInsecureDaemon.Compare(newSettings.ExportInsecureDaemon, lockedChanges, nameof(newSettings.ExportInsecureDaemon))
+                          | currentSettings.UseCredentialHelper.Compare(newSettings.UseCredentialHelper, lockedChanges, nameof(newSettings.UseCredentialHelper))
+                          | currentSettings.WslEngineEnabled.Compare(newSettings.WslEngineEnabled, lockedChanges, "Engine");
 
-            return new ValidationResult("Desktop", isValid, modifiedFields);
+            return new ValidationResult("Desktop", areChanged, lockedChanges);
         }
     }
 }

@@ -25,14 +25,14 @@ namespace Docker.ApiServices.Services.SettingsServices
             ICliOptionsLoader cliOptionsLoader,
             IEnterpriseConfigurationFileLoader enterpriseConfigurationFileLoader,
             ISettingsLoader settingsLoader,
-            IKubernetesDriverClient backendClient,
+            IKubernetesDriverClient kubernetesDriverClient,
             IEngines engines)
         {
             _validator = validator;
             _cliOptionsLoader = cliOptionsLoader;
             _enterpriseConfigurationFileLoader = enterpriseConfigurationFileLoader;
             _settingsLoader = settingsLoader;
-            _kubernetesDriverClient = backendClient;
+            _kubernetesDriverClient = kubernetesDriverClient;
             _engines = engines;
         }
 
