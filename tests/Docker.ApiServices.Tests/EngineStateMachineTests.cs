@@ -18,6 +18,7 @@ namespace Docker.ApiServices.Tests
             public readonly ConcurrentQueue<string> Steps = new ConcurrentQueue<string>();
             public Func<int, Exception> StartFailure = attempt => null;
             public Exception StopFailure;
+            public Exception PreconditionFailure;
             public TaskCompletionSource<bool> StartGate;
             private int _starts;
 
@@ -39,7 +40,7 @@ namespace Docker.ApiServices.Tests
                 return StopFailure == null ? Task.CompletedTask : Task.FromException(StopFailure);
             }
 
-            public Task DoCheckPreconditionsAsync(CancellationToken cancellationToken) { Steps.Enqueue("check"); return Task.CompletedTask; }
+            public Task DoCheckPreconditionsAsync(CancellationToken cancellationToken) { Steps.Enqueue("check"); return PreconditionFailure == null ? Task.CompletedTask : Task.FromException(PreconditionFailure); }
             public Task DoDestroyAsync(bool keepData) { Steps.Enqueue(keepData ? "destroy keeping data" : "destroy"); return Task.CompletedTask; }
             public EngineType Type => EngineType.WSL2;
             public ValueTask StartProxyAsync() => new ValueTask(Task.CompletedTask);
@@ -85,7 +86,7 @@ namespace Docker.ApiServices.Tests
         }
 
         [Fact]
-        public async Task A_start_failing_twice_ends_failed_with_the_retry_error_and_can_start_again()
+        public async Task A_failed_start_ends_failed_with_the_retry_or_the_precondition_error_and_can_start_again()
         {
             _engine.StartFailure = attempt => new InvalidOperationException("attempt " + attempt);
 
@@ -94,6 +95,10 @@ namespace Docker.ApiServices.Tests
             Assert.Equal("attempt 2", error.Message);
             var failed = Assert.IsType<FailedToStartState>(((IEngineStateMachine)_machine).CurrentState);
             Assert.Same(error, failed.Exception);
+            _engine.PreconditionFailure = new NotSupportedException("WSL missing");
+            var precondition = await Assert.ThrowsAsync<NotSupportedException>(() => _machine.StartAsync());
+            Assert.Same(precondition, Assert.IsType<FailedToStartState>(((IEngineStateMachine)_machine).CurrentState).Exception);
+            _engine.PreconditionFailure = null;
             _engine.StartFailure = attempt => null;
             await _machine.StartAsync();
             Assert.IsType<RunningState>(((IEngineStateMachine)_machine).CurrentState);

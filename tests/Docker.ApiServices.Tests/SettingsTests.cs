@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Docker.ApiServices.DaemonOpts;
@@ -33,6 +34,9 @@ namespace Docker.ApiServices.Tests
             var settings = Plain(service.Get());
             settings.Desktop.AutoStart = false;
             settings.Vm.Network.Dns = "1.1.1.1";
+            settings.Vm.Kubernetes.StackOrchestrator = true;
+            // a CLI config written by the command line, without the orchestrator
+            File.WriteAllText(Paths.DockerClientConfigFile, "{\"credsStore\":\"desktop\"}");
 
             var result = await service.SetAsync(settings);
 
@@ -41,6 +45,7 @@ namespace Docker.ApiServices.Tests
             var saved = new SettingsLoader().Get();
             Assert.False(saved.AutoStart);
             Assert.Equal("1.1.1.1", saved.DNS);
+            Assert.Equal("kubernetes", new CliOptions(File.ReadAllText(Paths.DockerClientConfigFile)).StackOrchestrator);
             Assert.Equal(new[] { "restart with previous" }, module.Engines.Calls);
         }
 
@@ -62,15 +67,16 @@ namespace Docker.ApiServices.Tests
         public async Task A_change_to_a_locked_setting_is_refused_and_nothing_is_saved()
         {
             var module = new TestModule();
-            module.Enterprise = JsonConvert.DeserializeObject<EnterpriseConfigurationFile>("{\"linuxVM\":{\"dns\":{\"value\":\"8.8.8.8\",\"locked\":true}}}");
+            module.Enterprise = JsonConvert.DeserializeObject<EnterpriseConfigurationFile>("{\"linuxVM\":{\"dns\":{\"value\":\"8.8.8.8\",\"locked\":true},\"socksProxyPort\":{\"value\":0,\"locked\":true}}}");
             var service = module.Container().Get<ISettingsService>();
             var settings = Plain(service.Get());
             settings.Desktop.AutoStart = false;
             settings.Vm.Network.Dns = "1.1.1.1";
+            settings.Vm.Network.SocksProxy = 1080;
 
             var refused = await Assert.ThrowsAsync<SettingsLockedException>(() => service.SetAsync(settings));
 
-            Assert.Equal(new[] { "Networks/Dns" }, refused.LockedChanges);
+            Assert.Equal(new[] { "Networks/Dns", "Networks/SocksPort" }, refused.LockedChanges);
             Assert.True(new SettingsLoader().Get().AutoStart);
             Assert.Empty(module.Engines.Calls);
         }

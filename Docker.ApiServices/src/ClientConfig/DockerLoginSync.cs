@@ -122,9 +122,9 @@ namespace Docker.ApiServices.ClientConfig
                                     credential = _dockerCredentialExecutableWrapper.GetCredentialFromStore(registryUrl);
                                     if (credential == null)
                                     {
-                                        // A registry missing from the store ends the whole pass,
-                                        // so later registries in this event are not processed.
-                                        return;
+                                        // A registry missing from the store is skipped; later
+                                        // registries in this event are still processed.
+                                        continue;
                                     }
                                 }
                                 else

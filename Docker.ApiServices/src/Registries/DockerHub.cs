@@ -67,9 +67,9 @@ namespace Docker.ApiServices.Registries
 
         private void NotifyNewState()
         {
-            // Observers and the backend are only told when the logged-in flag flips; a re-login
-            // that stays logged in sends nothing.
-            if (_loginStateHandler.State.Logged != IsLoggedIn)
+            // Observers and the backend are only told when the logged-in flag or the user name
+            // changes; a re-login as the same user sends nothing.
+            if (_loginStateHandler.State.Logged != IsLoggedIn || _loginStateHandler.State.Username != UserName)
             {
                 _loginStateHandler.State = new LoginState
                 {

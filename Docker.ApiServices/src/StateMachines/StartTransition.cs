@@ -66,11 +66,10 @@ namespace Docker.ApiServices.StateMachines
                 {
                     await _stateMachine.ContainerEngine.DoCheckPreconditionsAsync(cancellationToken).WrapAsyncInCancellationException(cancellationToken).ConfigureAwait(false);
                 }
-                catch (Exception)
+                catch (Exception preconditionException)
                 {
-                    // Records the first start failure, not the precondition error, and rethrows
-                    // the precondition error.
-                    _stateMachine.CurrentState = new FailedToStartState(_stateMachine, ex);
+                    // Records and rethrows the precondition error.
+                    _stateMachine.CurrentState = new FailedToStartState(_stateMachine, preconditionException);
                     throw;
                 }
                 

@@ -73,10 +73,11 @@ namespace Docker.ApiServices.Services.SettingsServices
             });
 
             var dict = _cliOptionsLoader.GetAsDictionary();
-            // The CLI options file is rewritten only when the stored value differs. The lookup
-            // assumes the "stackOrchestrator" key already exists.
-            if (settings.StackOrchestrator && dict["stackOrchestrator"].ToString() != "kubernetes"
-                || !settings.StackOrchestrator && dict["stackOrchestrator"].ToString() != "swarm")
+            // The CLI options file is rewritten only when the stored value differs. A missing
+            // "stackOrchestrator" key reads as "swarm".
+            var stackOrchestrator = new CliOptions(dict).StackOrchestrator;
+            if (settings.StackOrchestrator && stackOrchestrator != "kubernetes"
+                || !settings.StackOrchestrator && stackOrchestrator != "swarm")
             {
                 dict["stackOrchestrator"] = settings.StackOrchestrator ? "kubernetes" : "swarm";
 

@@ -3,8 +3,7 @@ using System.Collections.Generic;
 namespace Docker.ApiServices.Services.SettingsServices
 {
     /// <summary>
-    /// Compares automatic DNS, DNS and the CIDR. The SOCKS port is not compared, so changing it is
-    /// neither reported nor blocked by a lock.
+    /// Compares automatic DNS, DNS, the CIDR and the SOCKS port.
     /// </summary>
     public class NetworksSettingsValidator : INetworksSettingsValidator
     {
@@ -16,6 +15,7 @@ namespace Docker.ApiServices.Services.SettingsServices
             var areChanged = currentSettings.AutomaticDNS.Compare(newSettings.AutomaticDNS, lockedChanges, nameof(Resources.LockNetworkSettingsResource.AutomaticDNS));
             areChanged |= currentSettings.Dns.Compare(newSettings.Dns, lockedChanges, nameof(Resources.LockNetworkSettingsResource.Dns));
             areChanged |= currentSettings.VpnkitCIDR.Compare(newSettings.VpnkitCIDR, lockedChanges, nameof(Resources.LockNetworkSettingsResource.VpnkitCIDR));
+            areChanged |= currentSettings.SocksPort.Compare(newSettings.SocksProxy, lockedChanges, nameof(Resources.LockNetworkSettingsResource.SocksPort));
 
             return new ValidationResult(nameof(SettingsValidationResult.Networks), areChanged, lockedChanges);
         }
