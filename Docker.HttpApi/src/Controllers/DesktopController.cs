@@ -37,10 +37,9 @@ namespace Docker.HttpApi.Controllers
         public void SwitchEngine(ContainerEngineSwitch containerEngine)
         {
             // A mode that does not parse to ContainerEngineMode leaves this null instead of
-            // failing the request; Enum.TryParse is case-sensitive here, so "linux" does not match
-            // "Linux".
+            // failing the request; the mode is parsed regardless of case.
             ContainerEngineMode? switchTo = null;
-            if (Enum.TryParse(containerEngine.Mode, out ContainerEngineMode switchToValue))
+            if (Enum.TryParse(containerEngine.Mode, true, out ContainerEngineMode switchToValue))
             {
                 switchTo = switchToValue;
             }
