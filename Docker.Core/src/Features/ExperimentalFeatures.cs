@@ -45,9 +45,8 @@ namespace Docker.Core.Features
 
         private void UpdatePro()
         {
-            // The compound OR makes IsPro sticky: once a feature set enables ProUser, a later set
-            // that disables it still leaves IsPro true.
-            IsPro |= _fetchedFeatures?["ProUser"]?.Enabled ?? false;
+            // IsPro follows the current feature set: true only when it holds an enabled ProUser.
+            IsPro = _fetchedFeatures != null && _fetchedFeatures.TryGetValue("ProUser", out var proUser) && proUser?.Enabled == true;
         }
 
         public List<string> GetEnabled()

@@ -164,7 +164,7 @@ namespace Docker.Core.UpdateDownloader
                 foreach (string path in Directory.EnumerateFiles(parentDir))
                 {
                     // EnumerateFiles yields full paths while localName is a bare name.
-                    if (path != localName)
+                    if (Path.GetFileName(path) != localName)
                     {
                         try
                         {
