@@ -13,7 +13,7 @@ namespace Docker.Installer
             get {
                 return Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-                    "Docker");
+                    "Docker", "Docker");
             }
         }
 

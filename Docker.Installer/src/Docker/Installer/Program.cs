@@ -559,11 +559,11 @@ namespace Docker.Installer
                 return true;
             }
 
-            // For an update, an installation dir override has to equal the recorded base path
-            // exactly, so the same path written differently is also rejected.
+            // For an update, an installation dir override has to equal the recorded base path,
+            // regardless of case.
             if (!string.IsNullOrEmpty(settings.GlobalOverrides.InstallationDir) &&
                 existingInstallation != null &&
-                settings.GlobalOverrides.InstallationDir != existingInstallation.BasePath)
+                !string.Equals(settings.GlobalOverrides.InstallationDir, existingInstallation.BasePath, StringComparison.OrdinalIgnoreCase))
             {
                 throw new InstallerArgumentException(
                     $"The --installation-dir flag ({settings.GlobalOverrides.InstallationDir}) must match existing installation ({existingInstallation.BasePath}).");
