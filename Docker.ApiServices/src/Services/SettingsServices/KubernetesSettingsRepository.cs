@@ -72,12 +72,12 @@ namespace Docker.ApiServices.Services.SettingsServices
                 x.ShowKubernetesSystemContainers = settings.ShowSystemContainers;
             });
 
-            var dict = _cliOptionsLoader.GetAsDictionary();
+            var cliOptions = _cliOptionsLoader.Get();
+            var dict = cliOptions.GetAsDictionary();
             // The CLI options file is rewritten only when the stored value differs. A missing
             // "stackOrchestrator" key reads as "swarm".
-            var stackOrchestrator = new CliOptions(dict).StackOrchestrator;
-            if (settings.StackOrchestrator && stackOrchestrator != "kubernetes"
-                || !settings.StackOrchestrator && stackOrchestrator != "swarm")
+            if (settings.StackOrchestrator && cliOptions.StackOrchestrator != "kubernetes"
+                || !settings.StackOrchestrator && cliOptions.StackOrchestrator != "swarm")
             {
                 dict["stackOrchestrator"] = settings.StackOrchestrator ? "kubernetes" : "swarm";
 
