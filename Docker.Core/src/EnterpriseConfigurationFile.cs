@@ -24,7 +24,7 @@ namespace Docker.Core
             public Lockable<int> SwapMiB { get; set; } = new Lockable<int>(EnterpriseConfigurationFile.Defaults.SwapMiB);
 
             [JsonProperty("dataFolder")]
-            public Lockable<string> DataFolder { get; set; } = new Lockable<string>(EnterpriseConfigurationFile.Defaults.DataFolder, true);
+            public Lockable<string> DataFolder { get; set; } = new Lockable<string>(EnterpriseConfigurationFile.Defaults.DataFolder);
 
             [JsonProperty("diskSizeMiB")]
             public Lockable<long> DiskSizeMiB { get; set; } = new Lockable<long>(EnterpriseConfigurationFile.Defaults.DiskSizeMiB);

@@ -32,6 +32,10 @@ namespace Docker.ApiServices.Tests
             var module = new TestModule();
             var service = module.Container().Get<ISettingsService>();
             var settings = Plain(service.Get());
+            settings.Vm.Daemon = "{ not json";
+            var invalid = await Assert.ThrowsAsync<SettingsValidationException>(() => service.SetAsync(settings));
+            Assert.Equal(new[] { "Daemon" }, invalid.ValidationFailures);
+            settings = Plain(service.Get());
             settings.Desktop.AutoStart = false;
             settings.Vm.Network.Dns = "1.1.1.1";
             settings.Vm.Kubernetes.StackOrchestrator = true;
@@ -73,6 +77,8 @@ namespace Docker.ApiServices.Tests
             settings.Desktop.AutoStart = false;
             settings.Vm.Network.Dns = "1.1.1.1";
             settings.Vm.Network.SocksProxy = 1080;
+            // the file leaves the data folder out, so it stays the user's to change
+            settings.Vm.Resources.DataFolder = Path.Combine(Path.GetTempPath(), "data");
 
             var refused = await Assert.ThrowsAsync<SettingsLockedException>(() => service.SetAsync(settings));
 

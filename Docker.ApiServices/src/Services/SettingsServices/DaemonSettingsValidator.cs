@@ -16,18 +16,18 @@ namespace Docker.ApiServices.Services.SettingsServices
 
         public ValidationResult Validate(Resources.LockDaemonSettingsResource currentSettings, string newSettings, ContainerEngineMode containerEngineMode)
         {
-            // Semantic JSON comparison, so whitespace or key order changes alone succeed without
-            // parsing options or checking policy.
-            if (JsonEqual(currentSettings.Json, newSettings))
-            {
-                return new ValidationResult(Group)
-                {
-                    IsSuccess = true
-                };
-            }
-
             try
             {
+                // Semantic JSON comparison, so whitespace or key order changes alone succeed without
+                // parsing options or checking policy; text that is not JSON fails in the catch below.
+                if (JsonEqual(currentSettings.Json, newSettings))
+                {
+                    return new ValidationResult(Group)
+                    {
+                        IsSuccess = true
+                    };
+                }
+
                 var newDaemonOptions = new DaemonOptions(newSettings);
 
                 var configurationFile = _enterpriseConfigurationFileLoader.Get();
